@@ -1,0 +1,31 @@
+using Avalonia.Controls;
+using Avalonia.Media;
+using Avalonia.Threading;
+using CodexWatchdog.App.Integrations;
+using CodexWatchdog.Core;
+
+namespace CodexWatchdog.App.ViewModels
+{
+    /// <summary>
+    /// NeedsConfirmation comes back when an action needs the user's consent.
+    /// </summary>
+    public enum CndOfflineToolkitState
+    {
+        Started,
+        NeedsConfirmation,
+        Unavailable,
+        Failed
+    }
+
+    /// <summary>
+    /// Offline toolkit actions, passed to ICndOfflineToolkit.RunAsync.
+    /// </summary>
+    public enum CndOfflineAction
+    {
+        Inspect,
+        Collect,
+        Repair,
+        Rollback,
+        Speed
+    }
+}

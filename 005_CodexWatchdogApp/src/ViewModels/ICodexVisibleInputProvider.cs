@@ -1,0 +1,5 @@
+using CodexWatchdog.Collectors;
+
+namespace CodexWatchdog.App.ViewModels
+{
+}

@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace CodexWatchdog.App.Views;
+
+public partial class LcptOverviewView : UserControl
+{
+    public LcptOverviewView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,47 @@
+/*
+ * Voice dictation defaults to push-to-talk, with the ValleLia provider serving both transcription and
+ * polishing from one base address and one credential name; ForVallelia moves any config back onto
+ * that provider.
+ */
+namespace CodexWatchdog.Core;
+
+public sealed record VoiceInputConfig
+{
+    public const string ValleliaBaseUrl = "https://api.voice-relay.example:8443/v1";
+    public const string ValleliaCredential = "CodexWatchdog/ValleLia";
+    public const string MinimaxPolishModel = "MiniMax-M3.1-Flash";
+
+    public bool Enabled { get; init; }
+    public string Provider { get; init; } = "ValleLia";
+    public string Mode { get; init; } = "PushToTalk";
+    public string Hotkey { get; init; } = "Ctrl+Alt+Space";
+    public string ApiBaseUrl { get; init; } = ValleliaBaseUrl;
+    public string ApiKeyCredentialName { get; init; } = ValleliaCredential;
+    public string TranscriptionModel { get; init; } = "";
+    public bool PolishEnabled { get; init; } = true;
+    public string PolishApiBaseUrl { get; init; } = ValleliaBaseUrl;
+    public string PolishApiKeyCredentialName { get; init; } = ValleliaCredential;
+    public string PolishModel { get; init; } = MinimaxPolishModel;
+
+    /// <summary>
+    /// Returns a copy pinned to the ValleLia endpoints, credential names and polish model, leaving
+    /// Enabled, Mode, Hotkey and PolishEnabled untouched.
+    /// </summary>
+    public VoiceInputConfig ForVallelia()
+    {
+        return this with
+        {
+            Provider = "ValleLia",
+            ApiBaseUrl = ValleliaBaseUrl,
+            PolishApiBaseUrl = ValleliaBaseUrl,
+            ApiKeyCredentialName = ValleliaCredential,
+            PolishApiKeyCredentialName = ValleliaCredential,
+            TranscriptionModel = string.Equals(Provider, "ValleLia", StringComparison.Ordinal)
+                ? (TranscriptionModel ?? "").Trim()
+                : "",
+            PolishModel = MinimaxPolishModel
+        };
+    }
+
+    public static VoiceInputConfig CreateDefault() => new();
+}
