@@ -73,19 +73,19 @@ public sealed class CodexHomeCollector
             MaxSessionLastWriteTime: maxSessionFile is null ? null : new DateTimeOffset(maxSessionFile.LastWriteTime));
 
         return Task.FromResult(new CollectorOutput<CodexHomeEvidence>(
-            BuildResult(CollectorStatus.Success, started, 1),
+            BuildResult(CollectorStatus.Ok, started, 1),
             evidence));
     }
 
     /// <summary>
-    /// CompletedAt is read when this is called, so the recorded span covers the whole scan.
+    /// FinishedAt is read when this is called, so the recorded span covers the whole scan.
     /// </summary>
     private static CollectorResult BuildResult(CollectorStatus status, DateTimeOffset started, int evidenceCount) =>
         new(
-            Name: "codex.home",
+            CollectorId: "codex.home",
             Status: status,
             StartedAt: started,
-            CompletedAt: DateTimeOffset.Now,
+            FinishedAt: DateTimeOffset.Now,
             EvidenceCount: evidenceCount,
-            Errors: Array.Empty<string>());
+            Warnings: Array.Empty<string>());
 }

@@ -22,7 +22,7 @@ public sealed record CodexProcessEvidence(int ProcessCount, int AppServerCount, 
         SupportedHostCount <= 0
             ? ChatGptDesktopHostEvidence.Unknown
             : new ChatGptDesktopHostEvidence(
-                ChatGptDesktopHostKind.ModernApp,
-                ChatGptDesktopActivitySurface.Unverified,
+                ChatGptDesktopHostKind.ChatGptDesktop,
+                ChatGptDesktopActivitySurface.Unknown,
                 HostEvidenceVerificationState.Verified);
 }

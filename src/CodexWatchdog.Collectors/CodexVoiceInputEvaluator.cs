@@ -1,7 +1,7 @@
 /*
  * Turns voice-input evidence into warning findings that explain why dictation may be hidden or
  * blocked. Evaluate runs four independent checks in a fixed order. Each check adds at most one
- * Warn finding tagged voice_input with a fixed confidence, so the result holds zero to four
+ * Warning finding tagged voice_input with a fixed confidence, so the result holds zero to four
  * findings in that order. String fields are compared case-insensitively against fixed tokens, and
  * null or unrecognised values never raise a finding.
  */
@@ -29,7 +29,7 @@ public static class CodexVoiceInputEvaluator
             findings.Add(new Finding(
                 "F_CODEX_VOICE_INPUT_GLOBAL_DICTATION_HIDDEN",
                 "Codex global dictation is hidden because no current shortcut is configured",
-                FindingSeverity.Warn,
+                FindingSeverity.Warning,
                 "voice_input",
                 0.9,
                 "The ChatGPT Desktop Codex surface uses globalDictationHold/globalDictationToggle. Legacy composer.startDictation bindings do not make the visible dictation entry appear."));
@@ -40,7 +40,7 @@ public static class CodexVoiceInputEvaluator
             findings.Add(new Finding(
                 "F_CODEX_VOICE_INPUT_PACKAGE_MIC_CAPABILITY_MISSING",
                 "Current ChatGPT Desktop package does not declare microphone capability",
-                FindingSeverity.Warn,
+                FindingSeverity.Warning,
                 "voice_input",
                 0.92,
                 "The Codex microphone entry can disappear when the installed Codex app package no longer declares microphone capability."));
@@ -53,7 +53,7 @@ public static class CodexVoiceInputEvaluator
             findings.Add(new Finding(
                 "F_CODEX_VOICE_INPUT_MIC_BLOCKED",
                 "Codex voice input may be blocked by microphone privacy settings",
-                FindingSeverity.Warn,
+                FindingSeverity.Warning,
                 "voice_input",
                 0.82,
                 "The Codex microphone entry can disappear when Windows microphone access is denied for the system or desktop apps."));
@@ -66,7 +66,7 @@ public static class CodexVoiceInputEvaluator
             findings.Add(new Finding(
                 "F_CODEX_VOICE_INPUT_NO_CAPTURE_DEVICE",
                 "No active microphone input device detected",
-                FindingSeverity.Warn,
+                FindingSeverity.Warning,
                 "voice_input",
                 0.78,
                 "Codex may hide or disable voice input when Windows has no active recording device."));

@@ -55,7 +55,7 @@ public static class DataConfidenceEvaluator
                 ResolveTokenVerificationConfidence(tokenVerificationState),
                 "Match surface, session, turn, and sequence without summing duplicate observations",
                 "MetadataOnly",
-                tokenVerificationState is CrossSourceVerificationState.Verified or CrossSourceVerificationState.PartiallyVerified,
+                tokenVerificationState is CrossSourceVerificationState.Verified or CrossSourceVerificationState.Partial,
                 ResolveTokenVerificationDetail(tokenVerificationState))
             {
                 VerificationState = tokenVerificationState
@@ -129,16 +129,16 @@ public static class DataConfidenceEvaluator
     }
 
     /// <summary>
-    /// Verified maps to Exact and PartiallyVerified to Observed, Conflict keeps its own word, and
+    /// Verified maps to Exact and Partial to Observed, Conflict keeps its own word, and
     /// any other state falls to Missing. The call site marks the signal available only for Verified
-    /// or PartiallyVerified, so a Conflict signal reads Conflict but is unavailable.
+    /// or Partial, so a Conflict signal reads Conflict but is unavailable.
     /// </summary>
     private static string ResolveTokenVerificationConfidence(CrossSourceVerificationState state)
     {
         return state switch
         {
             CrossSourceVerificationState.Verified => "Exact",
-            CrossSourceVerificationState.PartiallyVerified => "Observed",
+            CrossSourceVerificationState.Partial => "Observed",
             CrossSourceVerificationState.Conflict => "Conflict",
             _ => "Missing"
         };
@@ -153,7 +153,7 @@ public static class DataConfidenceEvaluator
         return state switch
         {
             CrossSourceVerificationState.Verified => "Matching token events were observed by independent source families",
-            CrossSourceVerificationState.PartiallyVerified => "Token evidence is available from one source family or has no overlapping cross-check",
+            CrossSourceVerificationState.Partial => "Token evidence is available from one source family or has no overlapping cross-check",
             CrossSourceVerificationState.Conflict => "Token source conflict: matching event identities report different totals or deltas",
             _ => "No token evidence is available for cross-source verification"
         };

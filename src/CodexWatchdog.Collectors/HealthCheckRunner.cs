@@ -76,7 +76,7 @@ public sealed class HealthCheckRunner
             // The cached collector's result is renamed to the same id the full ledger collector
             // reports, so both modes appear under one collector entry.
             sessionLedgerOutput = cachedOutput with { Result = cachedOutput.Result with { CollectorId = "codex.session_ledger" } };
-            // Incremental mode produces no event evidence, so a Skipped placeholder keeps the
+            // Incremental mode produces no event evidence, so a Missing placeholder keeps the
             // session events entry present in the snapshot.
             sessionEventOutput = MissingSessionEventOutput(Path.Combine(options.CodexHomePath, "sessions"));
         }
@@ -179,8 +179,8 @@ public sealed class HealthCheckRunner
         snapshot = snapshot.WithHealthSummary(healthSummary);
         var suggestions = RepairSuggestionEvaluator.Evaluate(snapshot);
         snapshot = snapshot.WithRepairSuggestions(suggestions);
-        // The status returned overrides the severity-based one. For example, findings with an
-        // Error severity give "CRITICAL" here, but a Recovered problem state would still yield
+        // The status returned overrides the severity-based one. For example, findings with a
+        // Critical severity give "CRITICAL" there, but a Resolved problem state would still yield
         // "OK".
         var compatibilityStatus = ToCompatibilityStatus(healthSummary.ProblemState);
         return new HealthCheckResult(
@@ -199,7 +199,7 @@ public sealed class HealthCheckRunner
     }
 
     /// <summary>
-    /// Builds a Skipped result with zero duration; start and end are the same instant. The same
+    /// Builds a Missing result with zero duration; start and end are the same instant. The same
     /// note text is attached to both the result and the evidence.
     /// </summary>
     private static CollectorOutput<CodexSessionEventEvidence> MissingSessionEventOutput(string sessionsPath)
@@ -208,22 +208,22 @@ public sealed class HealthCheckRunner
         var notes = new[] { "incremental quick mode skips full session event scan" };
         var evidence = new CodexSessionEventEvidence(
             sessionsPath,
-            HasEvidence: false,
-            FilesScanned: 0,
-            EventsRead: 0,
-            MalformedLines: 0,
-            EventsInLast24Hours: 0,
+            Exists: false,
+            SessionCount: 0,
+            TotalLineCount: 0,
+            ParsedEventCount: 0,
+            InvalidJsonLineCount: 0,
             ToolQuality: ToolQualityEvidence.Empty,
-            EventTypes: Array.Empty<EventTypeCount>(),
-            RecentEvents: Array.Empty<SessionEventSummaryEntry>(),
-            Notes: notes);
+            EventTypeCounts: Array.Empty<EventTypeCount>(),
+            TopSessions: Array.Empty<SessionEventSummaryEntry>(),
+            Warnings: notes);
         return new CollectorOutput<CodexSessionEventEvidence>(
-            new CollectorResult("codex.session_events", CollectorStatus.Skipped, now, now, 0, notes),
+            new CollectorResult("codex.session_events", CollectorStatus.Missing, now, now, 0, notes),
             evidence);
     }
 
     /// <summary>
-    /// Process evidence for an official host is upgraded to CrossChecked only when the token ledger
+    /// Process evidence for an official host is upgraded to Verified with a surface only when the token ledger
     /// points to exactly one surface. Fallback-sourced events and Unknown surfaces are ignored. For
     /// example, surfaces A, A and Unknown give one distinct surface, A, which is adopted; A and B,
     /// or no usable events at all, leave the evidence unchanged.
@@ -232,7 +232,7 @@ public sealed class HealthCheckRunner
         ChatGptDesktopHostEvidence processEvidence,
         IReadOnlyList<TokenLedgerEntry> tokenEvents)
     {
-        if (processEvidence.Host != ChatGptDesktopHostKind.OfficialChatGpt)
+        if (processEvidence.Host != ChatGptDesktopHostKind.ChatGptDesktop)
         {
             return processEvidence;
         }
@@ -249,21 +249,21 @@ public sealed class HealthCheckRunner
         }
 
         return new ChatGptDesktopHostEvidence(
-            ChatGptDesktopHostKind.OfficialChatGpt,
+            ChatGptDesktopHostKind.ChatGptDesktop,
             observedSurfaces[0],
-            HostEvidenceVerificationState.CrossChecked);
+            HostEvidenceVerificationState.Verified);
     }
 
     /// <summary>
-    /// Severity takes precedence over collector status: any Error gives "CRITICAL", otherwise any
+    /// Severity takes precedence over collector status: any Critical gives "CRITICAL", otherwise any
     /// Warning gives "WARN". With no such findings, the result is "OK" only if the primary
-    /// collector reported Ok; for example, a Skipped home collector yields "UNKNOWN".
+    /// collector reported Ok; for example, a Missing home collector yields "UNKNOWN".
     /// </summary>
     public static string ResolveOverallStatus(
         CollectorStatus primaryCollectorStatus,
         IReadOnlyList<Finding> findings)
     {
-        if (findings.Any(finding => finding.Severity == FindingSeverity.Error))
+        if (findings.Any(finding => finding.Severity == FindingSeverity.Critical))
         {
             return "CRITICAL";
         }
@@ -284,7 +284,7 @@ public sealed class HealthCheckRunner
         return overallStatus switch
         {
             "OK" => HealthStatus.Ok,
-            "WARN" => HealthStatus.Warn,
+            "WARN" => HealthStatus.Warning,
             "DEGRADED" => HealthStatus.Degraded,
             "CRITICAL" => HealthStatus.Critical,
             _ => HealthStatus.Unknown,
@@ -292,19 +292,19 @@ public sealed class HealthCheckRunner
     }
 
     /// <summary>
-    /// Blocking and NeedsEvidence are both treated as critical, so a lack of evidence is reported
-    /// as severely as a blocking problem. Any state not listed maps to "UNKNOWN".
+    /// Confirmed and Unresolved problems are critical; states that are still being observed,
+    /// suspected or checked warn. Unknown, the state for too little evidence, maps to "UNKNOWN".
     /// </summary>
     private static string ToCompatibilityStatus(ProblemAdjudicationState state) =>
         state switch
         {
-            ProblemAdjudicationState.HealthyBackground or ProblemAdjudicationState.Recovered => "OK",
+            ProblemAdjudicationState.NotDetected or ProblemAdjudicationState.Resolved => "OK",
             ProblemAdjudicationState.Observed
-                or ProblemAdjudicationState.RiskPredicted
-                or ProblemAdjudicationState.ActiveProblem
-                or ProblemAdjudicationState.Stabilizing
-                or ProblemAdjudicationState.FalsePositiveCandidate => "WARN",
-            ProblemAdjudicationState.Blocking or ProblemAdjudicationState.NeedsEvidence => "CRITICAL",
+                or ProblemAdjudicationState.Pending
+                or ProblemAdjudicationState.Suspected
+                or ProblemAdjudicationState.Diagnosing
+                or ProblemAdjudicationState.Verifying => "WARN",
+            ProblemAdjudicationState.Confirmed or ProblemAdjudicationState.Unresolved => "CRITICAL",
             _ => "UNKNOWN",
         };
 }

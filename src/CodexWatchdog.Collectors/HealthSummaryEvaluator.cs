@@ -30,7 +30,7 @@ public static class HealthSummaryEvaluator
                 Detail: "交叉验证发现相同 token 事件的来源数据不一致，未将冲突值解释为健康。",
                 Priority: 95));
         }
-        else if (evidenceState == CrossSourceVerificationState.PartialVerified)
+        else if (evidenceState == CrossSourceVerificationState.Partial)
         {
             reasons.Add(new HealthSummaryReason(
                 Code: "EVIDENCE_PARTIAL",
@@ -212,12 +212,12 @@ public static class HealthSummaryEvaluator
         if (reasonPrimary is null)
         {
             return new HealthSummary(
-                OverallStatus: overallStatus,
+                Status: overallStatus,
                 Score: score,
                 Headline: ResolveStateHeadline(problemState),
                 Detail: ResolveStateDetail(problemState),
                 PrimaryDimension: "none",
-                Alerts: Array.Empty<string>())
+                ReasonCodes: Array.Empty<string>())
             {
                 ProblemState = problemState,
                 EvidenceVerificationState = evidenceState,
@@ -225,12 +225,12 @@ public static class HealthSummaryEvaluator
         }
 
         return new HealthSummary(
-            OverallStatus: overallStatus,
+            Status: overallStatus,
             Score: score,
             Headline: reasonPrimary.Headline,
             Detail: reasonPrimary.Detail,
             PrimaryDimension: reasonPrimary.Dimension,
-            Alerts: reasons
+            ReasonCodes: reasons
                 .Select(reason => reason.Code)
                 .Distinct(StringComparer.OrdinalIgnoreCase)
                 .ToArray())
@@ -310,7 +310,7 @@ public static class HealthSummaryEvaluator
         // is Unknown.
         if (states.Contains(ProblemAdjudicationState.Unknown)
             || evidenceState is CrossSourceVerificationState.Unknown
-                or CrossSourceVerificationState.PartialVerified)
+                or CrossSourceVerificationState.Partial)
         {
             return ProblemAdjudicationState.Unknown;
         }
@@ -430,7 +430,7 @@ public static class HealthSummaryEvaluator
         return snapshot.ChatGptDesktopHost.VerificationState switch
         {
             HostEvidenceVerificationState.Verified => CrossSourceVerificationState.Verified,
-            HostEvidenceVerificationState.Partial => CrossSourceVerificationState.PartialVerified,
+            HostEvidenceVerificationState.Partial => CrossSourceVerificationState.Partial,
             _ => CrossSourceVerificationState.Unknown,
         };
     }

@@ -21,8 +21,8 @@ public static class LegacyFindingProblemAdapter
         // evidence ids.
         var problemId = "problem.legacy." + finding.FindingId;
         var evidenceId = "ev.legacy." + finding.FindingId;
-        // The only evidence is metadata marked as a third-party contradiction, and the request
-        // sets ExistingDetectionSafe to false. A legacy finding therefore enters adjudication only
+        // The only evidence is low-tier metadata marked as a contradiction, and the request says
+        // no baseline is ready. A legacy finding therefore enters adjudication only
         // as low-trust input and never as primary evidence.
         return ProblemAdjudicationPolicy.Evaluate(new ProblemAdjudicationRequest(
             new ProblemEvidenceContract(
@@ -31,19 +31,19 @@ public static class LegacyFindingProblemAdapter
                 new[] { evidenceId },
                 TimeSpan.FromMinutes(1),
                 TimeSpan.Zero,
-                RequiresPositiveMaturityEvidence: true),
+                BaselineRequired: true),
             new[]
             {
                 new ProblemEvidenceReference(
                     evidenceId,
                     "cwd.legacy_finding",
-                    ProblemEvidenceTier.Metadata,
-                    ProblemEvidenceRole.ThirdPartyContradiction,
+                    ProblemEvidenceTier.StatisticalDeviation,
+                    ProblemEvidenceRole.Contradiction,
                     evaluatedAt,
                     "metadata_only")
             },
             evaluatedAt,
             evaluatedAt,
-            ExistingDetectionSafe: false));
+            BaselineReady: false));
     }
 }

@@ -208,7 +208,7 @@ public sealed class LiveTokenMeter
         }
     }
 
-    private static LiveScanResult ScanFile(
+    internal static LiveScanResult ScanFile(
         string path,
         long offset,
         TokenUsage? previousTotal,
@@ -252,7 +252,7 @@ public sealed class LiveTokenMeter
                 continue;
             }
 
-            sequence = entry.Sequence;
+            sequence = (int)entry.Sequence;
             previousTotal = entry.TotalUsage;
             entries.Add(entry);
         }
@@ -349,7 +349,7 @@ public sealed class LiveTokenMeter
     /// <summary>
     /// For example, "rollout-abc.jsonl" gives "abc". A name without the prefix is used as it is.
     /// </summary>
-    private static string ResolveSessionId(string path)
+    internal static string ResolveSessionId(string path)
     {
         var fileName = Path.GetFileNameWithoutExtension(path);
         return fileName.StartsWith("rollout-", StringComparison.OrdinalIgnoreCase)
@@ -449,7 +449,7 @@ public sealed class LiveTokenMeter
         public bool BaselinePending { get; set; } = BaselinePending;
     }
 
-    private sealed record LiveScanResult(
+    internal sealed record LiveScanResult(
         long Offset,
         TokenUsage? LastTotalUsage,
         int Sequence,

@@ -33,24 +33,24 @@ public static class OperationalDiagnosticsEvaluator
         return
         [
             new Finding(
-                Id: "F_CYBERSECURITY_POLICY_PAUSE",
+                FindingId: "F_CYBERSECURITY_POLICY_PAUSE",
                 Title: "Codex safety policy pause",
                 Severity: FindingSeverity.Warning,
-                Kind: "policy_pause",
+                Dimension: "policy_pause",
                 Confidence: count >= 2 ? 0.9 : 0.82,
-                Explanation: "Codex appears paused by a cybersecurity safety check. Treat this as a policy pause, preserve context, and continue only with safe, authorized, defensive scope or the Trusted Access path; LCwd must leave safety controls intact.")
+                Impact: "Codex appears paused by a cybersecurity safety check. Treat this as a policy pause, preserve context, and continue only with safe, authorized, defensive scope or the Trusted Access path; LCwd must leave safety controls intact.")
             {
                 Evidence =
                 [
                     new FindingEvidenceFact(
                         EvidenceId: "ev.diagnostics.cyber_policy_signal_count",
-                        SourceArtifact: "codex.operational_diagnostics",
-                        ChecklistDataPoint: "cyber_policy_signal_count",
+                        SourceId: "codex.operational_diagnostics",
+                        Field: "cyber_policy_signal_count",
                         Value: count.ToString(System.Globalization.CultureInfo.InvariantCulture),
                         Unit: "count",
-                        Timestamp: evidence.RecentWindowStartedAt,
-                        EvidenceQuality: FindingEvidenceQuality.Direct,
-                        PrivacyClass: "metadata_only")
+                        ObservedAt: evidence.RecentWindowStartedAt,
+                        Quality: FindingEvidenceQuality.Exact,
+                        PrivacyBoundary: "metadata_only")
                 ]
             }
         ];

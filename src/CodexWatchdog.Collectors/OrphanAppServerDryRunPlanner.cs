@@ -19,20 +19,20 @@ public static class OrphanAppServerDryRunPlanner
             .ToArray();
 
         return new GuardedActionDryRunResult(
-            ActionId: "A_KILL_ORPHAN_APP_SERVER",
-            WouldExecute: false,
-            DryRunOnly: true,
+            ToolId: "A_KILL_ORPHAN_APP_SERVER",
+            Executed: false,
+            RequiresUserConfirmation: true,
             CandidateCount: candidates.Length,
             Candidates: candidates);
     }
 
-    private static bool IsCodexRelated(ProcessSnapshot process)
+    internal static bool IsCodexRelated(ProcessSnapshot process)
         => ContainsCodex(process.ProcessName) || ContainsCodex(process.ExecutablePath) || ContainsCodex(process.CommandLine);
 
     /// <summary>
     /// Both substrings must appear in the command line, ignoring case.
     /// </summary>
-    private static bool IsAppServer(ProcessSnapshot process)
+    internal static bool IsAppServer(ProcessSnapshot process)
         => process.CommandLine.Contains("app-server", StringComparison.OrdinalIgnoreCase)
            && process.CommandLine.Contains("stdio://", StringComparison.OrdinalIgnoreCase);
 

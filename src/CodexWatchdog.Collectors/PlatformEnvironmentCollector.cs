@@ -31,10 +31,10 @@ public sealed class PlatformEnvironmentCollector(CodexWatchdogPlatformProfile pr
             SnapshotHistoryPath: profile.SnapshotHistoryPath,
             BomLightPath: profile.BomLightPath);
 
-        // An Unknown monitoring mode marks the collector Degraded, but the evidence is still
+        // An Unknown monitoring mode marks the collector Partial, but the evidence is still
         // returned with EvidenceCount 1.
         var status = profile.MonitoringMode == PlatformMonitoringMode.Unknown
-            ? CollectorStatus.Degraded
+            ? CollectorStatus.Partial
             : CollectorStatus.Ok;
 
         // Non-blank operator guidance becomes the result's single warning; blank or null guidance
@@ -43,7 +43,7 @@ public sealed class PlatformEnvironmentCollector(CodexWatchdogPlatformProfile pr
             CollectorId: "platform.environment",
             Status: status,
             StartedAt: startedAt,
-            CompletedAt: DateTimeOffset.Now,
+            FinishedAt: DateTimeOffset.Now,
             EvidenceCount: 1,
             Warnings: string.IsNullOrWhiteSpace(profile.OperatorGuidance)
                 ? Array.Empty<string>()

@@ -14,12 +14,12 @@ public static class PlatformEnvironmentEvaluator
         if (evidence.IsWsl && !HasHostBridgeEvidence(wslHostBridge))
         {
             yield return new Finding(
-                Id: "F_WSL_HOST_MONITOR_REQUIRED",
+                FindingId: "F_WSL_HOST_MONITOR_REQUIRED",
                 Title: "WSL host ChatGPT Desktop requires Windows Watchdog",
                 Severity: FindingSeverity.Warning,
-                Kind: "platform",
+                Dimension: "platform",
                 Confidence: 0.95,
-                Explanation: evidence.OperatorGuidance);
+                Impact: evidence.OperatorGuidance);
         }
     }
 

@@ -20,7 +20,7 @@ public sealed class ProbeRegistryCollector
                 CollectorId: "codex.probe_registry",
                 Status: CollectorStatus.Ok,
                 StartedAt: startedAt,
-                CompletedAt: DateTimeOffset.Now,
+                FinishedAt: DateTimeOffset.Now,
                 EvidenceCount: evidence.Probes.Count,
                 Warnings: ["Probe registry is metadata-only; owner-approved probes are described but disabled by default."]),
             evidence));

@@ -20,12 +20,12 @@ public static class ProcessHygieneEvaluator
         return
         [
             new Finding(
-                Id: "F_ORPHAN_APP_SERVER",
+                FindingId: "F_ORPHAN_APP_SERVER",
                 Title: "Orphan Codex app-server process detected",
                 Severity: FindingSeverity.Warning,
-                Kind: "process_hygiene",
+                Dimension: "process_hygiene",
                 Confidence: 0.85,
-                Explanation: "A Codex app-server process without a live parent can consume resources or confuse service routing.")
+                Impact: "A Codex app-server process without a live parent can consume resources or confuse service routing.")
         ];
     }
 }

@@ -77,7 +77,7 @@ public sealed class ProjectPressureCollector
         var started = DateTimeOffset.Now;
         cancellationToken.ThrowIfCancellationRequested();
 
-        // A missing project yields all-zero evidence with NotAvailable status rather than an
+        // A missing project yields all-zero evidence with Missing status rather than an
         // exception.
         if (!Directory.Exists(_projectPath))
         {
@@ -97,7 +97,7 @@ public sealed class ProjectPressureCollector
                 new ProjectCodeGraphEvidence(false, string.Empty, string.Empty, false),
                 Array.Empty<string>());
             return Task.FromResult(new CollectorOutput<ProjectPressureEvidence>(
-                BuildResult(CollectorStatus.NotAvailable, started, 0, Array.Empty<string>()),
+                BuildResult(CollectorStatus.Missing, started, 0, Array.Empty<string>()),
                 emptyEvidence));
         }
 
@@ -148,7 +148,7 @@ public sealed class ProjectPressureCollector
             warnings);
         // Any skipped directory lowers the status to Partial, even though evidence is still
         // returned.
-        var status = warnings.Count == 0 ? CollectorStatus.Available : CollectorStatus.Partial;
+        var status = warnings.Count == 0 ? CollectorStatus.Ok : CollectorStatus.Partial;
         var evidenceCount = 1;
         return Task.FromResult(new CollectorOutput<ProjectPressureEvidence>(
             BuildResult(status, started, evidenceCount, warnings),

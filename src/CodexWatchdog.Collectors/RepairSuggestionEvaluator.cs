@@ -20,10 +20,10 @@ public static class RepairSuggestionEvaluator
             AddUnique(suggestions, new RepairSuggestion(
                 SuggestionId: "R_BUILD_LOW_TOKEN_PACK",
                 Title: "Build low-token project pack",
-                Reason: "Use project memory, focused file lists, and CodeGraph status before continuing large-project construction.",
-                RecommendedActionType: "A_BUILD_BIG_PROJECT_CONTEXT_PACK",
-                SafetyLevel: ActionSafetyLevel.PlanOnly,
-                DryRunAvailable: false,
+                Detail: "Use project memory, focused file lists, and CodeGraph status before continuing large-project construction.",
+                ActionId: "A_BUILD_BIG_PROJECT_CONTEXT_PACK",
+                SafetyLevel: ActionSafetyLevel.A1,
+                RequiresUserConfirmation: false,
                 Priority: 100));
         }
 
@@ -32,10 +32,10 @@ public static class RepairSuggestionEvaluator
             AddUnique(suggestions, new RepairSuggestion(
                 SuggestionId: "R_CLEAR_CACHE_DRY_RUN",
                 Title: "Dry-run Codex cache cleanup",
-                Reason: "Prepare a user-confirmed cache cleanup plan; do not clear cache while Codex is active.",
-                RecommendedActionType: "A_CLEAR_ELECTRON_CACHE_WHEN_CLOSED",
-                SafetyLevel: ActionSafetyLevel.ScopedFileChange,
-                DryRunAvailable: true,
+                Detail: "Prepare a user-confirmed cache cleanup plan; do not clear cache while Codex is active.",
+                ActionId: "A_CLEAR_ELECTRON_CACHE_WHEN_CLOSED",
+                SafetyLevel: ActionSafetyLevel.A3,
+                RequiresUserConfirmation: true,
                 Priority: 80));
         }
 
@@ -44,10 +44,10 @@ public static class RepairSuggestionEvaluator
             AddUnique(suggestions, new RepairSuggestion(
                 SuggestionId: "R_REPAIR_SESSION_PROVIDER_INDEX",
                 Title: "Dry-run session provider index repair",
-                Reason: "Prepare a backup-first SQLite provider repair plan. Do not edit JSONL or mtimes.",
-                RecommendedActionType: "A_REPAIR_SQLITE_THREAD_PROVIDER_INDEX",
-                SafetyLevel: ActionSafetyLevel.ProcessStateChange,
-                DryRunAvailable: true,
+                Detail: "Prepare a backup-first SQLite provider repair plan. Do not edit JSONL or mtimes.",
+                ActionId: "A_REPAIR_SQLITE_THREAD_PROVIDER_INDEX",
+                SafetyLevel: ActionSafetyLevel.A4,
+                RequiresUserConfirmation: true,
                 Priority: 95));
         }
 
@@ -56,10 +56,10 @@ public static class RepairSuggestionEvaluator
             AddUnique(suggestions, new RepairSuggestion(
                 SuggestionId: "R_EXPORT_REPAIR_PACKAGE",
                 Title: "Export repair package",
-                Reason: "Create a sanitized repair package for Codex/BoM review without raw prompts, source, logs, or secrets.",
-                RecommendedActionType: "A_EXPORT_REPAIR_PACKAGE",
-                SafetyLevel: ActionSafetyLevel.PlanOnly,
-                DryRunAvailable: false,
+                Detail: "Create a sanitized repair package for Codex/BoM review without raw prompts, source, logs, or secrets.",
+                ActionId: "A_EXPORT_REPAIR_PACKAGE",
+                SafetyLevel: ActionSafetyLevel.A1,
+                RequiresUserConfirmation: false,
                 Priority: 70));
         }
 
@@ -68,10 +68,10 @@ public static class RepairSuggestionEvaluator
             AddUnique(suggestions, new RepairSuggestion(
                 SuggestionId: "R_ORPHAN_APP_SERVER_DRY_RUN",
                 Title: "Dry-run orphan app-server cleanup",
-                Reason: "Prepare a user-confirmed process cleanup plan for orphan Codex app-server processes.",
-                RecommendedActionType: "A_KILL_ORPHAN_APP_SERVER",
-                SafetyLevel: ActionSafetyLevel.ProcessStateChange,
-                DryRunAvailable: true,
+                Detail: "Prepare a user-confirmed process cleanup plan for orphan Codex app-server processes.",
+                ActionId: "A_KILL_ORPHAN_APP_SERVER",
+                SafetyLevel: ActionSafetyLevel.A4,
+                RequiresUserConfirmation: true,
                 Priority: 60));
         }
 

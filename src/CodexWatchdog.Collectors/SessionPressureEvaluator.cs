@@ -21,7 +21,7 @@ public static class SessionPressureEvaluator
             return Array.Empty<Finding>();
         }
 
-        // Severity and confidence go together: Critical uses 0.95, Warn uses 0.85.
+        // Severity and confidence go together: Critical uses 0.95, Warning uses 0.85.
         var severity = ResolveSeverity(evidence);
         var title = severity == FindingSeverity.Critical
             ? "Active Codex session file is very large"
@@ -48,7 +48,7 @@ public static class SessionPressureEvaluator
                         evidence.SessionFileCount.ToString(CultureInfo.InvariantCulture),
                         "count",
                         evidence.MaxSessionLastWriteTime,
-                        FindingEvidenceQuality.Measured,
+                        FindingEvidenceQuality.Exact,
                         "metadata_only"),
                     new FindingEvidenceFact(
                         "ev.session.max_bytes",
@@ -57,7 +57,7 @@ public static class SessionPressureEvaluator
                         evidence.MaxSessionBytes.ToString(CultureInfo.InvariantCulture),
                         "bytes",
                         evidence.MaxSessionLastWriteTime,
-                        FindingEvidenceQuality.Measured,
+                        FindingEvidenceQuality.Exact,
                         "metadata_only")
                 }
             }
@@ -78,12 +78,12 @@ public static class SessionPressureEvaluator
             return FindingSeverity.Critical;
         }
 
-        return FindingSeverity.Warn;
+        return FindingSeverity.Warning;
     }
 
     private static bool IsRecentlyActive(DateTimeOffset? lastWriteTime)
     {
-        // A null write time counts as inactive, so a 400 MiB file with unknown time stays Warn.
+        // A null write time counts as inactive, so a 400 MiB file with unknown time stays Warning.
         return lastWriteTime.HasValue && DateTimeOffset.Now - lastWriteTime.Value <= ActiveWindow;
     }
 }

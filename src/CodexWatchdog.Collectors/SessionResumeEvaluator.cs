@@ -68,7 +68,7 @@ public static class SessionResumeEvaluator
             findings.Add(new Finding(
                 "F_SESSION_PROVIDER_INDEX_DRIFT",
                 "Session resume provider index drift",
-                resumeSignalCount > 0 ? FindingSeverity.Critical : FindingSeverity.Warn,
+                resumeSignalCount > 0 ? FindingSeverity.Critical : FindingSeverity.Warning,
                 "session_resume",
                 confidence,
                 $"{missingThreadCount:N0} SQLite thread(s) reference provider(s) missing from current config: {missingNames}. thread/list and thread/read may still work while thread/resume fails; back up state_5.sqlite before repair.")
@@ -93,7 +93,7 @@ public static class SessionResumeEvaluator
             findings.Add(new Finding(
                 "F_SESSION_VISIBILITY_INDEX_GAP",
                 "Session visibility index gap",
-                FindingSeverity.Warn,
+                FindingSeverity.Warning,
                 "session_visibility",
                 missingProviders.Length > 0 ? 0.72 : 0.8,
                 $"{visibilityGap:N0} more JSONL session meta record(s) than SQLite thread index row(s). This can make project conversations disappear even when session files still exist; do not rewrite JSONL or mtimes before proving the index layer is at fault.")
@@ -136,7 +136,7 @@ public static class SessionResumeEvaluator
             value.ToString(CultureInfo.InvariantCulture),
             "count",
             null,
-            FindingEvidenceQuality.Measured,
+            FindingEvidenceQuality.Exact,
             "metadata_only");
     }
 }

@@ -21,7 +21,7 @@ public static class StorageHygieneEvaluator
             new Finding(
                 "F_CACHE_PRESSURE",
                 "Codex cache is large",
-                FindingSeverity.Warn,
+                FindingSeverity.Warning,
                 "storage_hygiene",
                 0.8,
                 "Large Electron cache directories can increase storage pressure and slow recovery after crashes.")

@@ -31,29 +31,29 @@ public sealed class WindowsVoiceInputStateSource : IVoiceInputStateSource
             : "Package manifest checks are unavailable until the ChatGPT Desktop package identity is verified.");
         var codexUserState = ReadCodexUserVoiceInputState();
         return new CodexVoiceInputEvidence(
-            Supported: true,
-            MicrophoneConsent: global,
-            DesktopMicrophoneConsent: desktop,
-            CaptureDeviceKeyCount: captureCount,
+            IsSupportedPlatform: true,
+            GlobalMicrophoneAccess: global,
+            DesktopAppMicrophoneAccess: desktop,
+            CaptureDeviceCount: captureCount,
             ActiveCaptureDeviceCount: activeCaptureCount,
             SuggestedCause: ResolveSuggestedCause(global, desktop, "Unknown", captureCount, activeCaptureCount, codexPackage.MicrophoneCapability, codexUserState),
-            MicrophonePermissionSource: "system microphone metadata only",
-            CodexAppMicrophoneConsent: "Unknown",
-            CodexAppLastUsedTimeStart: "Unknown",
+            PrivacyBoundary: "system microphone metadata only",
+            CodexAppMicrophoneAccess: "Unknown",
+            CodexAppLastMicrophoneUsedAt: "Unknown",
             CodexPackageName: codexPackage.PackageName,
             CodexPackageVersion: codexPackage.PackageVersion,
             CodexPackageInstalledAt: codexPackage.PackageInstalledAt,
             CodexPackageMicrophoneCapability: codexPackage.MicrophoneCapability,
             CodexPackageCapabilitySummary: codexPackage.CapabilitySummary,
             RecommendedFix: ResolveRecommendedFix(global, desktop, "Unknown", captureCount, activeCaptureCount, codexPackage.MicrophoneCapability, codexUserState),
-            CodexLegacyDictationBinding: codexUserState.LegacyDictationBinding,
-            CodexGlobalDictationHoldBinding: codexUserState.GlobalDictationHoldBinding,
-            CodexGlobalDictationToggleBinding: codexUserState.GlobalDictationToggleBinding,
-            CodexGlobalDictationConfiguredHotkey: codexUserState.GlobalDictationConfiguredHotkey,
-            CodexGlobalDictationConfiguredToggleHotkey: codexUserState.GlobalDictationConfiguredToggleHotkey,
-            CodexGlobalDictationKeepVisible: codexUserState.GlobalDictationKeepVisible,
-            CodexVoiceVisibilityState: codexUserState.VisibilityState,
-            CodexVoiceRepairPlan: codexUserState.RepairPlan);
+            LegacyDictationBinding: codexUserState.LegacyDictationBinding,
+            GlobalDictationHoldBinding: codexUserState.GlobalDictationHoldBinding,
+            GlobalDictationToggleBinding: codexUserState.GlobalDictationToggleBinding,
+            GlobalDictationConfiguredHotkey: codexUserState.GlobalDictationConfiguredHotkey,
+            GlobalDictationConfiguredToggleHotkey: codexUserState.GlobalDictationConfiguredToggleHotkey,
+            GlobalDictationKeepVisible: codexUserState.GlobalDictationKeepVisible,
+            VoiceInputVisibilityState: codexUserState.VisibilityState,
+            VisibilityRepairPlan: codexUserState.RepairPlan);
     }
 
     [System.Runtime.Versioning.SupportedOSPlatform("windows")]

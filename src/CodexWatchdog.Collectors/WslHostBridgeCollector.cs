@@ -35,25 +35,25 @@ public sealed class WslHostBridgeCollector
     }
 
     /// <summary>
-    /// Known healthy states map to Available and a missing bridge to NotAvailable; any unknown
+    /// Known healthy states map to Ok and a missing bridge to Missing; any unknown
     /// state is Partial.
     /// </summary>
     private static CollectorStatus ResolveStatus(string state)
     {
         return state switch
         {
-            "not_wsl" => CollectorStatus.Available,
-            "bridge_readonly" => CollectorStatus.Available,
-            "bridge_repair_dry_run" => CollectorStatus.Available,
-            "bridge_owner_approved" => CollectorStatus.Available,
-            "bridge_missing" => CollectorStatus.NotAvailable,
+            "not_wsl" => CollectorStatus.Ok,
+            "bridge_readonly" => CollectorStatus.Ok,
+            "bridge_repair_dry_run" => CollectorStatus.Ok,
+            "bridge_owner_approved" => CollectorStatus.Ok,
+            "bridge_missing" => CollectorStatus.Missing,
             _ => CollectorStatus.Partial
         };
     }
 
     private static int ResolveEvidenceCount(string state)
     {
-        // not_wsl is Available but has evidence count 0, since there is no bridge to report on.
+        // not_wsl is Ok but has evidence count 0, since there is no bridge to report on.
         return state is "bridge_readonly" or "bridge_repair_dry_run" or "bridge_owner_approved" ? 1 : 0;
     }
 }

@@ -13,8 +13,8 @@ public sealed class WindowsChatGptDesktopHostEnvironment : IChatGptDesktopHostEn
     public ChatGptDesktopHostObservation Observe()
     {
         return new ChatGptDesktopHostObservation(
-            OperatingSystemIsWindows: OperatingSystem.IsWindows(),
-            OperatingSystemVersion: Environment.OSVersion.Version,
-            OperatingSystemArchitecture: RuntimeInformation.OSArchitecture);
+            IsWindows: OperatingSystem.IsWindows(),
+            OsVersion: Environment.OSVersion.Version,
+            Architecture: RuntimeInformation.OSArchitecture);
     }
 }
