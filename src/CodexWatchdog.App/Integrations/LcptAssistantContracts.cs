@@ -1,5 +1,4 @@
 using CodexWatchdog.Core;
-using CodexWatchdog.Core.Secrets;
 
 namespace CodexWatchdog.App.Integrations;
 

@@ -1,7 +1,6 @@
 using Avalonia;
 using Avalonia.Media;
 using CodexWatchdog.Collectors;
-using CodexWatchdog.Core.Models;
 using CodexWatchdog.Platform;
 using CodexWatchdog.Platform.Windows;
 using CodexWatchdog.Storage;

@@ -17,7 +17,6 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text.Json;
-using CodexWatchdog.App.Theming;
 using CodexWatchdog.Core;
 using CodexWatchdog.Storage;
 

@@ -7,8 +7,6 @@ using AvaloniaBrush = Avalonia.Media.Brush;
 using AvaloniaSolidBrush = Avalonia.Media.SolidColorBrush;
 using AvaloniaGradientBrush = Avalonia.Media.LinearGradientBrush;
 using System.Linq;
-using CodexWatchdog.App.Infrastructure;
-using CodexWatchdog.App.Services;
 using CodexWatchdog.Core;
 
 namespace CodexWatchdog.App.ViewModels;

@@ -1,4 +1,3 @@
-using CodexWatchdog.App.Services;
 using CodexWatchdog.Collectors;
 using CodexWatchdog.Core;
 using CodexWatchdog.Integrations.BomLight;

@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Net.Http;
 using System.Text.Json;
 using System.Windows.Input;
-using CodexWatchdog.App.Services;
 using CodexWatchdog.Collectors;
 using CodexWatchdog.Core;
 using CodexWatchdog.Storage;

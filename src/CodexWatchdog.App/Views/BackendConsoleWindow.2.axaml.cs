@@ -10,8 +10,6 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using CodexWatchdog.App.ViewModels;
-using CodexWatchdog.Core.Abstractions;
-using CodexWatchdog.Core.Models;
 
 namespace CodexWatchdog.App.Views;
 

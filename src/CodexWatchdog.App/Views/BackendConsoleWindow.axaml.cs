@@ -162,41 +162,6 @@ public partial class BackendConsoleWindow : Window
         }
     }
 
-    private async void OnBuiltInOptimizeClicked(object? sender, RoutedEventArgs e)
-    {
-        if (DataContext is not HealthConsoleViewModel model)
-        {
-            return;
-        }
-
-        if (model.HasBuiltInOptimizeBlockingWork)
-        {
-            var stopChats = await ConfirmStopActiveChatsAsync(model);
-            if (!stopChats)
-            {
-                return;
-            }
-
-            await model.RunAsync(ConsoleCommands.StopRunAfterRoundBoundary);
-        }
-
-        var result = await model.RunBuiltInOptimizeAsync();
-        // A subscription upgrade result opens the upgrade center instead of switching panels. It
-        // reuses the same window if one is already open.
-        if (result.NextStep == BuiltInOptimizeNextStep.OpenSubscriptionUpgrade)
-        {
-            OnOpenUpgradeCenterClicked(sender, e);
-            return;
-        }
-
-        // A null panel means the result asks for no navigation, so the current panel stays as it
-        // is.
-        if (ResolveBuiltInOptimizePanel(result.NextStep) is { } panel)
-        {
-            SelectPanel(panel);
-        }
-    }
-
     private Task<bool> ConfirmStopActiveChatsAsync(HealthConsoleViewModel model)
     {
         var zh = model.ResolvedLanguage == "zh";
