@@ -11,7 +11,7 @@ public partial class CwdConsoleWindow : Window
     {
         // The workspace page refreshes through its own path, bypassing the in-flight guard and
         // button disabling below.
-        if (_selectedPage == CwdPrimaryPage.PortableDecisionWorkspace)
+        if (_selectedPage == CwdPrimaryPage.Lcopilot)
         {
             await LcptWorkspace.RefreshAsync();
             return;

@@ -90,7 +90,7 @@ public partial class CwdConsoleWindow : Window
     private async void OnLcptPauseClicked(object? sender, RoutedEventArgs e)
     { if (_lcptHost is not null) await _lcptHost.PauseOrResumeAsync(); }
     private void OnLcptConfigClicked(object? sender, RoutedEventArgs e)
-        => SelectPage(CwdPrimaryPage.LcptPanel);
+        => SelectPage(CwdPrimaryPage.Lcopilot);
     private async void OnLcptRefreshClicked(object? sender, RoutedEventArgs e)
     { if (_lcptHost is not null) await _lcptHost.InspectAsync(); }
 
@@ -215,10 +215,10 @@ public partial class CwdConsoleWindow : Window
         if (!Enum.IsDefined(page)) page = CwdPrimaryPage.Overview;
         // The workspace is opened only when the user moves to the LCpt page, not when the LCpt
         // page is selected again.
-        var openLcpt = page == CwdPrimaryPage.LcptPanel && _selectedPage != page;
+        var openLcpt = page == CwdPrimaryPage.Lcopilot && _selectedPage != page;
         // Leaving the LCpt page deactivates its sensitive content before the page switch is
         // applied.
-        if (_selectedPage == CwdPrimaryPage.LcptPanel && page != CwdPrimaryPage.LcptPanel)
+        if (_selectedPage == CwdPrimaryPage.Lcopilot && page != CwdPrimaryPage.Lcopilot)
             LcptWorkspace.DeactivateSensitiveContent();
         _selectedPage = page;
         if (DataContext is CwdConsoleViewModel viewModel) viewModel.SelectPage(page);
@@ -288,7 +288,7 @@ public partial class CwdConsoleWindow : Window
         => SelectPage(CwdPrimaryPage.Settings);
 
     private void OnLcptClicked(object? sender, RoutedEventArgs e)
-        => SelectPage(CwdPrimaryPage.LcptPanel);
+        => SelectPage(CwdPrimaryPage.Lcopilot);
 
     private async void OnRefreshClicked(object? sender, RoutedEventArgs e)
         => await RefreshAsync();
@@ -449,6 +449,6 @@ public partial class CwdConsoleWindow : Window
         DiagnosticsNavButton.Classes.Set("active", _selectedPage == CwdPrimaryPage.Diagnostics);
         HistoryNavButton.Classes.Set("active", _selectedPage == CwdPrimaryPage.History);
         SettingsNavButton.Classes.Set("active", _selectedPage == CwdPrimaryPage.Settings);
-        LcptNavButton.Classes.Set("active", _selectedPage == CwdPrimaryPage.LcptPanel);
+        LcptNavButton.Classes.Set("active", _selectedPage == CwdPrimaryPage.Lcopilot);
     }
 }

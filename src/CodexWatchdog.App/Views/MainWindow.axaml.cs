@@ -215,7 +215,7 @@ public partial class MainWindow : Window
         // Inline configuration requests open the console on the Lcpt page and complete at once.
         LcptHost.InlineConfigRequested = () =>
         {
-            OpenPrimaryPage(CwdPrimaryPage.Lcpt);
+            OpenPrimaryPage(CwdPrimaryPage.Lcopilot);
             return Task.CompletedTask;
         };
         LcptHost.PropertyChanged += OnLcptStateChanged;
@@ -558,7 +558,7 @@ public partial class MainWindow : Window
 
     private void OnDiagnoseClicked(object? sender, RoutedEventArgs e)
     {
-        OpenPrimaryPage(CwdPrimaryPage.PowerAudit);
+        OpenPrimaryPage(CwdPrimaryPage.Diagnostics);
     }
 
     /// <summary>
@@ -875,22 +875,22 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// The evidence, actions and BOM handlers all open the PowerAudit page, as the diagnose button
+    /// The evidence, actions and BOM handlers all open the Diagnostics page, as the diagnose button
     /// does.
     /// </summary>
     private void OnOpenEvidenceClicked(object? sender, RoutedEventArgs e)
     {
-        OpenPrimaryPage(CwdPrimaryPage.PowerAudit);
+        OpenPrimaryPage(CwdPrimaryPage.Diagnostics);
     }
 
     private void OnOpenActionsClicked(object? sender, RoutedEventArgs e)
     {
-        OpenPrimaryPage(CwdPrimaryPage.PowerAudit);
+        OpenPrimaryPage(CwdPrimaryPage.Diagnostics);
     }
 
     private void OnOpenBomClicked(object? sender, RoutedEventArgs e)
     {
-        OpenPrimaryPage(CwdPrimaryPage.PowerAudit);
+        OpenPrimaryPage(CwdPrimaryPage.Diagnostics);
     }
 
     /// <summary>
@@ -963,7 +963,7 @@ public partial class MainWindow : Window
         _consoleWindow.SelectPage(page);
         // Opening the Config page triggers an immediate LCpt status refresh instead of waiting for
         // the 60-second timer.
-        if (page == CwdPrimaryPage.Config)
+        if (page == CwdPrimaryPage.Settings)
         {
             _ = LcptHost.RefreshAsync(CancellationToken.None);
         }
@@ -1006,17 +1006,17 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Console, Token and Evidence map to PowerAudit; Settings and Bom map to Config; any other
-    /// panel maps to Dashboard.
+    /// Console, Token and Evidence map to Diagnostics; Settings and Bom map to Settings; any other
+    /// panel maps to Overview.
     /// </summary>
     private static CwdPrimaryPage MapPrimaryPage(BackendConsolePanel panel) => panel switch
     {
-        BackendConsolePanel.Console => CwdPrimaryPage.PowerAudit,
-        BackendConsolePanel.Token => CwdPrimaryPage.PowerAudit,
-        BackendConsolePanel.Evidence => CwdPrimaryPage.PowerAudit,
-        BackendConsolePanel.Settings => CwdPrimaryPage.Config,
-        BackendConsolePanel.Bom => CwdPrimaryPage.Config,
-        _ => CwdPrimaryPage.Dashboard
+        BackendConsolePanel.Console => CwdPrimaryPage.Diagnostics,
+        BackendConsolePanel.Token => CwdPrimaryPage.Diagnostics,
+        BackendConsolePanel.Evidence => CwdPrimaryPage.Diagnostics,
+        BackendConsolePanel.Settings => CwdPrimaryPage.Settings,
+        BackendConsolePanel.Bom => CwdPrimaryPage.Settings,
+        _ => CwdPrimaryPage.Overview
     };
 
     /// <summary>
