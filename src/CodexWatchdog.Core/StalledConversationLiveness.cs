@@ -26,7 +26,7 @@ public sealed record StalledConversationLivenessOptions(TimeSpan MinimumPendingA
 
 public sealed record ChatGptDesktopTargetMetadata(string TargetId, string TargetKind, string ThreadId,
     string ConversationName, string DesktopUri);
-public sealed record ChatGptDesktopTargetMetadataResult(bool Available, string Reason, ChatGptDesktopTargetMetadata Target);
+public sealed record ChatGptDesktopTargetMetadataResult(bool Available, string Reason, ChatGptDesktopTargetMetadata? Target);
 
 /// <summary>
 /// RolloutLength and RolloutLastWriteUtc are only meaningful when RolloutFound is true.

@@ -37,7 +37,7 @@ public sealed class BomLightClient
         _transport = transport;
     }
 
-    public async Task<BomLightHealthResult> CheckHealthAsync(CancellationToken cancellationToken)
+    public async Task<BomLightHealthResult> CheckHealthAsync(CancellationToken cancellationToken = default)
     {
         var response = await _transport.GetAsync(HealthPath, cancellationToken);
         // Reachable only for 2xx codes, so 204 gives true and 301 or 503 give false; the body is
@@ -52,9 +52,9 @@ public sealed class BomLightClient
         if (response.StatusCode is < 200 or >= 300)
         {
             return new BomCodexTargetStatus(
-                BomReachable: false,
-                RepairLaneReady: false,
-                CodexVscodeFallbackAvailable: false,
+                Reachable: false,
+                HasDesktopTarget: false,
+                HasOnlyVsCodeTargets: false,
                 TargetId: targetId,
                 Reason: "bom_light_unreachable");
         }
@@ -67,9 +67,9 @@ public sealed class BomLightClient
             if (!TryGetTarget(UnwrapData(document.RootElement), targetId, out var target))
             {
                 return new BomCodexTargetStatus(
-                    BomReachable: true,
-                    RepairLaneReady: false,
-                    CodexVscodeFallbackAvailable: false,
+                    Reachable: true,
+                    HasDesktopTarget: false,
+                    HasOnlyVsCodeTargets: false,
                     TargetId: targetId,
                     Reason: "chatgpt_desktop_repair_target_missing");
             }
@@ -80,9 +80,9 @@ public sealed class BomLightClient
             if (string.Equals(targetKind, "chatgpt_desktop_win", StringComparison.OrdinalIgnoreCase))
             {
                 return new BomCodexTargetStatus(
-                    BomReachable: true,
-                    RepairLaneReady: true,
-                    CodexVscodeFallbackAvailable: false,
+                    Reachable: true,
+                    HasDesktopTarget: true,
+                    HasOnlyVsCodeTargets: false,
                     TargetId: targetId,
                     Reason: "");
             }
@@ -90,9 +90,9 @@ public sealed class BomLightClient
             // Any other kind, including a missing one read as "", is not ready; the fallback flag
             // is set only when the kind is codex_vscode.
             return new BomCodexTargetStatus(
-                BomReachable: true,
-                RepairLaneReady: false,
-                CodexVscodeFallbackAvailable: string.Equals(
+                Reachable: true,
+                HasDesktopTarget: false,
+                HasOnlyVsCodeTargets: string.Equals(
                     targetKind,
                     "codex_vscode",
                     StringComparison.OrdinalIgnoreCase),
@@ -104,9 +104,9 @@ public sealed class BomLightClient
             // Only parse failures are mapped here; a reply that is not JSON still counts as the
             // service being reachable.
             return new BomCodexTargetStatus(
-                BomReachable: true,
-                RepairLaneReady: false,
-                CodexVscodeFallbackAvailable: false,
+                Reachable: true,
+                HasDesktopTarget: false,
+                HasOnlyVsCodeTargets: false,
                 TargetId: targetId,
                 Reason: "bom_light_targets_invalid");
         }
@@ -118,7 +118,7 @@ public sealed class BomLightClient
         if (!CwdTreatmentBoxProtocol.IsValidCorrelationId(targetId))
         {
             return new ChatGptDesktopTargetMetadataResult(
-                Ready: false,
+                Available: false,
                 Reason: "chatgpt_desktop_target_id_invalid",
                 Target: null);
         }
@@ -127,7 +127,7 @@ public sealed class BomLightClient
         if (response.StatusCode is < 200 or >= 300)
         {
             return new ChatGptDesktopTargetMetadataResult(
-                Ready: false,
+                Available: false,
                 Reason: "bom_light_unreachable",
                 Target: null);
         }
@@ -137,7 +137,7 @@ public sealed class BomLightClient
         if (string.IsNullOrWhiteSpace(response.Body) || Encoding.UTF8.GetByteCount(response.Body) > 65536)
         {
             return new ChatGptDesktopTargetMetadataResult(
-                Ready: false,
+                Available: false,
                 Reason: "bom_light_targets_invalid",
                 Target: null);
         }
@@ -148,7 +148,7 @@ public sealed class BomLightClient
             if (!TryGetTarget(UnwrapData(document.RootElement), targetId, out var element))
             {
                 return new ChatGptDesktopTargetMetadataResult(
-                    Ready: false,
+                    Available: false,
                     Reason: "chatgpt_desktop_repair_target_missing",
                     Target: null);
             }
@@ -166,7 +166,7 @@ public sealed class BomLightClient
             if (!string.Equals(parsedTargetId, targetId, StringComparison.Ordinal))
             {
                 return new ChatGptDesktopTargetMetadataResult(
-                    Ready: false,
+                    Available: false,
                     Reason: "chatgpt_desktop_target_id_mismatch",
                     Target: null);
             }
@@ -174,7 +174,7 @@ public sealed class BomLightClient
             if (!string.Equals(targetKind, "chatgpt_desktop_win", StringComparison.Ordinal))
             {
                 return new ChatGptDesktopTargetMetadataResult(
-                    Ready: false,
+                    Available: false,
                     Reason: "chatgpt_desktop_target_kind_invalid",
                     Target: null);
             }
@@ -184,7 +184,7 @@ public sealed class BomLightClient
             if (!Guid.TryParseExact(threadId, "D", out _))
             {
                 return new ChatGptDesktopTargetMetadataResult(
-                    Ready: false,
+                    Available: false,
                     Reason: "chatgpt_desktop_thread_id_invalid",
                     Target: null);
             }
@@ -195,7 +195,7 @@ public sealed class BomLightClient
                 || conversationName.Any(char.IsControl))
             {
                 return new ChatGptDesktopTargetMetadataResult(
-                    Ready: false,
+                    Available: false,
                     Reason: "chatgpt_desktop_conversation_name_invalid",
                     Target: null);
             }
@@ -206,13 +206,13 @@ public sealed class BomLightClient
             if (!string.Equals(desktopUri, expectedUri, StringComparison.OrdinalIgnoreCase))
             {
                 return new ChatGptDesktopTargetMetadataResult(
-                    Ready: false,
+                    Available: false,
                     Reason: "chatgpt_desktop_target_uri_mismatch",
                     Target: null);
             }
 
             return new ChatGptDesktopTargetMetadataResult(
-                Ready: true,
+                Available: true,
                 Reason: "",
                 Target: new ChatGptDesktopTargetMetadata(
                     TargetId: parsedTargetId,
@@ -224,7 +224,7 @@ public sealed class BomLightClient
         catch (JsonException)
         {
             return new ChatGptDesktopTargetMetadataResult(
-                Ready: false,
+                Available: false,
                 Reason: "bom_light_targets_invalid",
                 Target: null);
         }

@@ -23,7 +23,7 @@ public sealed class BomRepairService
     public async Task<BomRepairSendResult> SendDryRunAsync(string packagePath, DateOnly date, CancellationToken cancellationToken) =>
         await SendDryRunAsync(packagePath, date, "001", cancellationToken);
 
-    public async Task<BomRepairSendResult> SendDryRunAsync(string packagePath, DateOnly date, string roundId, CancellationToken cancellationToken) =>
+    public async Task<BomRepairSendResult> SendDryRunAsync(string packagePath, DateOnly date, string roundId, CancellationToken cancellationToken = default) =>
         await SendDryRunAsync(packagePath, date, roundId, Array.Empty<string>(), Array.Empty<string>(), cancellationToken);
 
     public async Task<BomRepairSendResult> SendDryRunAsync(
@@ -50,7 +50,7 @@ public sealed class BomRepairService
             request);
     }
 
-    public async Task<BomRepairReceiveResult> ReceiveAsync(DateOnly date, string roundId, CancellationToken cancellationToken)
+    public async Task<BomRepairReceiveResult> ReceiveAsync(DateOnly date, string roundId, CancellationToken cancellationToken = default)
     {
         var targetId = BomRepairTargetPolicy.BuildTargetId(date);
         var request = BomCodexReceiveRequest.Create(targetId, roundId);
@@ -108,12 +108,12 @@ public sealed class BomRepairService
         var response = await _client.SendCodexDryRunAsync(request, cancellationToken);
         if (response.StatusCode is < 200 or >= 300)
         {
-            return new BomRepairSendResult(false, response.StatusCode, "bom_send_http_failed", request, packageSha256: actualSha);
+            return new BomRepairSendResult(false, response.StatusCode, "bom_send_http_failed", request, PackageSha256: actualSha);
         }
 
         if (!TryParseDispatch(response.Body, out var decision, out var actionExecuted))
         {
-            return new BomRepairSendResult(false, response.StatusCode, "bom_send_response_invalid", request, packageSha256: actualSha);
+            return new BomRepairSendResult(false, response.StatusCode, "bom_send_response_invalid", request, PackageSha256: actualSha);
         }
 
         // Success needs both the executed flag and a decision of exactly "sent"; a 2xx reply with
@@ -153,12 +153,12 @@ public sealed class BomRepairService
         var response = await _client.SendCodexDryRunAsync(request, cancellationToken);
         if (response.StatusCode is < 200 or >= 300)
         {
-            return new BomRepairSendResult(false, response.StatusCode, "bom_recovery_send_http_failed", request, packageSha256: actualSha);
+            return new BomRepairSendResult(false, response.StatusCode, "bom_recovery_send_http_failed", request, PackageSha256: actualSha);
         }
 
         if (!TryParseDispatch(response.Body, out var decision, out var actionExecuted))
         {
-            return new BomRepairSendResult(false, response.StatusCode, "bom_recovery_send_response_invalid", request, packageSha256: actualSha);
+            return new BomRepairSendResult(false, response.StatusCode, "bom_recovery_send_response_invalid", request, PackageSha256: actualSha);
         }
 
         var dispatched = actionExecuted && string.Equals(decision, "sent", StringComparison.Ordinal);
