@@ -318,6 +318,8 @@ public enum CwdBootstrapRunState
     Completed,
     NeedsElevation,
     Failed,
+    /// <summary>A failed install whose changes were undone.</summary>
+    FailedRolledBack,
     RolledBack,
     Uninstalled,
     Unknown,
@@ -359,6 +361,8 @@ public enum CrossSourceVerificationState
     Partial,
     Verified,
     Conflict,
+    /// <summary>Usage is present but too little evidence backs it to verify.</summary>
+    Insufficient,
 }
 
 public enum CwdPrimaryPage

@@ -100,13 +100,13 @@ public sealed class CwdBootstrapCoordinator
             // Only components that still need work can demand elevation. A fully installed
             // elevated component never forces a restart as administrator.
             var elevationRequired = preflight.Where(item => !item.Exact && item.Component.Permission == CwdBootstrapPermission.Elevated).Select(item => item.Component.ComponentId).ToArray();
-            // The journal is saved as ElevationRequired before returning, so an elevated rerun
+            // The journal is saved as NeedsElevation before returning, so an elevated rerun
             // resumes the same run id and the same entries.
             if (!elevated && elevationRequired.Length > 0)
             {
-                journal = WithRunState(journal, CwdBootstrapRunState.ElevationRequired);
+                journal = WithRunState(journal, CwdBootstrapRunState.NeedsElevation);
                 await _stateStore.SaveAsync(journal, cancellationToken);
-                return new CwdBootstrapRunResult(CwdBootstrapRunState.ElevationRequired, "cwd_bootstrap_elevation_required", journal, elevationRequired);
+                return new CwdBootstrapRunResult(CwdBootstrapRunState.NeedsElevation, "cwd_bootstrap_elevation_required", journal, elevationRequired);
             }
 
             // Nothing is installed until every component has passed preparation and detection and
@@ -114,9 +114,9 @@ public sealed class CwdBootstrapCoordinator
             // components half changed.
             foreach (var item in preflight.Where(item => !item.Exact))
             {
-                // The Applying entry is saved before the runtime call. If the process dies
+                // The Installing entry is saved before the runtime call. If the process dies
                 // mid-install, the journal still shows which component was in flight.
-                journal = SetEntry(journal, item.Component.ComponentId, CwdBootstrapComponentState.Applying, item.Detection.Version, item.Detection.PayloadSha256, ExistingToken(journal, item.Component.ComponentId), item.Detection.Installed ? "upgrading" : "installing", CwdBootstrapRunState.Pending);
+                journal = SetEntry(journal, item.Component.ComponentId, CwdBootstrapComponentState.Installing, item.Detection.Version, item.Detection.PayloadSha256, ExistingToken(journal, item.Component.ComponentId), item.Detection.Installed ? "upgrading" : "installing", CwdBootstrapRunState.Pending);
                 await _stateStore.SaveAsync(journal, cancellationToken);
                 var mutation = await _runtime.InstallOrUpgradeAsync(item.Component, item.Detection.Installed, cancellationToken);
                 var validMutation = ValidInstallMutationShape(mutation);
@@ -134,7 +134,7 @@ public sealed class CwdBootstrapCoordinator
                     return await FailAndRollbackAsync(journal, item.Component.ComponentId, "cwd_bootstrap_install_failed", changed, cancellationToken);
                 }
 
-                journal = SetEntry(journal, item.Component.ComponentId, CwdBootstrapComponentState.Applied, item.Component.Version, item.Component.PayloadSha256, mutation.RollbackToken, item.Detection.Installed ? "upgraded" : "installed", CwdBootstrapRunState.Pending);
+                journal = SetEntry(journal, item.Component.ComponentId, CwdBootstrapComponentState.Installed, item.Component.Version, item.Component.PayloadSha256, mutation.RollbackToken, item.Detection.Installed ? "upgraded" : "installed", CwdBootstrapRunState.Pending);
                 await _stateStore.SaveAsync(journal, cancellationToken);
                 journal = SetEntry(journal, item.Component.ComponentId, CwdBootstrapComponentState.Verifying, item.Component.Version, item.Component.PayloadSha256, mutation.RollbackToken, "verifying", CwdBootstrapRunState.Pending);
                 await _stateStore.SaveAsync(journal, cancellationToken);
@@ -148,7 +148,7 @@ public sealed class CwdBootstrapCoordinator
                 await _stateStore.SaveAsync(journal, cancellationToken);
             }
 
-            journal = WithRunState(journal, CwdBootstrapRunState.Succeeded);
+            journal = WithRunState(journal, CwdBootstrapRunState.Completed);
             await _stateStore.SaveAsync(journal, cancellationToken);
             return Result(journal, "cwd_bootstrap_completed");
         }
@@ -176,13 +176,13 @@ public sealed class CwdBootstrapCoordinator
 
         var journal = state.Journal;
         var succeeded = true;
-        // Components are walked in reverse manifest order to undo dependents first. Only Applied
-        // or Verified entries with a token are undone. Entries left in Applying or Verifying state
+        // Components are walked in reverse manifest order to undo dependents first. Only Installed
+        // or Verified entries with a token are undone. Entries left in Installing or Verifying state
         // by an interrupted run are skipped.
         foreach (var component in envelope.Manifest.Components.Reverse())
         {
             var entry = FindEntry(journal, component.ComponentId);
-            if (entry is null || (entry.State != CwdBootstrapComponentState.Applied && entry.State != CwdBootstrapComponentState.Verified))
+            if (entry is null || (entry.State != CwdBootstrapComponentState.Installed && entry.State != CwdBootstrapComponentState.Verified))
             {
                 continue;
             }
@@ -254,7 +254,7 @@ public sealed class CwdBootstrapCoordinator
         if (!elevated && elevationRequired.Length > 0)
         {
             // Unlike InitializeAsync, this early return saves nothing.
-            return new CwdBootstrapRunResult(CwdBootstrapRunState.ElevationRequired, "cwd_bootstrap_elevation_required", journal, elevationRequired);
+            return new CwdBootstrapRunResult(CwdBootstrapRunState.NeedsElevation, "cwd_bootstrap_elevation_required", journal, elevationRequired);
         }
 
         var succeeded = true;

@@ -29,7 +29,7 @@ public sealed class LobsterLightweightHandoffStore : ILobsterLightweightHandoffS
         LobsterHandoffReservationDisposition.Conflict,
         null);
     private static readonly LobsterHandoffVerificationClaimResult InvalidClaim = new(
-        LobsterHandoffVerificationClaimDisposition.InvalidSnapshot,
+        LobsterHandoffVerificationClaimDisposition.Invalid,
         null,
         null,
         null);
@@ -425,7 +425,7 @@ public sealed class LobsterLightweightHandoffStore : ILobsterLightweightHandoffS
             return UnavailableClaim;
         var snapshot = BuildSnapshot(read.Records, authorization.OriginalTaskId, authorization.HandoffId);
         // All prior entries for the handoff must be consistent, and the caller's authorization and
-        // acknowledgement must equal the stored ones. Otherwise the result is InvalidSnapshot and
+        // acknowledgement must equal the stored ones. Otherwise the result is Invalid and
         // nothing is appended.
         if (!snapshot.IsValid || snapshot.Value.CreationAuthorization is null || snapshot.Value.Acknowledgement is null ||
             !SameMetadata(snapshot.Value.CreationAuthorization, authorization) ||
@@ -434,7 +434,7 @@ public sealed class LobsterLightweightHandoffStore : ILobsterLightweightHandoffS
         // Once a terminal exists, no new claim is written. The stored terminal is returned so the
         // caller can see the final outcome.
         if (snapshot.Value.VerificationTerminal is not null)
-            return new(LobsterHandoffVerificationClaimDisposition.AlreadyTerminal, null, snapshot.Value.VerificationTerminal, null);
+            return new(LobsterHandoffVerificationClaimDisposition.Terminal, null, snapshot.Value.VerificationTerminal, null);
         var prior = read.Records.Where(item => item.Phase == "verification_claim" &&
             item.VerificationClaim?.OriginalTaskId == authorization.OriginalTaskId &&
             item.VerificationClaim.HandoffId == authorization.HandoffId).ToArray();

@@ -267,7 +267,7 @@ public sealed class LobsterTreatmentAuditStore : ILobsterTreatmentAuditStore
                            item.Phase == "authorization" &&
                            item.Outcome == "reserved")
             .ToArray();
-        // A single identical reservation is a Replay, so a retry after a crash succeeds; a
+        // A single identical reservation is Existing (a replay), so a retry after a crash succeeds; a
         // differing reservation, or more than one, is a Conflict. Either way the first reservation
         // is returned.
         if (reservations.Length > 0)
@@ -276,7 +276,7 @@ public sealed class LobsterTreatmentAuditStore : ILobsterTreatmentAuditStore
             return new LobsterAuthorizationReservationResult(
                 reservations.Length == 1 &&
                     ReservationMatches(existing, authorization, reviews)
-                    ? LobsterAuthorizationReservationDisposition.Replay
+                    ? LobsterAuthorizationReservationDisposition.Existing
                     : LobsterAuthorizationReservationDisposition.Conflict,
                 existing);
         }
@@ -311,12 +311,12 @@ public sealed class LobsterTreatmentAuditStore : ILobsterTreatmentAuditStore
             record.RoundId == authorization.RoundId &&
             record.AuthorizationId == authorization.AuthorizationId).ToArray();
         // Verification needs exactly one accepted step result for this authorization; zero or
-        // several is a Conflict.
+        // several is Invalid.
         if (accepted.Length != 1 ||
             !AcceptedMatchesAuthorization(accepted[0], authorization))
         {
             return new LobsterVerificationClaimResult(
-                LobsterVerificationClaimDisposition.Conflict,
+                LobsterVerificationClaimDisposition.Invalid,
                 null,
                 null,
                 null);
@@ -327,15 +327,15 @@ public sealed class LobsterTreatmentAuditStore : ILobsterTreatmentAuditStore
             record.TargetId == authorization.TargetId &&
             record.RoundId == authorization.RoundId &&
             record.AuthorizationId == authorization.AuthorizationId).ToArray();
-        // One existing terminal is replayed as AlreadyTerminal only when it matches the
+        // One existing terminal is replayed as Terminal only when it matches the
         // authorization and traces back to exactly one unreleased claim; anything inconsistent is
-        // a Conflict.
+        // Invalid.
         if (terminals.Length > 1 || terminals.Length == 1 &&
             (!TerminalMatchesAuthorization(terminals[0], authorization, accepted[0]) ||
              !TerminalHasUniqueOpenClaim(records, terminals[0])))
         {
             return new LobsterVerificationClaimResult(
-                LobsterVerificationClaimDisposition.Conflict,
+                LobsterVerificationClaimDisposition.Invalid,
                 null,
                 null,
                 null);
@@ -344,7 +344,7 @@ public sealed class LobsterTreatmentAuditStore : ILobsterTreatmentAuditStore
         if (terminals.Length == 1)
         {
             return new LobsterVerificationClaimResult(
-                LobsterVerificationClaimDisposition.AlreadyTerminal,
+                LobsterVerificationClaimDisposition.Terminal,
                 null,
                 terminals[0],
                 null);
@@ -358,7 +358,7 @@ public sealed class LobsterTreatmentAuditStore : ILobsterTreatmentAuditStore
         if (claims.Any(record => !ClaimMatchesAuthorization(record, authorization)))
         {
             return new LobsterVerificationClaimResult(
-                LobsterVerificationClaimDisposition.Conflict,
+                LobsterVerificationClaimDisposition.Invalid,
                 null,
                 null,
                 null);

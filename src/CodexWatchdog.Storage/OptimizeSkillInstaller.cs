@@ -50,13 +50,13 @@ public sealed record OptimizeSkillInstallItem(
     string Version,
     OptimizeSkillInstallState State,
     string SkillPath,
-    string? BackupPath)
+    string? BackupPath = null)
 {
     /// <summary>
     /// A backed-up conflict still counts as ready; every other state does not.
     /// </summary>
     public bool Ready => State is OptimizeSkillInstallState.Installed
         or OptimizeSkillInstallState.Updated
-        or OptimizeSkillInstallState.Unchanged
+        or OptimizeSkillInstallState.AlreadyCurrent
         or OptimizeSkillInstallState.ConflictBackedUp;
 }

@@ -53,13 +53,13 @@ public sealed class ReversibleFileActionExecutor
             return Result(
                 request,
                 executed: false,
-                ReversibleActionState.ConfirmationRequired,
+                ReversibleActionState.ActiveTaskConfirmationRequired,
                 targetPath,
                 "",
                 "Active task confirmation is required before mutation.");
         }
 
-        if (request.Decision != ToolActionDecision.AutoApprove && !request.UserConfirmed)
+        if (request.Decision != ToolActionDecision.Ready && !request.UserConfirmed)
         {
             AppendHistory(
                 request,
@@ -76,7 +76,7 @@ public sealed class ReversibleFileActionExecutor
                 rollbackVerificationStatus: "NotRun",
                 originalHash: existingHash,
                 resultHash: "");
-            return Result(request, false, ReversibleActionState.ConflictBlocked, targetPath, "", "The action gate has not authorized mutation.");
+            return Result(request, false, ReversibleActionState.PreconditionsFailed, targetPath, "", "The action gate has not authorized mutation.");
         }
 
         // A blank expected hash skips the staleness check. A non-empty one must match the current
@@ -100,7 +100,7 @@ public sealed class ReversibleFileActionExecutor
                 rollbackVerificationStatus: "NotRun",
                 originalHash: existingHash,
                 resultHash: "");
-            return Result(request, false, ReversibleActionState.ConflictBlocked, targetPath, "", "The target changed after planning.");
+            return Result(request, false, ReversibleActionState.PreconditionsFailed, targetPath, "", "The target changed after planning.");
         }
 
         // Ids are mapped through SafeId, so distinct ids such as "a.b" and "a_b" resolve to the
@@ -128,7 +128,7 @@ public sealed class ReversibleFileActionExecutor
             return Result(
                 request,
                 executed: false,
-                ReversibleActionState.ConflictBlocked,
+                ReversibleActionState.PreconditionsFailed,
                 targetPath,
                 metadataPath,
                 "The operation id already has an immutable restore point.");
@@ -159,7 +159,7 @@ public sealed class ReversibleFileActionExecutor
                 rollbackVerificationStatus: "NotRun",
                 originalHash: existingHash,
                 resultHash: "");
-            return Result(request, false, ReversibleActionState.ConflictBlocked, targetPath, "", exception.Message);
+            return Result(request, false, ReversibleActionState.PreconditionsFailed, targetPath, "", exception.Message);
         }
 
         // This starts empty so that a failure before hashing is logged with no result hash rather
@@ -195,7 +195,7 @@ public sealed class ReversibleFileActionExecutor
                 rollbackVerificationStatus: "NotRun",
                 originalHash: existingHash,
                 resultHash: resultHash);
-            return Result(request, true, ReversibleActionState.Completed, targetPath, restorePoint.MetadataPath, "Action completed and verified.");
+            return Result(request, true, ReversibleActionState.Succeeded, targetPath, restorePoint.MetadataPath, "Action completed and verified.");
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
@@ -221,7 +221,7 @@ public sealed class ReversibleFileActionExecutor
             return Result(
                 request,
                 executed: false,
-                restored ? ReversibleActionState.AutoRestored : ReversibleActionState.Failed,
+                restored ? ReversibleActionState.FailedRestored : ReversibleActionState.FailedUnrestored,
                 targetPath,
                 restorePoint.MetadataPath,
                 exception.Message);
@@ -261,7 +261,7 @@ public sealed class ReversibleFileActionExecutor
             rollbackOperationId,
             restorePoint.ToolId,
             restorePoint.TargetPath,
-            ToolActionDecision.AutoApprove,
+            ToolActionDecision.Ready,
             restorePoint.SafetyLevel);
         AppendHistory(
             request,

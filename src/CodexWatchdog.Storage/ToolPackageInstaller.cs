@@ -104,9 +104,9 @@ public sealed class ToolPackageInstaller
                 installDirectory,
                 item.Entry,
                 Enabled: false,
-                Installed: true,
-                LastStatus: "installed",
-                UpdatedAt: DateTimeOffset.Now);
+                Verified: true,
+                HealthStatus: "installed",
+                InstalledAt: DateTimeOffset.Now);
             SaveInstallRecord(record);
 
             ToolUsageLedgerStore.Append(_ledgerPath, new ToolUsageEvent(

@@ -50,8 +50,8 @@ public sealed class TreatmentRoundPackageStore : ITreatmentRoundPackageStore
             operationId,
             "A_CWD_TREATMENT_ROUND_PACKAGE",
             outputPath,
-            ToolActionDecision.AllowedHighProfile,
-            ActionSafetyLevel.ReversibleWrite),
+            ToolActionDecision.Ready,
+            ActionSafetyLevel.A3),
             content);
         if (!result.Executed)
             throw new InvalidOperationException($"Treatment round package creation failed: {result.State}.");
@@ -91,7 +91,7 @@ public sealed class TreatmentRoundPackageStore : ITreatmentRoundPackageStore
             string.Equals(entry.OperationId, operationId, StringComparison.Ordinal) && entry.Executed &&
             entry.Reversible && string.Equals(entry.RollbackStatus, "UndoAvailable", StringComparison.Ordinal) &&
             string.Equals(Path.GetFullPath(entry.OutputPath), fullPath, StringComparison.OrdinalIgnoreCase) &&
-            string.Equals(entry.ResultTargetSha256, packageSha256, StringComparison.OrdinalIgnoreCase));
+            string.Equals(entry.ResultHash, packageSha256, StringComparison.OrdinalIgnoreCase));
     }
 
     private static string BuildContent(
