@@ -552,10 +552,10 @@ public static partial class Program
                 new ToolRequest(
                     ToolId: toolId,
                     Reason: "CLI action run request.",
-                    DryRun: dryRun,
-                    OwnerConfirmed: false)
+                    DryRunOnly: dryRun,
+                    Approved: false)
             }).Items[0];
-            if (plan.Decision == ToolActionDecision.Deny)
+            if (plan.Decision == ToolActionDecision.Blocked)
             {
                 error.WriteLine(plan.DecisionReason);
                 return 10;
@@ -563,7 +563,7 @@ public static partial class Program
 
             // A tool that needs owner confirmation can only be run here as a dry run, because
             // confirmation is never supplied above.
-            if (plan.Decision == ToolActionDecision.RequireOwnerConfirmation && !dryRun)
+            if (plan.Decision == ToolActionDecision.NeedsConfirmation && !dryRun)
             {
                 error.WriteLine(plan.DecisionReason);
                 return 10;
@@ -650,14 +650,14 @@ public static partial class Program
             if (!string.IsNullOrWhiteSpace(historyPath))
             {
                 ActionHistoryStore.Append(historyPath, new ActionHistoryEntry(
-                    Timestamp: DateTimeOffset.Now,
+                    CreatedAt: DateTimeOffset.Now,
                     Mode: "action-run",
                     ToolId: toolId,
                     Decision: plan.Decision,
                     SafetyLevel: plan.SafetyLevel,
                     DryRun: dryRun,
                     Executed: !dryRun,
-                    OutPath: outPath));
+                    OutputPath: outPath));
             }
 
             var snapshotExportResult = new
@@ -911,20 +911,20 @@ public static partial class Program
         var hostId = ReadOption(args, "--host-id", $"{platformProfile.Kind.ToString().ToLowerInvariant()}-host");
         var result = RunCheck(args);
         var status = new WslHostBridgeStatus(
-            SchemaVersion: 1,
-            CollectedAt: DateTimeOffset.Now,
+            ProtocolVersion: 1,
+            GeneratedAt: DateTimeOffset.Now,
             HostId: hostId,
-            HostKind: platformProfile.Kind.ToString(),
-            MonitoringMode: platformProfile.MonitoringMode.ToString(),
+            HostPlatformKind: platformProfile.Kind.ToString(),
+            HostMonitoringMode: platformProfile.MonitoringMode.ToString(),
             SnapshotId: result.Snapshot.SnapshotId,
             OverallStatus: result.OverallStatus,
             CollectorCount: result.Snapshot.CollectorResults.Length,
             FindingCount: result.Snapshot.Findings.Length,
             TargetId: targetId,
-            RepairExecutionAvailable: platformProfile.SupportsRepairExecution,
-            CodexDesktopHostAvailable: platformProfile.SupportsCodexDesktopHost,
+            SupportsDryRunRepair: platformProfile.SupportsRepairExecution,
+            SupportsVisibleDelivery: platformProfile.SupportsCodexDesktopHost,
             Warnings: result.Snapshot.Findings
-                .Where(finding => finding.Severity == FindingSeverity.Warn)
+                .Where(finding => finding.Severity == FindingSeverity.Warning)
                 .Select(finding => finding.FindingId)
                 .Take(10)
                 .ToArray());
@@ -1017,19 +1017,19 @@ public static partial class Program
                 new ToolRequest(
                     ToolId: request.ToolId,
                     Reason: request.Reason,
-                    DryRun: true,
-                    OwnerConfirmed: true)
+                    DryRunOnly: true,
+                    Approved: true)
             }).Items[0];
             var decision = plan.Decision;
             var decisionReason = plan.DecisionReason;
             if (!request.OwnerApproved)
             {
-                decision = ToolActionDecision.Deny;
+                decision = ToolActionDecision.Blocked;
                 decisionReason = "Owner approval is required before the host bridge accepts a repair request.";
             }
             else if (!request.DryRun)
             {
-                decision = ToolActionDecision.Deny;
+                decision = ToolActionDecision.Blocked;
                 decisionReason = "Only dry-run WSL host bridge repair requests are accepted.";
             }
 
@@ -1037,14 +1037,14 @@ public static partial class Program
             // bridge never runs a tool.
             var response = new WslHostBridgeRepairResponse(
                 RequestId: request.RequestId,
-                ProcessedAt: DateTimeOffset.Now,
+                CreatedAt: DateTimeOffset.Now,
                 ToolId: request.ToolId,
                 Decision: decision.ToString(),
                 SafetyLevel: plan.SafetyLevel.ToString(),
                 DryRun: true,
                 Executed: false,
-                DecisionReason: decisionReason,
-                OutPath: "");
+                Message: decisionReason,
+                OutputPath: "");
             // Each response is written before the next request is handled, so responses already
             // written stay on disk if a later request throws.
             WslHostBridgeStore.WriteResponse(bridgeDir, response);
@@ -1107,7 +1107,7 @@ public static partial class Program
                     entry.ObservedAt,
                     Source = entry.Source.ToString().ToUpperInvariant(),
                     Confidence = entry.Confidence.ToString().ToUpperInvariant(),
-                    LastTotalTokens = entry.LastUsage.TotalTokens,
+                    LastTotalTokens = entry.Usage.TotalTokens,
                     DeltaTotalTokens = entry.DeltaUsage.TotalTokens,
                     TotalTokens = entry.TotalUsage.TotalTokens,
                     entry.DeltaUsage.InputTokens,
@@ -1177,7 +1177,7 @@ public static partial class Program
                 output,
                 new UpdateCheckResult
                 {
-                    Decision = UpdateDecision.UpdateSkipped,
+                    Decision = UpdateDecision.Disabled,
                     CurrentVersion = currentVersion,
                     Reason = "Update checking is disabled."
                 },
@@ -1195,7 +1195,7 @@ public static partial class Program
                 output,
                 new UpdateCheckResult
                 {
-                    Decision = UpdateDecision.UpdateFeedUnavailable,
+                    Decision = UpdateDecision.NoFeedConfigured,
                     CurrentVersion = currentVersion,
                     Reason = "No update feed is configured."
                 },
@@ -1212,7 +1212,7 @@ public static partial class Program
                 manifest,
                 currentVersion,
                 UpdatePlatformKey(platformProfile),
-                manualCheck: hasFeedOverride);
+                explicitFeed: hasFeedOverride);
             return WriteUpdateCheckResult(args, output, result, configPath, update.FeedUrl, platformProfile);
         }
         catch (Exception ex) when (ex is IOException or InvalidOperationException or JsonException or HttpRequestException)
@@ -1265,6 +1265,88 @@ public static partial class Program
         return 0;
     }
 
+    private static int RunUpdatePrepare(
+        string[] args,
+        TextWriter output,
+        TextWriter error,
+        CodexWatchdogPlatformProfile platformProfile)
+    {
+        // Owner confirmation must be exactly "true" and is checked, with "--out", before the feed
+        // is read, so a refused request makes no network call.
+        if (!bool.TryParse(ReadOption(args, "--owner-confirmed", ""), out var ownerConfirmed) || !ownerConfirmed)
+        {
+            error.WriteLine("Missing required option: --owner-confirmed true");
+            return 10;
+        }
+
+        var outDirectory = ReadOption(args, "--out", "");
+        if (string.IsNullOrWhiteSpace(outDirectory))
+        {
+            error.WriteLine("Missing required option: --out <dir>");
+            return 10;
+        }
+
+        var configPath = ReadOption(args, "--config", DefaultConfigPath(platformProfile));
+        var config = ConfigStore.LoadOrCreate(configPath);
+        var currentVersion = ReadOption(args, "--current-version", ProductInfo.Version);
+        var feedUrlOption = ReadOption(args, "--feed", "");
+        var hasFeedOverride = !string.IsNullOrWhiteSpace(feedUrlOption);
+        var update = hasFeedOverride
+            ? config.Update with { FeedUrl = feedUrlOption }
+            : config.Update;
+
+        try
+        {
+            // As in update-check, an explicit "--feed" runs even when updates are disabled; with
+            // updates disabled or no feed the planner decides on an empty manifest and nothing is
+            // read.
+            var manifest = !string.IsNullOrWhiteSpace(update.FeedUrl) && (update.Enabled || hasFeedOverride)
+                ? UpdateFeedClient.ReadManifestAsync(update.FeedUrl).GetAwaiter().GetResult()
+                : new UpdateManifest();
+            var result = UpdatePlanner.Evaluate(
+                update,
+                manifest,
+                currentVersion,
+                UpdatePlatformKey(platformProfile),
+                explicitFeed: hasFeedOverride);
+            if (!result.UpdateAvailable || result.Asset is null)
+            {
+                var skippedResult = new
+                {
+                    mode = "update-prepare",
+                    prepared = false,
+                    configPath,
+                    feedUrl = update.FeedUrl,
+                    result
+                };
+                output.WriteLine(JsonSerializer.Serialize(skippedResult, WatchdogJson.Options));
+                // Being up to date is success; any other reason for nothing to prepare is exit 4.
+                return result.Decision == UpdateDecision.NoUpdate ? 0 : 4;
+            }
+
+            // The package is downloaded and verified against the manifest's size and SHA-256;
+            // nothing is installed or run.
+            var package = UpdatePackagePreparer.PrepareAsync(result.Asset, result.LatestVersion, outDirectory)
+                .GetAwaiter().GetResult();
+            var prepareResult = new
+            {
+                mode = "update-prepare",
+                prepared = true,
+                configPath,
+                feedUrl = update.FeedUrl,
+                result,
+                package
+            };
+            output.WriteLine(JsonSerializer.Serialize(prepareResult, WatchdogJson.Options));
+            return 0;
+        }
+        catch (Exception ex) when (ex is IOException or InvalidOperationException or JsonException or HttpRequestException or UnauthorizedAccessException)
+        {
+            error.WriteLine($"Update prepare failed: {ex.Message}");
+            return 4;
+        }
+    }
+
     private static int RunMethodUpdateCheck(
         string[] args,
         TextWriter output,
@@ -1286,7 +1368,7 @@ public static partial class Program
             // With no feed URL the built-in catalog is used, built from the installed version, so
             // no network call is made.
             var manifest = !string.IsNullOrWhiteSpace(methodConfig.FeedUrl)
-                ? RepairMethodPackFeedClient.ReadManifestAsync(methodConfig.FeedUrl)
+                ? RepairMethodPackFeedClient.ReadManifestAsync(methodConfig.FeedUrl, CancellationToken.None)
                     .GetAwaiter().GetResult()
                 : RepairMethodPackCatalog.BuildDefault(
                     methodConfig.InstalledVersion,
@@ -1330,7 +1412,7 @@ public static partial class Program
         try
         {
             var manifest = !string.IsNullOrWhiteSpace(methodConfig.FeedUrl)
-                ? RepairMethodPackFeedClient.ReadManifestAsync(methodConfig.FeedUrl)
+                ? RepairMethodPackFeedClient.ReadManifestAsync(methodConfig.FeedUrl, CancellationToken.None)
                     .GetAwaiter().GetResult()
                 : RepairMethodPackCatalog.BuildDefault(
                     methodConfig.InstalledVersion,
@@ -1347,7 +1429,7 @@ public static partial class Program
                 output.WriteLine(JsonSerializer.Serialize(skippedResult, WatchdogJson.Options));
                 // Nothing is applied here; being up to date is success, any other reason for no
                 // update is exit 4.
-                return result.Decision == RepairMethodPackDecision.UpToDate ? 0 : 4;
+                return result.Decision == RepairMethodPackDecision.NoUpdate ? 0 : 4;
             }
 
             // "--cache" wins over the configured path, and an empty value from both falls back to
@@ -1738,7 +1820,7 @@ public static partial class Program
         var plan = new StartupPlan(
             TaskName: ReadOption(args, "--task-name", "CodexWatchdogMonitor"),
             DotnetPath: ReadOption(args, "--dotnet", DefaultDotnetPath(platformProfile)),
-            ProjectPath: ReadOption(args, "--project", DefaultCliProjectPath()),
+            CliProjectPath: ReadOption(args, "--project", DefaultCliProjectPath()),
             HistoryPath: ReadOption(args, "--history", DefaultSnapshotHistoryPath(platformProfile)),
             IntervalSeconds: intervalSeconds);
         var startupKind = ResolveStartupKind(platformProfile);
@@ -2020,13 +2102,13 @@ public static partial class Program
     /// </summary>
     private static LiveTokenMeterSnapshot RunLiveTokenWindow(LiveTokenMeter meter, int durationMs)
     {
-        meter.StartAsync().GetAwaiter().GetResult();
+        meter.StartAsync(CancellationToken.None).GetAwaiter().GetResult();
         if (durationMs > 0)
         {
             Thread.Sleep(TimeSpan.FromMilliseconds(durationMs));
         }
 
-        return meter.PollAsync().GetAwaiter().GetResult();
+        return meter.PollAsync(CancellationToken.None).GetAwaiter().GetResult();
     }
 
     private static bool HasFlag(string[] args, string optionName)
@@ -2116,7 +2198,7 @@ public static partial class Program
         var healthCheck = new HealthCheckRunner(
                 PlatformProcessSnapshotSourceFactory.Create(
                     options.PlatformProfile ?? ResolvePlatformProfile(args)))
-            .RunAsync(options)
+            .RunAsync(options, CancellationToken.None)
             .GetAwaiter()
             .GetResult();
         return new CheckResult(healthCheck.Snapshot, healthCheck.OverallStatus);
@@ -2142,8 +2224,7 @@ public static partial class Program
             codexAppData,
             projectPath,
             PlatformProfile: platformProfile,
-            WslBridgeDir: wslBridgeDir,
-            DryRunOnly: false);
+            WslBridgeDirectory: wslBridgeDir);
     }
 
     private static CodexWatchdogPlatformProfile ResolvePlatformProfile(string[] args)
@@ -2224,7 +2305,7 @@ public static partial class Program
         return severity switch
         {
             FindingSeverity.Info => "INFO",
-            FindingSeverity.Warn => "WARN",
+            FindingSeverity.Warning => "WARN",
             FindingSeverity.Critical => "CRITICAL",
             _ => "INFO"
         };

@@ -222,6 +222,8 @@ public enum UpdateDecision
     Ignored,
     UnsupportedPlatform,
     UpdateAvailable,
+    UpdateError,
+    UpdateVerificationFailed,
 }
 
 /// <summary>
@@ -236,6 +238,7 @@ public enum RepairMethodPackDecision
     InvalidManifest,
     NoUpdate,
     UpdateAvailable,
+    Error,
 }
 
 public enum RuleEvidenceState
@@ -287,6 +290,7 @@ public enum FeedbackReportKind
     Bug,
     Crash,
     Suggestion,
+    CodexIssue,
 }
 /// <summary>
 /// Transitional states such as Installing and RollingBack are distinct from their end states, so an
