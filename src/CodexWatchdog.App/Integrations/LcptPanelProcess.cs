@@ -9,10 +9,11 @@ internal static class LcptPanelProcess
         ConnectAsync(LcptInstallationDiscovery.ReadRegistration, ct);
 
     internal static async Task<LcptPanelConnection> ConnectAsync(
-        Func<LcptRegistration> discover,
+        Func<LcptRegistration?>? discover,
         CancellationToken ct)
     {
-        LcptRegistration registration = discover();
+        LcptRegistration registration = (discover ?? LcptInstallationDiscovery.ReadRegistration)() ?? throw new LcptException(
+            "host_install_required", "LCPT belum terpasang.", "VALLELIA");
         ProcessStartInfo start = new()
         {
             FileName = registration.LauncherPath,
@@ -30,6 +31,8 @@ internal static class LcptPanelProcess
         // Stderr is drained in the background so a chatty child cannot fill the pipe buffer and
         // block while the handshake waits on stdout.
         Task stderr = DiscardErrorAsync(owned.StandardError);
+        // The channel reads the raw stdout stream, so no reader buffers past the handshake line.
+        var channel = new LcptJsonlChannel(owned.StandardOutput.BaseStream, owned.StandardInput.BaseStream);
         // Gives the child up to five seconds to exit on its own, kills it only if still running,
         // then waits at most one second for the stderr drain.
         async ValueTask Stop()
@@ -52,7 +55,7 @@ internal static class LcptPanelProcess
         }
         try
         {
-            var selectRendezvous = new LcptRequest(null, "selectRendezvous");
+            var selectRendezvous = new LcptRequest("req_rendezvous_select", "selectRendezvous");
             selectRendezvous = selectRendezvous with
             {
                 Params = new
@@ -60,9 +63,10 @@ internal static class LcptPanelProcess
                     rendezvousKey = registration.RendezvousKey
                 }
             };
-            await LcptPanelProtocol.WriteAsync(owned.StandardInput, selectRendezvous, ct);
-            LcptResponse<LcptProtocolView> response = await LcptPanelProtocol.ReadResponseAsync(
-                owned.StandardOutput, "req_rendezvous_select", ct);
+            string line = await channel.ExchangeAsync(
+                LcptPanelProtocol.Frame(selectRendezvous), TimeSpan.FromSeconds(150), ct);
+            LcptResponse<LcptProtocolView> response = LcptPanelProtocol.Response<LcptProtocolView>(
+                line, "req_rendezvous_select");
             if (!response.Ok || response.Result is null)
                 throw new LcptException(response.Error?.Code ?? "panel_unavailable", response.Error?.Message
                     ?? "Panel Bridge tidak mengembalikan protocol view.");
@@ -71,16 +75,17 @@ internal static class LcptPanelProcess
             if (response.Result.RendezvousKey != registration.RendezvousKey)
                 throw new LcptException("panel_unavailable", "Panel Bridge mengikat installation yang salah.",
                     "VALLELIA");
-            return new LcptPanelConnection(
-                new LcptPanelProcess(owned, stderr), response.Result, response.Result.InstallationId);
+            return new LcptPanelConnection(channel, Stop);
         }
         catch (OperationCanceledException error) when (ct.IsCancellationRequested)
         {
+            await channel.DisposeAsync();
             await Stop();
             throw new LcptException("panel_unavailable", "Muat tab LCPT dibatalkan.", "VALLELIA", true, error);
         }
         catch (Exception error)
         {
+            await channel.DisposeAsync();
             await Stop();
             // Protocol errors already carry their own code and message, so they are rethrown
             // unchanged after the process is stopped.

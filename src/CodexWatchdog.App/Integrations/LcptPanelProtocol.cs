@@ -15,6 +15,10 @@ public static class LcptPanelProtocol
 {
     public const string Schema = "lcpt.host.panel.v1";
     /// <summary>
+    /// The panel-bridge protocol LCwd speaks, passed as "panel-bridge --protocol N".
+    /// </summary>
+    public const int Version = 1;
+    /// <summary>
     /// Unknown members are rejected and required or non-nullable members must be present. A reply
     /// with an extra or missing field fails instead of being silently accepted.
     /// </summary>
@@ -26,6 +30,24 @@ public static class LcptPanelProtocol
         RespectNullableAnnotations = true,
         MaxDepth = 32,
     };
+
+    /// <summary>
+    /// The handshake line for the bridge, in snake_case like the rest of the panel protocol.
+    /// </summary>
+    public static string Frame(LcptRequest request) =>
+        JsonSerializer.Serialize(request, new JsonSerializerOptions { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower });
+
+    /// <summary>
+    /// Reads a handshake reply under the same strict rules as panel replies; a reply to another
+    /// id is rejected.
+    /// </summary>
+    public static LcptResponse<T> Response<T>(string line, string expectedId) where T : class
+    {
+        using var document = JsonDocument.Parse(line, new JsonDocumentOptions { MaxDepth = 32 });
+        var response = Deserialize<LcptResponse<T>>(document.RootElement);
+        Require(response.Id == expectedId && response.Ok == (response.Result is not null) && response.Ok != (response.Error is not null));
+        return response;
+    }
 
     public static LcptPanelOverview Overview(JsonElement value) => Guard(() =>
     {

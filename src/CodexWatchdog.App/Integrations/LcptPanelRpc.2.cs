@@ -96,7 +96,7 @@ public sealed class LcptPanelRpc : ILcptPanelRpc, IAsyncDisposable
     private long _epoch = 1;
 
     public LcptPanelRpc() : this(LcptPanelProcess.ConnectAsync) { }
-    public LcptPanelRpc(Func<LcptRegistration>? discover) : this(
+    public LcptPanelRpc(Func<LcptRegistration?>? discover) : this(
         ct => LcptPanelProcess.ConnectAsync(discover, ct)) { }
     public LcptPanelRpc(
         Func<CancellationToken, Task<LcptPanelConnection>> connect,
@@ -121,8 +121,14 @@ public sealed class LcptPanelRpc : ILcptPanelRpc, IAsyncDisposable
         try
         {
             if (!_accepting || _disposed) throw new LcptPanelException("host_panel_busy", false);
-            // Connects lazily and reuses the connection until a failure disconnects it.
-            _connection ??= await _connect(ct);
+            // Connects lazily and reuses the connection until a failure disconnects it. A bridge
+            // that can't be opened is reported as a panel failure the sections already show.
+            try { _connection ??= await _connect(ct); }
+            catch (Exception error) when (error is LcptException or System.ComponentModel.Win32Exception or IOException)
+            {
+                throw new LcptPanelException(error is LcptException { Code: var code } && Reasons.Contains(code)
+                    ? code : "host_connection_failed", false);
+            }
             var id = _requestId();
             // The id is checked even when it comes from the injected generator. It must be 1 to 64
             // ASCII letters, digits, '_' or '-'.
