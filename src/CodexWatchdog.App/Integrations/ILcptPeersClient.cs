@@ -36,6 +36,8 @@ namespace CodexWatchdog.App.Integrations
         Enqueue,
         Send,
         Recover,
+        Status,
+        Read,
     }
 
 }

@@ -29,7 +29,7 @@ public static class LcptConnectionsProtocol
     /// paused. Anything else fails rather than returning a partial result.
     /// </summary>
     public static LcptConnectionsApply Apply(JsonElement value)
-        => LcptPanelProtocol.Guard(() =>
+        => LcptPanelProtocol.Guard<LcptConnectionsApply>(() =>
         {
             var view = ReadCore(value, true);
             LcptPanelProtocol.Require(Bool(value, "saved") && Bool(value, "requires_resume") && view.Paused);

@@ -118,7 +118,7 @@ public sealed class LcptHostViewModel : INotifyPropertyChanged
     public async Task InitializeAsync(CancellationToken ct)
     { if (_enabled) await RunAsync("start", ct); }
 
-    public async Task SetEnabledAsync(bool enabled, CancellationToken ct)
+    public async Task SetEnabledAsync(bool enabled, CancellationToken ct = default)
     {
         if (!IsNotBusy) return;
         if (!enabled)
@@ -167,10 +167,10 @@ public sealed class LcptHostViewModel : INotifyPropertyChanged
     { if (_enabled && IsNotBusy) await RunAsync("status", ct); }
 
     /// Settings status and navigation are observe-only; they never start or change LCpt.
-    public async Task InspectAsync(CancellationToken ct)
+    public async Task InspectAsync(CancellationToken ct = default)
     { await RunAsync("status", ct); }
 
-    public async Task PauseOrResumeAsync(CancellationToken ct)
+    public async Task PauseOrResumeAsync(CancellationToken ct = default)
     { if (CanControl) await RunAsync(_snapshot?.Paused ?? false ? "resume" : "pause", ct); }
 
     public async Task OpenConfigAsync(CancellationToken ct)
