@@ -40,7 +40,7 @@ namespace CodexWatchdog.App.Integrations
             string navigationLabel,
             string access,
             bool acknowledgeAccount,
-            string ownerInstanceId,
+            string? ownerInstanceId,
             long revision,
             CancellationToken ct);
         Task<LcptConnectionsApply> ApplyPadAsync(

@@ -15,4 +15,4 @@ public sealed record LcptConnectionConversation(string Id, string Label);
 /// <summary>
 /// OwnerInstanceId names the instance that owns the task.
 /// </summary>
-public sealed record LcptPadTaskContext(string OwnerInstanceId, string Label);
+public sealed record LcptPadTaskContext(string? OwnerInstanceId, string Label);
