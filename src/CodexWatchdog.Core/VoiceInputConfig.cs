@@ -24,16 +24,18 @@ public sealed record VoiceInputConfig
     public string PolishModel { get; init; } = MinimaxPolishModel;
 
     /// <summary>
-    /// Returns a copy pinned to the ValleLia endpoints, credential names and polish model, leaving
-    /// Enabled, Mode, Hotkey and PolishEnabled untouched.
+    /// Returns a copy pinned to the ValleLia credential names and polish model and to one base
+    /// address: a ValleLia config keeps its own (a local stand-in, say), any other gets
+    /// ValleliaBaseUrl. Enabled, Mode, Hotkey and PolishEnabled are left untouched.
     /// </summary>
     public VoiceInputConfig ForVallelia()
     {
+        string baseUrl = string.Equals(Provider, "ValleLia", StringComparison.Ordinal) && !string.IsNullOrWhiteSpace(ApiBaseUrl) ? ApiBaseUrl.Trim() : ValleliaBaseUrl;
         return this with
         {
             Provider = "ValleLia",
-            ApiBaseUrl = ValleliaBaseUrl,
-            PolishApiBaseUrl = ValleliaBaseUrl,
+            ApiBaseUrl = baseUrl,
+            PolishApiBaseUrl = baseUrl,
             ApiKeyCredentialName = ValleliaCredential,
             PolishApiKeyCredentialName = ValleliaCredential,
             TranscriptionModel = string.Equals(Provider, "ValleLia", StringComparison.Ordinal)

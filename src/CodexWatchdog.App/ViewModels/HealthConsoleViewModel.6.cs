@@ -181,14 +181,14 @@ public sealed partial class HealthConsoleViewModel : INotifyPropertyChanged
     /// "vallelia_catalog_unavailable", while cancellation propagates to the caller. The finally block
     /// always clears busy and refreshes the models, status and busy bindings.
     /// </summary>
-    public async Task RefreshVoiceModelsAsync(ValleliaVoiceGateway gateway, IVoiceInputSecretStore store, CancellationToken ct)
+    public async Task RefreshVoiceModelsAsync(ValleliaVoiceGateway gateway, IVoiceInputSecretStore store, CancellationToken ct = default)
     {
         if (_voiceCatalogBusy) return;
         _voiceCatalogBusy = true;
         _voiceCatalogStatus = "checking";
         OnPropertyChanged(nameof(VoiceCatalogNotBusy));
         OnPropertyChanged(nameof(VoiceCatalogStatusText));
-        try { var key = await store.ReadAsync("CodexWatchdog/ValleLia", ct); var result = await gateway.GetCatalogAsync(key, ct, true); _voiceAsrModels = result.AsrModels; _voiceCatalogStatus = result.Status; }
+        try { var key = await store.ReadAsync("CodexWatchdog/ValleLia", ct); var result = await gateway.GetCatalogAsync(key, ct, true, _voiceInputConfig.ApiBaseUrl); _voiceAsrModels = result.AsrModels; _voiceCatalogStatus = result.Status; }
         catch (Exception exception) when (exception is not OperationCanceledException) { _voiceCatalogStatus = "vallelia_catalog_unavailable"; }
         finally { _voiceCatalogBusy = false; OnPropertyChanged(nameof(VoiceAsrModels)); OnPropertyChanged(nameof(VoiceCatalogStatusText)); OnPropertyChanged(nameof(VoiceCatalogNotBusy)); }
     }

@@ -29,7 +29,7 @@ public sealed partial class HealthConsoleViewModel
         _voiceInputConfig.PolishModel,
         VoiceInputRuntimeStatusText);
 
-    public async Task SaveVoiceInputApiKeyAsync(IVoiceInputSecretStore secretStore, CancellationToken cancellationToken)
+    public async Task SaveVoiceInputApiKeyAsync(IVoiceInputSecretStore secretStore, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(secretStore);
         var apiKey = VoiceInputApiKeyInput.Trim();
@@ -51,7 +51,7 @@ public sealed partial class HealthConsoleViewModel
         OnPropertyChanged(nameof(VoiceInputSaveStatusText));
     }
 
-    public async Task SaveVoiceInputPolishApiKeyAsync(IVoiceInputSecretStore secretStore, CancellationToken cancellationToken)
+    public async Task SaveVoiceInputPolishApiKeyAsync(IVoiceInputSecretStore secretStore, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(secretStore);
         var apiKey = VoiceInputPolishApiKeyInput.Trim();
@@ -83,7 +83,7 @@ public sealed partial class HealthConsoleViewModel
     {
         // The draft is checked before anything is changed. A rejected hotkey leaves the config,
         // the drafts and the persisted setting exactly as they were.
-        if (!IsAllowedVoiceInputHotkey(VoiceInputHotkey.Parse(_voiceInputHotkeyDraft)))
+        if (!IsAllowedVoiceInputHotkey(CodexWatchdog.App.VoiceInput.VoiceInputHotkey.Parse(_voiceInputHotkeyDraft)))
         {
             _voiceInputSaveStatus = Ui.VoiceInputHotkeyInvalid;
             OnPropertyChanged(nameof(VoiceInputSaveStatusText));
@@ -113,7 +113,7 @@ public sealed partial class HealthConsoleViewModel
         SetVoiceInputDrafts(_voiceInputConfig);
         _voiceInputSaveStatus = Ui.VoiceInputSettingsApplied;
         PersistVoiceInputSetting(_voiceInputConfig);
-        NotifyVoiceInputSettingsChanged(catalogStateChanged: true);
+        NotifyVoiceInputSettingsChanged(includeDraft: true);
         return true;
     }
 
@@ -144,7 +144,7 @@ public sealed partial class HealthConsoleViewModel
         SetVoiceInputDrafts(_voiceInputConfig);
         _voiceInputSaveStatus = Ui.VoiceInputDefaultsRestored;
         PersistVoiceInputSetting(_voiceInputConfig);
-        NotifyVoiceInputSettingsChanged(catalogStateChanged: true);
+        NotifyVoiceInputSettingsChanged(includeDraft: true);
     }
 
     public int ClearVoiceInputRecordings(string directory)

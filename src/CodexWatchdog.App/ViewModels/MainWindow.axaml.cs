@@ -582,7 +582,7 @@ namespace CodexWatchdog.App.ViewModels
             get => _voiceInputConfig.ApiBaseUrl;
             set
             {
-                var normalized = "https://api.voice.example:8443/v1";
+                var normalized = VoiceInputConfig.ValleliaBaseUrl;
                 if (string.Equals(_voiceInputConfig.ApiBaseUrl, normalized, StringComparison.Ordinal))
                 {
                     return;
@@ -600,7 +600,7 @@ namespace CodexWatchdog.App.ViewModels
             get => _voiceInputConfig.PolishApiBaseUrl;
             set
             {
-                var normalized = "https://api.voice.example:8443/v1";
+                var normalized = VoiceInputConfig.ValleliaBaseUrl;
                 if (string.Equals(_voiceInputConfig.PolishApiBaseUrl, normalized, StringComparison.Ordinal))
                 {
                     return;

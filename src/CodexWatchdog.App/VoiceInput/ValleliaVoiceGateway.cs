@@ -1,5 +1,5 @@
 /*
- * Talks to one fixed hosted endpoint for three jobs: reading the model catalog, uploading a WAV
+ * Talks to the ValleLia endpoint at the configured base URL (VoiceInputConfig) for three jobs: reading the model catalog, uploading a WAV
  * recording for transcription, and asking a chat model to tidy a transcript. GetCatalogAsync
  * fetches and caches the catalog per key, and CheckAsync, TranscribeAsync and PolishAsync all
  * consult it first, so a missing model or unusable key fails before any upload. Every request gets
@@ -32,8 +32,8 @@ public sealed class ValleliaVoiceGateway : IVoiceInputTranscriber, IVoiceInputTe
     private readonly SemaphoreSlim _catalogGate = new(1, 1);
     private ValleliaVoiceCatalog? _catalog;
     /// <summary>
-    /// SHA-256 hex of the key the cached catalog was fetched with; a different key forces a
-    /// refresh, and the raw key is not kept.
+    /// SHA-256 hex of the base URL and key the cached catalog was fetched with; a different one
+    /// forces a refresh, and the raw key is not kept.
     /// </summary>
     private string _keyFingerprint = "";
     private DateTimeOffset _catalogAt;
@@ -53,14 +53,14 @@ public sealed class ValleliaVoiceGateway : IVoiceInputTranscriber, IVoiceInputTe
         return client;
     }
 
-    public async Task<ValleliaVoiceCatalog> GetCatalogAsync(string? key, CancellationToken ct, bool refresh = false)
+    public async Task<ValleliaVoiceCatalog> GetCatalogAsync(string? key, CancellationToken ct, bool refresh = false, string baseUrl = VoiceInputConfig.ValleliaBaseUrl)
     {
         if (string.IsNullOrWhiteSpace(key)) return new(false, [], false, "missing_vallelia_key");
-        string fingerprint = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(key)));
+        string fingerprint = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(baseUrl + "\n" + key)));
         await _catalogGate.WaitAsync(ct);
         try
         {
-            // A cache hit needs the same key and an entry under 60 seconds old; refresh: true
+            // A cache hit needs the same base URL and key and an entry under 60 seconds old; refresh: true
             // bypasses it.
             if (!refresh && _catalog is not null && fingerprint == _keyFingerprint && DateTimeOffset.UtcNow - _catalogAt < TimeSpan.FromSeconds(60))
                 return _catalog;
@@ -68,7 +68,7 @@ public sealed class ValleliaVoiceGateway : IVoiceInputTranscriber, IVoiceInputTe
             // never stored, so the next call retries.
             _catalog = null;
             using var deadline = Deadline(ct);
-            using var request = Request(HttpMethod.Get, "models", key);
+            using var request = Request(HttpMethod.Get, baseUrl, "models", key);
             using var response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, deadline.Token);
             if (!response.IsSuccessStatusCode) return new(false, [], false, HttpStatus(response));
             var bytes = await ReadBoundedAsync(response, 1 << 20, deadline.Token);
@@ -119,7 +119,8 @@ public sealed class ValleliaVoiceGateway : IVoiceInputTranscriber, IVoiceInputTe
     public async Task<VoiceInputRunResult?> CheckAsync(VoiceInputConfig config, string apiKey, CancellationToken cancellationToken)
     {
         if (string.IsNullOrWhiteSpace(apiKey)) return new VoiceInputRunResult(VoiceInputRunStatus.MissingApiKey, "missing_vallelia_key");
-        var catalog = await GetCatalogAsync(apiKey, cancellationToken);
+        var catalog = await GetCatalogAsync(apiKey, cancellationToken, baseUrl: config.ApiBaseUrl);
+        if (catalog.Status is "vallelia_http_401" or "vallelia_http_403") return new VoiceInputRunResult(VoiceInputRunStatus.ApiKeyRejected, catalog.Status);
         if (!catalog.Success || SelectAsr(catalog, config.TranscriptionModel) is null)
             return new VoiceInputRunResult(VoiceInputRunStatus.ServiceUnavailable, catalog.Success ? "vallelia_asr_unavailable" : catalog.Status);
         return null;
@@ -128,7 +129,7 @@ public sealed class ValleliaVoiceGateway : IVoiceInputTranscriber, IVoiceInputTe
     public async Task<VoiceInputTranscriptionResult> TranscribeAsync(string audioPath, string apiKey, string apiBaseUrl, string model, CancellationToken cancellationToken)
     {
         if (!IsVallelia(apiBaseUrl)) return new(false, "", "vallelia_only");
-        var catalog = await GetCatalogAsync(apiKey, cancellationToken);
+        var catalog = await GetCatalogAsync(apiKey, cancellationToken, baseUrl: apiBaseUrl);
         string? selected = SelectAsr(catalog, model);
         if (!catalog.Success || selected is null) return new(false, "", catalog.Success ? "vallelia_asr_unavailable" : catalog.Status);
         try
@@ -144,7 +145,7 @@ public sealed class ValleliaVoiceGateway : IVoiceInputTranscriber, IVoiceInputTe
             var file = new StreamContent(File.OpenRead(audioPath));
             file.Headers.ContentType = new MediaTypeHeaderValue("audio/wav");
             form.Add(file, "file", "voice.wav");
-            using var request = Request(HttpMethod.Post, "audio/transcriptions", apiKey);
+            using var request = Request(HttpMethod.Post, apiBaseUrl, "audio/transcriptions", apiKey);
             request.Content = form;
             using var response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, deadline.Token);
             if (!response.IsSuccessStatusCode) return new(false, "", HttpStatus(response));
@@ -163,12 +164,12 @@ public sealed class ValleliaVoiceGateway : IVoiceInputTranscriber, IVoiceInputTe
         if (!IsVallelia(apiBaseUrl) || model != "MiniMax-M3.1-Flash") return new(false, transcript, "vallelia_minimax_only");
         // Blank input succeeds with empty text without contacting the service.
         if (string.IsNullOrWhiteSpace(transcript)) return new(true, "", "");
-        var catalog = await GetCatalogAsync(apiKey, cancellationToken);
+        var catalog = await GetCatalogAsync(apiKey, cancellationToken, baseUrl: apiBaseUrl);
         if (!catalog.Success || !catalog.PolishAvailable) return new(false, transcript, "vallelia_minimax_unavailable");
         try
         {
             using var deadline = Deadline(cancellationToken);
-            using var request = Request(HttpMethod.Post, "chat/completions", apiKey);
+            using var request = Request(HttpMethod.Post, apiBaseUrl, "chat/completions", apiKey);
             var body = new
             {
                 model = "MiniMax-M3.1-Flash",
@@ -209,15 +210,13 @@ public sealed class ValleliaVoiceGateway : IVoiceInputTranscriber, IVoiceInputTe
     private static string? SelectAsr(ValleliaVoiceCatalog catalog, string? model)
         => string.IsNullOrWhiteSpace(model) ? catalog.AsrModels.FirstOrDefault() : catalog.AsrModels.FirstOrDefault(x => x == model.Trim());
     /// <summary>
-    /// Only trailing slashes are ignored; any other difference from the fixed base rejects the
-    /// call.
+    /// The configured base must be an absolute http or https address.
     /// </summary>
-    private static bool IsVallelia(string value) => value.TrimEnd('/') == "https://api.speechhub.example:8443/v1";
-    private static HttpRequestMessage Request(HttpMethod method, string path, string key)
+    private static bool IsVallelia(string value) => Uri.TryCreate(value.Trim(), UriKind.Absolute, out var uri) && (uri.Scheme == Uri.UriSchemeHttps || uri.Scheme == Uri.UriSchemeHttp);
+    private static HttpRequestMessage Request(HttpMethod method, string baseUrl, string path, string key)
     {
-        // The path is always appended to the fixed base, so a caller's base URL is only checked,
-        // never used to build the address.
-        var request = new HttpRequestMessage(method, "https://api.speechhub.example:8443/v1/" + path);
+        // The path is appended to the caller's base URL, e.g. <base>/models.
+        var request = new HttpRequestMessage(method, baseUrl.Trim().TrimEnd('/') + "/" + path);
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", key.Trim());
         request.Headers.UserAgent.ParseAdd("LCwd/" + ProductInfo.Version);
         return request;

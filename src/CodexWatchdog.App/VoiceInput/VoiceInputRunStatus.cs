@@ -11,6 +11,7 @@ namespace CodexWatchdog.App.VoiceInput
         RecordingStarted,
         Transcribing,
         MissingApiKey,
+        ApiKeyRejected,
         ServiceUnavailable,
         TranscriptionFailed,
         EmptyTranscript,

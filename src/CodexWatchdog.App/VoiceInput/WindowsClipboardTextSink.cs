@@ -3,6 +3,8 @@
  * the clipboard, reactivates that window, sends a paste keystroke, then restores any earlier
  * clipboard text.
  */
+using System.ComponentModel;
+using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 
 namespace CodexWatchdog.App.VoiceInput;
@@ -33,4 +35,123 @@ public sealed class WindowsClipboardTextSink : IVoiceInputTextSink
             WindowsClipboard.SetText(previous);
         }
     }
+}
+
+/// <summary>
+/// Unicode text on the Windows clipboard through user32; the clipboard is opened for each call and
+/// closed again, and a few retries cover another program holding it for a moment.
+/// </summary>
+[SupportedOSPlatform("windows")]
+internal static class WindowsClipboard
+{
+    private const uint CfUnicodeText = 13;
+    private const uint GmemMoveable = 0x0002;
+
+    /// <summary>
+    /// Null when the clipboard holds no text or cannot be opened.
+    /// </summary>
+    public static string? TryReadText()
+    {
+        if (!IsClipboardFormatAvailable(CfUnicodeText) || !Open()) return null;
+        try
+        {
+            var handle = GetClipboardData(CfUnicodeText);
+            var pointer = handle == nint.Zero ? nint.Zero : GlobalLock(handle);
+            if (pointer == nint.Zero) return null;
+            try { return Marshal.PtrToStringUni(pointer); }
+            finally { GlobalUnlock(handle); }
+        }
+        finally { CloseClipboard(); }
+    }
+
+    public static void SetText(string text)
+    {
+        if (!Open()) throw new Win32Exception(Marshal.GetLastWin32Error(), "The clipboard could not be opened.");
+        try
+        {
+            EmptyClipboard();
+            var bytes = (text.Length + 1) * 2;
+            var handle = GlobalAlloc(GmemMoveable, (nuint)bytes);
+            if (handle == nint.Zero) throw new Win32Exception(Marshal.GetLastWin32Error());
+            var pointer = GlobalLock(handle);
+            if (pointer == nint.Zero)
+            {
+                GlobalFree(handle);
+                throw new Win32Exception(Marshal.GetLastWin32Error());
+            }
+            Marshal.Copy(text.ToCharArray(), 0, pointer, text.Length);
+            Marshal.WriteInt16(pointer, text.Length * 2, 0);
+            GlobalUnlock(handle);
+            // On success the clipboard owns the memory; otherwise it is freed here.
+            if (SetClipboardData(CfUnicodeText, handle) == nint.Zero)
+            {
+                var error = Marshal.GetLastWin32Error();
+                GlobalFree(handle);
+                throw new Win32Exception(error);
+            }
+        }
+        finally { CloseClipboard(); }
+    }
+
+    private static bool Open()
+    {
+        for (var attempt = 0; attempt < 10; attempt++)
+        {
+            if (OpenClipboard(nint.Zero)) return true;
+            Thread.Sleep(20);
+        }
+        return false;
+    }
+
+    [DllImport("user32.dll", SetLastError = true)]
+    private static extern bool OpenClipboard(nint hWndNewOwner);
+
+    [DllImport("user32.dll", SetLastError = true)]
+    private static extern bool CloseClipboard();
+
+    [DllImport("user32.dll", SetLastError = true)]
+    private static extern bool EmptyClipboard();
+
+    [DllImport("user32.dll")]
+    private static extern bool IsClipboardFormatAvailable(uint format);
+
+    [DllImport("user32.dll", SetLastError = true)]
+    private static extern nint GetClipboardData(uint uFormat);
+
+    [DllImport("user32.dll", SetLastError = true)]
+    private static extern nint SetClipboardData(uint uFormat, nint hMem);
+
+    [DllImport("kernel32.dll", SetLastError = true)]
+    private static extern nint GlobalAlloc(uint uFlags, nuint dwBytes);
+
+    [DllImport("kernel32.dll", SetLastError = true)]
+    private static extern nint GlobalLock(nint hMem);
+
+    [DllImport("kernel32.dll")]
+    private static extern bool GlobalUnlock(nint hMem);
+
+    [DllImport("kernel32.dll")]
+    private static extern nint GlobalFree(nint hMem);
+}
+
+/// <summary>
+/// Sends Ctrl+V to the foreground window as four synthetic key events.
+/// </summary>
+[SupportedOSPlatform("windows")]
+internal static class WindowsKeyboard
+{
+    private const byte VkControl = 0x11;
+    private const byte VkV = 0x56;
+    private const uint KeyeventfKeyup = 0x0002;
+
+    public static void SendPaste()
+    {
+        keybd_event(VkControl, 0, 0, 0);
+        keybd_event(VkV, 0, 0, 0);
+        keybd_event(VkV, 0, KeyeventfKeyup, 0);
+        keybd_event(VkControl, 0, KeyeventfKeyup, 0);
+    }
+
+    [DllImport("user32.dll")]
+    private static extern void keybd_event(byte bVk, byte bScan, uint dwFlags, nuint dwExtraInfo);
 }
