@@ -287,6 +287,8 @@ public enum FeedbackReportKind
     Bug,
     Crash,
     Suggestion,
+    CodexIssue,
+    AppException,
 }
 /// <summary>
 /// Transitional states such as Installing and RollingBack are distinct from their end states, so an
@@ -341,6 +343,8 @@ public enum CwdFirstRunSetupState
     RolledBack,
     Uninstalled,
     Failed,
+    /// <summary>The host cannot run the official desktop app, so setup does not apply.</summary>
+    Unsupported,
 }
 
 /// <summary>

@@ -56,6 +56,40 @@ public sealed class BoundedTreatmentLoopOrchestrator : IBoundedTreatmentLoopOrch
             "treatment_loop_failed:"+error.GetType().Name,Array.Empty<TreatmentRoundAuditEntry>());}
     }
 
+    public Task<TreatmentLoopRollbackResult> RollbackAsync(string loopId,CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        if(!CwdTreatmentBoxProtocol.IsValidCorrelationId(loopId))
+            return Task.FromResult(new TreatmentLoopRollbackResult(TreatmentLoopRollbackState.Failed,loopId??"",
+                Array.Empty<TreatmentRoundArtifactRollbackResult>(),Array.Empty<string>(),Array.Empty<string>(),"treatment_loop_id_invalid"));
+        var rounds=_audit.ReadRounds(loopId);
+        // Only round packages this store still owns (same path, operation and hash) are undone;
+        // a package already rolled back is no longer owned and is left alone.
+        var artifacts=rounds.Where(round=>!string.IsNullOrEmpty(round.OperationId))
+            .GroupBy(round=>round.OperationId,StringComparer.Ordinal).Select(group=>group.Last())
+            .Where(round=>_packages.IsOwnedPackage(round.PackagePath,round.OperationId,round.PackageSha256))
+            .Select(round=>_packages.Rollback(round.OperationId)).ToArray();
+        // Actions Codex reported and verified stop/continue steps happened outside this program and
+        // cannot be undone here; they are handed to the owner with the rounds' rollback notes.
+        var externalActionIds=rounds.SelectMany(round=>round.ActionsTaken)
+            .Where(action=>action.Outcome=="completed").Select(action=>action.ActionId)
+            .Concat(RecoveryActionIds(loopId)).Distinct(StringComparer.Ordinal).Take(32).ToArray();
+        var notes=rounds.Select(round=>round.RollbackNotes).Where(note=>!string.IsNullOrWhiteSpace(note))
+            .Distinct(StringComparer.Ordinal).ToArray();
+        var (state,reason)=rounds.Count==0?(TreatmentLoopRollbackState.NoChange,"treatment_loop_not_found")
+            :artifacts.Any(artifact=>!artifact.RolledBack)?(TreatmentLoopRollbackState.Failed,"treatment_artifact_rollback_failed")
+            :externalActionIds.Length>0?(TreatmentLoopRollbackState.NeedsOwnerConfirmation,"external_actions_need_owner_review")
+            :artifacts.Length>0?(TreatmentLoopRollbackState.RolledBack,"treatment_artifacts_rolled_back")
+            :(TreatmentLoopRollbackState.NoChange,"no_owned_treatment_artifact");
+        if(rounds.Count>0)_audit.AppendRollback(new TreatmentLoopRollbackAuditEntry
+        {
+            CreatedAt=DateTimeOffset.Now,LoopId=loopId,State=state.ToString(),
+            OperationIds=artifacts.Select(artifact=>artifact.OperationId).ToArray(),
+            ExternalActionIds=externalActionIds,RollbackNotes=notes,Reason=reason
+        });
+        return Task.FromResult(new TreatmentLoopRollbackResult(state,loopId,artifacts,externalActionIds,notes,reason));
+    }
+
     private async Task<TreatmentLoopResult> ResumeLoopAsync(TreatmentLoopRequest request,TreatmentLoopSafetyPlan safety,
         TreatmentRoundAuditEntry pending,CancellationToken cancellationToken)
     {
@@ -101,7 +135,7 @@ public sealed class BoundedTreatmentLoopOrchestrator : IBoundedTreatmentLoopOrch
                 pending.Attempt,"diagnostic_disagreement_requires_owner_review");
         // A resumed round counts toward the same MaxRounds limit as fresh rounds.
         if (pending.Attempt>=request.MaxRounds)
-            return Result(pending.LoopId,TreatmentLoopState.StoppedAtLimit,
+            return Result(pending.LoopId,TreatmentLoopState.Exhausted,
                 pending.Attempt,"automatic_round_limit_reached");
         return await ExecuteFromAttemptAsync(request,safety,pending.LoopId,pending.Attempt+1,
             pending.RoundId,"StillPresent",ResolvePriorActionIds(outcome),
@@ -178,13 +212,13 @@ public sealed class BoundedTreatmentLoopOrchestrator : IBoundedTreatmentLoopOrch
             // Checked before advancing, so the while condition normally never ends the loop. The
             // return after the loop is reached only when firstAttempt already exceeds MaxRounds.
             if(attempt>=request.MaxRounds)return Result(loopId,
-                TreatmentLoopState.StoppedAtLimit,attempt,"automatic_round_limit_reached");
+                TreatmentLoopState.Exhausted,attempt,"automatic_round_limit_reached");
             previousRoundId=roundId;previousOutcome="StillPresent";
             priorActionIds=ResolvePriorActionIds(outcome);
             currentFindingIds=ResolveRemainingFindingIds(outcome,currentFindingIds);
             attempt++;
         }
-        return Result(loopId,TreatmentLoopState.StoppedAtLimit,request.MaxRounds,
+        return Result(loopId,TreatmentLoopState.Exhausted,request.MaxRounds,
             "automatic_round_limit_reached");
     }
 
@@ -196,9 +230,9 @@ public sealed class BoundedTreatmentLoopOrchestrator : IBoundedTreatmentLoopOrch
         var recovery=await _recovery!.MonitorAndRecoverAsync(new ConversationRecoveryContext(
             request.BaseUrl,request.Date,auditEntry.LoopId,auditEntry.TargetId,
             auditEntry.RoundId,pendingSince),cancellationToken);
-        if(recovery.State==StalledConversationRecoveryState.NormalCompletion)
+        if(recovery.State==StalledConversationRecoveryState.ResultAvailable)
         {
-            // On normal completion the round is received again and audited as a separate entry
+            // When the result is available the round is received again and audited as a separate entry
             // under the same RoundId and Attempt. The outcome then goes through the usual
             // continuation checks.
             var receiveAgain=await _rounds.ResumeAsync(roundRequest,cancellationToken);
@@ -212,13 +246,13 @@ public sealed class BoundedTreatmentLoopOrchestrator : IBoundedTreatmentLoopOrch
             RecordExperience(retryAudit,receiveAgain);
             return new(receiveAgain,null);
         }
-        // Stall outcomes other than normal completion end the loop. Recovered, residual-risk and
-        // not-actionable states stay AwaitingResult so the loop can be resumed later.
+        // Stall outcomes other than an available result end the loop. Recovered, still-active and
+        // not-applicable states stay AwaitingResult so the loop can be resumed later.
         var state=recovery.State switch
         {
-            StalledConversationRecoveryState.RecoveredForManualRetry=>TreatmentLoopState.AwaitingResult,StalledConversationRecoveryState.ResidualRiskLimitReached=>TreatmentLoopState.AwaitingResult,
-            StalledConversationRecoveryState.NotActionable=>TreatmentLoopState.AwaitingResult,
-            StalledConversationRecoveryState.VerificationFailed=>TreatmentLoopState.Unknown,
+            StalledConversationRecoveryState.RecoveredAwaitingResult=>TreatmentLoopState.AwaitingResult,StalledConversationRecoveryState.Active=>TreatmentLoopState.AwaitingResult,
+            StalledConversationRecoveryState.NotApplicable=>TreatmentLoopState.AwaitingResult,
+            StalledConversationRecoveryState.Unknown=>TreatmentLoopState.Unknown,
             _=>TreatmentLoopState.Failed
         };
         return new(null,Result(auditEntry.LoopId,state,auditEntry.Attempt,recovery.Reason));

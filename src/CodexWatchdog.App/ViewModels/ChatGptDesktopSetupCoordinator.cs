@@ -35,7 +35,7 @@ public sealed class ChatGptDesktopSetupCoordinator
                 capability: null,
                 requiresConfirmation: false,
                 canInitializeCwd: false,
-                blocker: ChatGptDesktopInstallBlocker.UnsupportedHost);
+                blocker: ChatGptDesktopInstallBlocker.Compatibility);
         }
 
         // An unobserved package is treated separately from "not installed"; only a successful
@@ -50,7 +50,7 @@ public sealed class ChatGptDesktopSetupCoordinator
                 null,
                 false,
                 false,
-                ChatGptDesktopInstallBlocker.UnknownPackageState);
+                ChatGptDesktopInstallBlocker.Unknown);
         }
 
         if (!package.Installed)
@@ -61,21 +61,21 @@ public sealed class ChatGptDesktopSetupCoordinator
             if (!source.Verified)
             {
                 return Result(
-                    ChatGptDesktopSetupState.UnknownSource,
+                    ChatGptDesktopSetupState.SourceUnavailable,
                     BlankTo(source.Reason, "chatgpt_official_source_unknown"),
                     package,
                     null,
                     false,
                     false,
                     source.Blocker == ChatGptDesktopInstallBlocker.None
-                        ? ChatGptDesktopInstallBlocker.PublisherMismatch
+                        ? ChatGptDesktopInstallBlocker.PolicyBlocked
                         : source.Blocker);
             }
 
             // The only assessment outcome that sets requiresConfirmation; the install itself waits
             // for InstallAsync with the user's consent.
             return Result(
-                ChatGptDesktopSetupState.NotInstalled,
+                ChatGptDesktopSetupState.Absent,
                 "new_chatgpt_not_installed",
                 package,
                 null,
@@ -95,7 +95,7 @@ public sealed class ChatGptDesktopSetupCoordinator
                 null,
                 false,
                 false,
-                ChatGptDesktopInstallBlocker.UnknownPackageState);
+                ChatGptDesktopInstallBlocker.Unknown);
         }
 
         var capability = await _capabilityProbe.ProbeAsync(cancellationToken).ConfigureAwait(false);
@@ -118,7 +118,7 @@ public sealed class ChatGptDesktopSetupCoordinator
                 capability: null,
                 requiresConfirmation: false,
                 canInitializeCwd: false,
-                blocker: ChatGptDesktopInstallBlocker.UnsupportedHost);
+                blocker: ChatGptDesktopInstallBlocker.Compatibility);
         }
 
         var before = await _packageClient.DetectInstalledAsync(cancellationToken).ConfigureAwait(false);
@@ -131,7 +131,7 @@ public sealed class ChatGptDesktopSetupCoordinator
                 null,
                 false,
                 false,
-                ChatGptDesktopInstallBlocker.UnknownPackageState);
+                ChatGptDesktopInstallBlocker.Unknown);
         }
 
         if (before.Installed)
@@ -145,7 +145,7 @@ public sealed class ChatGptDesktopSetupCoordinator
                     null,
                     false,
                     false,
-                    ChatGptDesktopInstallBlocker.UnknownPackageState);
+                    ChatGptDesktopInstallBlocker.Unknown);
             }
 
             var currentCapability = await _capabilityProbe.ProbeAsync(cancellationToken).ConfigureAwait(false);
@@ -156,14 +156,14 @@ public sealed class ChatGptDesktopSetupCoordinator
         if (!source.Verified)
         {
             return Result(
-                ChatGptDesktopSetupState.UnknownSource,
+                ChatGptDesktopSetupState.SourceUnavailable,
                 BlankTo(source.Reason, "chatgpt_official_source_unknown"),
                 before,
                 null,
                 false,
                 false,
                 source.Blocker == ChatGptDesktopInstallBlocker.None
-                    ? ChatGptDesktopInstallBlocker.PublisherMismatch
+                    ? ChatGptDesktopInstallBlocker.PolicyBlocked
                     : source.Blocker);
         }
 
@@ -172,13 +172,13 @@ public sealed class ChatGptDesktopSetupCoordinator
         if (!userConfirmed)
         {
             return Result(
-                ChatGptDesktopSetupState.ConfirmationRequired,
+                ChatGptDesktopSetupState.NeedsConfirmation,
                 "chatgpt_install_confirmation_required",
                 before,
                 null,
                 true,
                 false,
-                ChatGptDesktopInstallBlocker.UserConfirmationRequired);
+                ChatGptDesktopInstallBlocker.UserDeclined);
         }
 
         // Reached only when userConfirmed is true, which is why the client always receives true
@@ -187,7 +187,7 @@ public sealed class ChatGptDesktopSetupCoordinator
         if (!installAttempt.Succeeded)
         {
             return Result(
-                ChatGptDesktopSetupState.InstallFailed,
+                ChatGptDesktopSetupState.InstallBlocked,
                 BlankTo(installAttempt.Reason, "chatgpt_install_failed_unknown"),
                 before,
                 null,
@@ -208,22 +208,22 @@ public sealed class ChatGptDesktopSetupCoordinator
                 null,
                 false,
                 false,
-                ChatGptDesktopInstallBlocker.UnknownPackageState);
+                ChatGptDesktopInstallBlocker.Unknown);
         }
 
-        // A failed launch maps to CodexUnavailable rather than InstallFailed, because the package
-        // is already installed at this point.
+        // A failed launch maps to InstalledCodexUnavailable rather than InstallBlocked, because the
+        // package is already installed at this point.
         var launch = await _packageClient.LaunchAsync(true, cancellationToken).ConfigureAwait(false);
         if (!launch.Launched)
         {
             return Result(
-                ChatGptDesktopSetupState.CodexUnavailable,
+                ChatGptDesktopSetupState.InstalledCodexUnavailable,
                 BlankTo(launch.Reason, "chatgpt_launch_failed"),
                 installed,
                 null,
                 false,
                 false,
-                ChatGptDesktopInstallBlocker.UnknownPackageState);
+                ChatGptDesktopInstallBlocker.Unknown);
         }
 
         var installedCapability = await _capabilityProbe.ProbeAsync(cancellationToken).ConfigureAwait(false);
@@ -232,7 +232,7 @@ public sealed class ChatGptDesktopSetupCoordinator
 
     /// <summary>
     /// CodexReady is the only result that allows initializing the working directory. Capability
-    /// states other than LoggedOut and CodexUnavailable that are not ready fall to Unknown with a
+    /// states other than NeedsSignIn and CodexUnavailable that are not ready fall to Unknown with a
     /// package-state blocker.
     /// </summary>
     private static ChatGptDesktopSetupResult FromCapability(
@@ -242,7 +242,7 @@ public sealed class ChatGptDesktopSetupCoordinator
         if (ChatGptDesktopOfficialPolicy.IsCodexReady(package, capability))
         {
             return Result(
-                ChatGptDesktopSetupState.CodexReady,
+                ChatGptDesktopSetupState.Ready,
                 "chatgpt_codex_ready",
                 package,
                 capability,
@@ -253,8 +253,8 @@ public sealed class ChatGptDesktopSetupCoordinator
 
         return capability.State switch
         {
-            ChatGptDesktopCapabilityState.LoggedOut => Result(
-                ChatGptDesktopSetupState.SignInRequired,
+            ChatGptDesktopCapabilityState.NeedsSignIn => Result(
+                ChatGptDesktopSetupState.InstalledNeedsSignIn,
                 "chatgpt_sign_in_required",
                 package,
                 capability,
@@ -262,7 +262,7 @@ public sealed class ChatGptDesktopSetupCoordinator
                 false,
                 ChatGptDesktopInstallBlocker.None),
             ChatGptDesktopCapabilityState.CodexUnavailable => Result(
-                ChatGptDesktopSetupState.CodexUnavailable,
+                ChatGptDesktopSetupState.InstalledCodexUnavailable,
                 "chatgpt_codex_surface_unavailable",
                 package,
                 capability,
@@ -276,7 +276,7 @@ public sealed class ChatGptDesktopSetupCoordinator
                 capability,
                 false,
                 false,
-                ChatGptDesktopInstallBlocker.UnknownPackageState),
+                ChatGptDesktopInstallBlocker.Unknown),
         };
     }
 

@@ -14,7 +14,11 @@ namespace CodexWatchdog.App.ViewModels
         Started,
         NeedsConfirmation,
         Unavailable,
-        Failed
+        Failed,
+        // The toolkit's own outcomes: the bundle verified, an action refused, Explorer started.
+        Verified,
+        Blocked,
+        Launched
     }
 
     /// <summary>
@@ -26,6 +30,10 @@ namespace CodexWatchdog.App.ViewModels
         Collect,
         Repair,
         Rollback,
-        Speed
+        Speed,
+        // The toolkit's own actions: check the bundle, open its Explorer or file-system expert.
+        VerifyBundle,
+        OpenExplorer,
+        OpenFileSystemExpert
     }
 }

@@ -56,6 +56,34 @@ public sealed partial class CodexConversationActivitySource : IConversationActiv
             rollout.LastWriteUtc);
     }
 
+    /// <summary>
+    /// The rollout whose file name ends with the thread id; none or more than one counts as
+    /// missing. The path found for a thread is kept until the thread changes or the file goes.
+    /// </summary>
+    private RolloutMetadata FindExactRollout(string threadId)
+    {
+        lock (_cacheGate)
+        {
+            if (string.Equals(_cachedThreadId, threadId, StringComparison.OrdinalIgnoreCase)
+                && File.Exists(_cachedRolloutPath))
+                return ReadMetadata(_cachedRolloutPath);
+            _cachedThreadId = "";
+            _cachedRolloutPath = "";
+            if (!Directory.Exists(_sessionsRoot))
+                return RolloutMetadata.Missing;
+            var matches = Directory.EnumerateFiles(_sessionsRoot, "rollout-*.jsonl", SearchOption.AllDirectories)
+                .Where(path => Path.GetFileNameWithoutExtension(path)
+                    .EndsWith("-" + threadId, StringComparison.OrdinalIgnoreCase))
+                .Take(2)
+                .ToArray();
+            if (matches.Length != 1)
+                return RolloutMetadata.Missing;
+            _cachedThreadId = threadId;
+            _cachedRolloutPath = matches[0];
+            return ReadMetadata(matches[0]);
+        }
+    }
+
     private static RolloutMetadata ReadMetadata(string path)
     {
         var file = new FileInfo(path);

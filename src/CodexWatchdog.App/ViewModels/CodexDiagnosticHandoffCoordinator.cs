@@ -41,7 +41,7 @@ public sealed class CodexDiagnosticHandoffCoordinator
         if (!resolution.Available || resolution.Target is null)
         {
             return new CodexDiagnosticStartResult(
-                CodexDiagnosticHandoffState.BlockedTarget,
+                CodexDiagnosticHandoffState.Exported,
                 string.IsNullOrWhiteSpace(resolution.Reason)
                     ? "cwd_diagnostic_route_unavailable" : resolution.Reason,
                 artifact,
@@ -52,7 +52,7 @@ public sealed class CodexDiagnosticHandoffCoordinator
         if (!userInitiated)
         {
             return new CodexDiagnosticStartResult(
-                CodexDiagnosticHandoffState.RequiredUserConfirmation,
+                CodexDiagnosticHandoffState.NeedsUserConfirmation,
                 "cwd_diagnostic_user_confirmation_required",
                 artifact,
                 null);
@@ -71,7 +71,7 @@ public sealed class CodexDiagnosticHandoffCoordinator
         if (!dispatch.Accepted)
         {
             return new CodexDiagnosticStartResult(
-                CodexDiagnosticHandoffState.BlockedTarget,
+                CodexDiagnosticHandoffState.Exported,
                 string.IsNullOrWhiteSpace(dispatch.Reason)
                     ? "cwd_diagnostic_send_unknown" : dispatch.Reason,
                 artifact,
@@ -85,7 +85,7 @@ public sealed class CodexDiagnosticHandoffCoordinator
             request,
             _timeProvider.GetUtcNow());
         return new CodexDiagnosticStartResult(
-            CodexDiagnosticHandoffState.SentAwaitingReceipt,
+            CodexDiagnosticHandoffState.AwaitingReceipt,
             "cwd_diagnostic_send_accepted_awaiting_receipt",
             artifact,
             session);
@@ -99,7 +99,7 @@ public sealed class CodexDiagnosticHandoffCoordinator
         DateTimeOffset checkedAt = _timeProvider.GetUtcNow();
         if (!IsValidSession(session, checkedAt))
         {
-            return Result(CodexDiagnosticHandoffState.Invalid,
+            return Result(CodexDiagnosticHandoffState.ReceiptInvalid,
                 "cwd_diagnostic_session_invalid");
         }
 
@@ -109,7 +109,7 @@ public sealed class CodexDiagnosticHandoffCoordinator
             cancellationToken);
         if (response.Pending)
         {
-            return Result(CodexDiagnosticHandoffState.SentAwaitingReceipt,
+            return Result(CodexDiagnosticHandoffState.AwaitingReceipt,
                 string.IsNullOrWhiteSpace(response.Reason)
                     ? "cwd_diagnostic_receipt_pending" : response.Reason);
         }
@@ -126,13 +126,13 @@ public sealed class CodexDiagnosticHandoffCoordinator
             receipt is null)
         {
             return Result(
-                CodexDiagnosticHandoffState.Invalid,
+                CodexDiagnosticHandoffState.ReceiptInvalid,
                 BlankTo(response.Reason, parseError!));
         }
         if (!RequiresFreshVerification(receipt))
         {
             return new CodexDiagnosticCheckResult(
-                CodexDiagnosticHandoffState.Unverified,
+                CodexDiagnosticHandoffState.VerificationUnknown,
                 "cwd_diagnostic_receipt_not_terminal",
                 receipt,
                 null,
@@ -156,32 +156,32 @@ public sealed class CodexDiagnosticHandoffCoordinator
                 _timeProvider.GetUtcNow()))
         {
             return new CodexDiagnosticCheckResult(
-                CodexDiagnosticHandoffState.Unverified,
+                CodexDiagnosticHandoffState.VerificationUnknown,
                 "cwd_diagnostic_verification_invalid",
                 receipt,
                 adjudication,
                 false);
         }
 
-        // Recurrence and NewProblem both mean the problem remains and set the final flag; any
-        // other state leaves recovery unestablished.
+        // Unresolved means the problem remains and sets the final flag; any other state leaves
+        // recovery unestablished.
         return adjudication.State switch
         {
-            ProblemAdjudicationState.Recovered => new CodexDiagnosticCheckResult(
-                CodexDiagnosticHandoffState.VerifiedRecovered,
+            ProblemAdjudicationState.Resolved => new CodexDiagnosticCheckResult(
+                CodexDiagnosticHandoffState.Resolved,
                 "cwd_diagnostic_fresh_recovery_verified",
                 receipt,
                 adjudication,
                 false),
-            ProblemAdjudicationState.Recurrence or ProblemAdjudicationState.NewProblem =>
+            ProblemAdjudicationState.Unresolved =>
                 new CodexDiagnosticCheckResult(
-                    CodexDiagnosticHandoffState.VerifiedProblemRemains,
+                    CodexDiagnosticHandoffState.Unresolved,
                     "cwd_diagnostic_fresh_problem_remains",
                     receipt,
                     adjudication,
                     true),
             _ => new CodexDiagnosticCheckResult(
-                CodexDiagnosticHandoffState.Unverified,
+                CodexDiagnosticHandoffState.VerificationUnknown,
                 "cwd_diagnostic_recovery_not_established",
                 receipt,
                 adjudication,
@@ -190,16 +190,17 @@ public sealed class CodexDiagnosticHandoffCoordinator
     }
 
     /// <summary>
-    /// Only a sendable receipt that needs no owner confirmation and reports Handled, Partial or
-    /// Rejected triggers a fresh re-check; anything else stays Unverified.
+    /// Only a receipt with a decision (not insufficient_evidence) that needs no owner confirmation
+    /// and reports a terminal result (change_reported, unable_to_resolve or no_change_required)
+    /// triggers a fresh re-check; anything else stays VerificationUnknown.
     /// </summary>
     private static bool RequiresFreshVerification(
         CwdDiagnosticBoxReceipt receipt) =>
-        receipt.Decision == CodexDiagnosticDecision.Sendable &&
+        receipt.Decision != CodexDiagnosticDecision.InsufficientEvidence &&
         !receipt.NeedsOwnerConfirmation &&
-        receipt.ReportedResult is CodexReportedDiagnosticResult.Handled or
-            CodexReportedDiagnosticResult.Partial or
-            CodexReportedDiagnosticResult.Rejected;
+        receipt.ReportedResult is CodexReportedDiagnosticResult.ChangeReported or
+            CodexReportedDiagnosticResult.UnableToResolve or
+            CodexReportedDiagnosticResult.NoChangeRequired;
 
     private static bool IsValidSession(
         CodexDiagnosticHandoffSession session,

@@ -391,3 +391,33 @@ public sealed class CwdDiagnosticExperienceService
     }
 
 }
+
+
+
+/// <summary>
+/// Eligible is false with a stable reason code whenever no package could be built.
+/// </summary>
+public sealed record CwdDiagnosticPackagePreparation(
+
+    bool Eligible,
+
+    string Reason,
+
+    CodexDiagnosticPackage? Package);
+
+
+
+/// <summary>
+/// Package and Handoff are null when the network probe or the preparation stopped the start.
+/// </summary>
+public sealed record CwdDiagnosticExperienceStartResult(
+
+    bool Eligible,
+
+    string Reason,
+
+    CodexDiagnosticPackage? Package,
+
+    CodexDiagnosticStartResult? Handoff,
+
+    CodexNetworkHealthAssessment? Network);

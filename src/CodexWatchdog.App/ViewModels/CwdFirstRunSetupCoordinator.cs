@@ -5,7 +5,7 @@ namespace CodexWatchdog.App.ViewModels;
 
 /// <summary>
 /// Runs first-run setup through injected delegates. Every step that installs, initializes, rolls
-/// back or uninstalls returns ConfirmationRequired unless userConfirmed is true.
+/// back or uninstalls returns NeedsConfirmation unless userConfirmed is true.
 /// </summary>
 public sealed class CwdFirstRunSetupCoordinator
 {
@@ -76,11 +76,11 @@ public sealed class CwdFirstRunSetupCoordinator
         // an unconfirmed call never starts an install and then stops before initialization.
         var hasMutatingWork = (
             preferences.OfferOfficialChatGptInstallWhenMissing
-            && chatGpt.State == ChatGptDesktopSetupState.Missing)
+            && chatGpt.State == ChatGptDesktopSetupState.Absent)
             || (preferences.InitializeCwdComponents && chatGpt.CanInitializeCwd);
         if (hasMutatingWork && !userConfirmed)
             return Result(
-                CwdFirstRunSetupState.ConfirmationRequired,
+                CwdFirstRunSetupState.NeedsConfirmation,
                 "cwd_setup_confirmation_required",
                 chatGpt,
                 null,
@@ -88,18 +88,18 @@ public sealed class CwdFirstRunSetupCoordinator
 
         // The checks below repeat the confirmation rule for each branch, so each mutating call
         // stays gated on its own.
-        if (chatGpt.State == ChatGptDesktopSetupState.Missing)
+        if (chatGpt.State == ChatGptDesktopSetupState.Absent)
         {
             if (!preferences.OfferOfficialChatGptInstallWhenMissing)
                 return Result(
-                    CwdFirstRunSetupState.ChatGptInstallAvailable,
+                    CwdFirstRunSetupState.ChatGptActionRequired,
                     "chatgpt_install_choice_disabled",
                     chatGpt,
                     null,
                     false);
             if (!userConfirmed)
                 return Result(
-                    CwdFirstRunSetupState.ConfirmationRequired,
+                    CwdFirstRunSetupState.NeedsConfirmation,
                     "cwd_setup_confirmation_required",
                     chatGpt,
                     null,
@@ -111,21 +111,21 @@ public sealed class CwdFirstRunSetupCoordinator
 
         if (!chatGpt.CanInitializeCwd)
             return Result(
-                CwdFirstRunSetupState.ChatGptUnavailable,
+                CwdFirstRunSetupState.CodexNotReady,
                 Blank(chatGpt.Reason, "chatgpt_codex_not_ready"),
                 chatGpt,
                 null,
                 false);
         if (!preferences.InitializeCwdComponents)
             return Result(
-                CwdFirstRunSetupState.ReadyToInitialize,
+                CwdFirstRunSetupState.Ready,
                 "cwd_initialization_choice_disabled",
                 chatGpt,
                 null,
                 false);
         if (!userConfirmed)
             return Result(
-                CwdFirstRunSetupState.ConfirmationRequired,
+                CwdFirstRunSetupState.NeedsConfirmation,
                 "cwd_setup_confirmation_required",
                 chatGpt,
                 null,
@@ -135,8 +135,8 @@ public sealed class CwdFirstRunSetupCoordinator
         return FromBootstrap(
             chatGpt,
             bootstrap,
-            CwdBootstrapRunState.Initialized,
-            CwdFirstRunSetupState.Completed,
+            CwdBootstrapRunState.Completed,
+            CwdFirstRunSetupState.Initialized,
             "cwd_setup_initialized");
     }
 
@@ -173,26 +173,26 @@ public sealed class CwdFirstRunSetupCoordinator
 
     private static CwdFirstRunSetupResult FromAssessment(ChatGptDesktopSetupResult chatGpt)
     {
-        // Readiness is checked before Missing, so an app that can already initialize is never
+        // Readiness is checked before Absent, so an app that can already initialize is never
         // offered an install.
         if (chatGpt.CanInitializeCwd)
             return Result(
-                CwdFirstRunSetupState.ReadyToInitialize,
+                CwdFirstRunSetupState.Ready,
                 "cwd_setup_ready",
                 chatGpt,
                 null,
                 false);
-        if (chatGpt.State == ChatGptDesktopSetupState.Missing)
+        if (chatGpt.State == ChatGptDesktopSetupState.Absent)
             return Result(
-                CwdFirstRunSetupState.ChatGptInstallAvailable,
+                CwdFirstRunSetupState.ChatGptActionRequired,
                 "chatgpt_install_action_available",
                 chatGpt,
                 null,
                 true);
         return Result(
-            chatGpt.State == ChatGptDesktopSetupState.Unsupported
+            chatGpt.State == ChatGptDesktopSetupState.UnsupportedHost
                 ? CwdFirstRunSetupState.Unsupported
-                : CwdFirstRunSetupState.ChatGptUnavailable,
+                : CwdFirstRunSetupState.CodexNotReady,
             Blank(chatGpt.Reason, "chatgpt_codex_not_ready"),
             chatGpt,
             null,
@@ -207,10 +207,10 @@ public sealed class CwdFirstRunSetupCoordinator
         string successReason)
     {
         // Success means the bootstrap reached exactly the expected state; any other state, even a
-        // success state of another operation, gives UnexpectedResult.
+        // success state of another operation, gives Failed.
         var succeeded = bootstrap.State == expected;
         return Result(
-            succeeded ? successState : CwdFirstRunSetupState.UnexpectedResult,
+            succeeded ? successState : CwdFirstRunSetupState.Failed,
             succeeded ? successReason : Blank(bootstrap.Reason, "cwd_bootstrap_failed"),
             chatGpt,
             bootstrap,
@@ -218,7 +218,7 @@ public sealed class CwdFirstRunSetupCoordinator
     }
 
     private static CwdFirstRunSetupResult ConfirmationRequired(string reason)
-        => Result(CwdFirstRunSetupState.ConfirmationRequired, reason, null, null, true);
+        => Result(CwdFirstRunSetupState.NeedsConfirmation, reason, null, null, true);
 
     /// <summary>
     /// The can-initialize flag on the result is false whenever no assessment is passed, as in

@@ -104,7 +104,7 @@ public sealed class LobsterLightweightHandoffCoordinator
             // Only a newly accepted reservation sends the prepare request. An existing reservation
             // skips sending and only polls for the prepared reply, so repeated calls do not send
             // twice.
-            if (reservation.Disposition == LobsterHandoffReservationDisposition.Accepted
+            if (reservation.Disposition == LobsterHandoffReservationDisposition.Reserved
                 && !(await _transport.SendPrepareAsync(request, cancellationToken)).Accepted)
             {
                 return Result(LobsterLightweightHandoffState.Failed, "handoff_prepare_send_failed", request);
@@ -116,7 +116,7 @@ public sealed class LobsterLightweightHandoffCoordinator
             if (received.Pending || !received.Received)
             {
                 return Result(
-                    received.Pending ? LobsterLightweightHandoffState.Pending : LobsterLightweightHandoffState.Unknown,
+                    received.Pending ? LobsterLightweightHandoffState.AwaitingPreparation : LobsterLightweightHandoffState.Unknown,
                     received.Pending ? "handoff_preparation_pending" : "handoff_prepared_unavailable",
                     request);
             }
@@ -276,7 +276,7 @@ public sealed class LobsterLightweightHandoffCoordinator
                     // Only an Accepted reservation sends the create request. Any other
                     // non-conflict disposition means the reservation already existed, so this
                     // falls through to polling for the acknowledgement without resending.
-                    if (reservation.Disposition == LobsterHandoffReservationDisposition.Accepted
+                    if (reservation.Disposition == LobsterHandoffReservationDisposition.Reserved
                         && !(await _transport.SendCreateAsync(creation, cancellationToken)).Accepted)
                     {
                         return new LobsterLightweightHandoffResult(
@@ -368,12 +368,12 @@ public sealed class LobsterLightweightHandoffCoordinator
         // acknowledgement. A terminal outcome that was already stored is returned instead of
         // verifying again.
         var claim = _store.ClaimVerification(creation, acknowledgement, _timeProvider.GetUtcNow());
-        if (claim.Disposition == LobsterHandoffVerificationClaimDisposition.AlreadyTerminal
+        if (claim.Disposition == LobsterHandoffVerificationClaimDisposition.Terminal
             && claim.Terminal is not null)
         {
             return ResultFromTerminal(claim.Terminal, request, prepared, creation, acknowledgement);
         }
-        if (claim.Disposition == LobsterHandoffVerificationClaimDisposition.AlreadyClaimed)
+        if (claim.Disposition == LobsterHandoffVerificationClaimDisposition.Busy)
         {
             return new LobsterLightweightHandoffResult(
                 LobsterLightweightHandoffState.Unknown,

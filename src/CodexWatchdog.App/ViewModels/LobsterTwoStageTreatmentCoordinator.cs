@@ -141,7 +141,7 @@ public sealed class LobsterTwoStageTreatmentCoordinator
                     acceptedAt,
                     request.AuthorizationExpiresAt);
                 var actionId = decision.Candidate?.ActionId ?? request.AdjudicationRequest.Candidate.ActionId;
-                if (decision.Disposition == LobsterAuthorizationDisposition.OwnerConfirmationRequired)
+                if (decision.Disposition == LobsterAuthorizationDisposition.NeedsOwnerConfirmation)
                 {
                     AppendAudit(
                         request.AdjudicationRequest,
@@ -177,7 +177,7 @@ public sealed class LobsterTwoStageTreatmentCoordinator
                         null);
                 }
 
-                if (decision.Disposition != LobsterAuthorizationDisposition.AutoAuthorized ||
+                if (decision.Disposition != LobsterAuthorizationDisposition.Authorized ||
                     decision.Authorization is null)
                 {
                     AppendAudit(
@@ -204,7 +204,7 @@ public sealed class LobsterTwoStageTreatmentCoordinator
                     authorization,
                     adjudication.Reviews,
                     acceptedAt);
-                if (reservation.Disposition == LobsterAuthorizationReservationDisposition.AmbiguousConflict ||
+                if (reservation.Disposition == LobsterAuthorizationReservationDisposition.Conflict ||
                     reservation.Record is null)
                 {
                     return new LobsterTwoStageTreatmentResult(
@@ -394,11 +394,11 @@ public sealed class LobsterTwoStageTreatmentCoordinator
         CancellationToken cancellationToken)
     {
         var claim = _audit.ClaimVerification(authorization, _timeProvider.GetUtcNow());
-        if (claim.Disposition == LobsterVerificationClaimDisposition.AlreadyCompleted &&
+        if (claim.Disposition == LobsterVerificationClaimDisposition.Terminal &&
             claim.Terminal is not null)
             return ResultFromTerminal(claim.Terminal, adjudication, authorization, stepResult);
         // Another run holds the claim. This run reports Unknown and does not wait for it.
-        if (claim.Disposition == LobsterVerificationClaimDisposition.InProgress)
+        if (claim.Disposition == LobsterVerificationClaimDisposition.Busy)
             return new LobsterTwoStageTreatmentResult(
                 LobsterTwoStageTreatmentState.Unknown,
                 "verification_in_progress",

@@ -26,21 +26,21 @@ public sealed class LocalChatGptDesktopCodexCapabilityProbe(
 
             var evidence = await _collectHostEvidence(cancellationToken);
             // Both the host kind and the signature verification state must match; either alone
-            // yields Unknown rather than NotApplicable.
-            if (evidence.Host != ChatGptDesktopHostKind.WindowsMsix
-                || evidence.VerificationState != HostEvidenceVerificationState.ExactWindowsMsixSignatureIdentity)
+            // yields Unknown rather than CodexUnavailable.
+            if (evidence.Host != ChatGptDesktopHostKind.ChatGptDesktop
+                || evidence.VerificationState != HostEvidenceVerificationState.Verified)
                 return Unknown("chatgpt_codex_host_evidence_unknown");
-            // A verified host on a non-Codex surface is reported as NotApplicable, not Unknown,
+            // A verified host on a non-Codex surface is reported as CodexUnavailable, not Unknown,
             // and still carries the package version.
-            if (evidence.Surface != ChatGptDesktopActivitySurface.CodexWorkspace)
+            if (evidence.Surface != ChatGptDesktopActivitySurface.Codex)
                 return new ChatGptDesktopCapabilityObservation(
-                    ChatGptDesktopCapabilityState.NotApplicable,
+                    ChatGptDesktopCapabilityState.CodexUnavailable,
                     "chatgpt_desktop_win",
                     package.Version,
                     "chatgpt_surface_not_codex");
 
             return new ChatGptDesktopCapabilityObservation(
-                ChatGptDesktopCapabilityState.Available,
+                ChatGptDesktopCapabilityState.CodexReady,
                 "chatgpt_desktop_win",
                 package.Version,
                 "chatgpt_codex_ready");

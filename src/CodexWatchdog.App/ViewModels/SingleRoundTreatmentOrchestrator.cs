@@ -103,11 +103,11 @@ public sealed class SingleRoundTreatmentOrchestrator(
         if (!received.Received || received.Result is null)
         {
             var state = IsAwaitingResult(received)
-                ? SingleRoundTreatmentState.AwaitingBoxResult
+                ? SingleRoundTreatmentState.AwaitingResult
                 : SingleRoundTreatmentState.Unknown;
             return new SingleRoundTreatmentResult(
                 state,
-                Blank(received.Reason, state == SingleRoundTreatmentState.AwaitingBoxResult
+                Blank(received.Reason, state == SingleRoundTreatmentState.AwaitingResult
                     ? "cwd_box_result_pending"
                     : "cwd_box_result_unknown"),
                 sent,
@@ -402,7 +402,7 @@ public sealed class StalledConversationRecoveryCoordinator : IStalledConversatio
             if (!metadata.Available || metadata.Target is null)
             {
                 return Result(
-                    StalledConversationRecoveryState.FailedClosed,
+                    StalledConversationRecoveryState.Unknown,
                     Blank(metadata.Reason, "chatgpt_desktop_target_metadata_unknown"));
             }
             var target = metadata.Target;
@@ -413,7 +413,7 @@ public sealed class StalledConversationRecoveryCoordinator : IStalledConversatio
             if (_store.HasSuccessfulRecovery(context.LoopId, context.RoundId))
             {
                 return Result(
-                    StalledConversationRecoveryState.Recovered,
+                    StalledConversationRecoveryState.RecoveredAwaitingResult,
                     "stalled_conversation_recovery_already_completed",
                     stopRequested: true,
                     stopVerified: true,
@@ -435,7 +435,7 @@ public sealed class StalledConversationRecoveryCoordinator : IStalledConversatio
                 if (received.Received && received.Result is not null)
                 {
                     return Result(
-                        StalledConversationRecoveryState.BoxResultAvailable,
+                        StalledConversationRecoveryState.ResultAvailable,
                         "cwd_box_result_available");
                 }
                 // Any reply that is neither a result nor pending ends monitoring without stopping
@@ -443,14 +443,14 @@ public sealed class StalledConversationRecoveryCoordinator : IStalledConversatio
                 if (!IsPending(received))
                 {
                     return Result(
-                        StalledConversationRecoveryState.FailedClosed,
+                        StalledConversationRecoveryState.Unknown,
                         Blank(received.Reason, "cwd_box_state_unknown"));
                 }
 
                 var sample = await _activitySource.CaptureAsync(
                     context,
                     target,
-                    ConversationBoxState.AwaitingResult,
+                    ConversationBoxState.Pending,
                     _clock.UtcNow,
                     cancellationToken);
                 var previous = _store.ReadLatestSample(
@@ -462,19 +462,19 @@ public sealed class StalledConversationRecoveryCoordinator : IStalledConversatio
                 // The sample is stored after evaluation so the next pass compares against it; the
                 // evaluator sees the previous pass's sample, not this one.
                 _store.SaveLatestSample(sample);
-                if (assessment.State == StalledConversationLivenessState.StalledConfirmed)
+                if (assessment.State == StalledConversationLivenessState.Stalled)
                 {
                     return await RecoverAsync(context, target, sample, cancellationToken);
                 }
-                if (assessment.State == StalledConversationLivenessState.FailedClosed)
+                if (assessment.State == StalledConversationLivenessState.Unknown)
                 {
-                    return Result(StalledConversationRecoveryState.FailedClosed, assessment.Reason);
+                    return Result(StalledConversationRecoveryState.Unknown, assessment.Reason);
                 }
                 // Elapsed time is measured from the first poll, not from PendingSince.
                 if (_clock.UtcNow - observationStarted >= _options.MaximumObservationDuration)
                 {
                     return Result(
-                        StalledConversationRecoveryState.ObservationTimedOut,
+                        StalledConversationRecoveryState.Active,
                         "conversation_observation_window_elapsed_without_stall");
                 }
                 await _clock.DelayAsync(_options.PollInterval, cancellationToken);
@@ -505,7 +505,7 @@ public sealed class StalledConversationRecoveryCoordinator : IStalledConversatio
             || !target.Equals(metadataBeforeStop.Target))
         {
             var changed = Result(
-                StalledConversationRecoveryState.FailedClosed,
+                StalledConversationRecoveryState.Unknown,
                 "conversation_target_changed_before_stop");
             // Every outcome after a confirmed stall is audited; status code 0 means no continue
             // request was made.
@@ -530,7 +530,7 @@ public sealed class StalledConversationRecoveryCoordinator : IStalledConversatio
         var afterStop = await _activitySource.CaptureAsync(
             context,
             target,
-            ConversationBoxState.AwaitingResult,
+            ConversationBoxState.Pending,
             _clock.UtcNow,
             cancellationToken);
         // The stop counts only if the rollout moved after it: unchanged length and last-write time
@@ -555,7 +555,7 @@ public sealed class StalledConversationRecoveryCoordinator : IStalledConversatio
         var stable = await _activitySource.CaptureAsync(
             context,
             target,
-            ConversationBoxState.AwaitingResult,
+            ConversationBoxState.Pending,
             _clock.UtcNow,
             cancellationToken);
         // After a second wait the rollout must be unchanged from the post-stop sample; any further
@@ -602,7 +602,7 @@ public sealed class StalledConversationRecoveryCoordinator : IStalledConversatio
             statusCode = continued.StatusCode;
             var result = continued.Accepted && continued.ActionExecuted
                 ? Result(
-                    StalledConversationRecoveryState.Recovered,
+                    StalledConversationRecoveryState.RecoveredAwaitingResult,
                     "stalled_conversation_recovered",
                     stopRequested: true,
                     stopVerified: true,
