@@ -34,16 +34,16 @@ public sealed record AccountStatusSummaryViewModel(
         var planText = "Free";
         var widgetText = account.SignedIn ? "Free" : "Login";
         var historyText = ResolveFeatureText(
-            ProductAccessPolicy.Evaluate(account, ProductFeature.HistorySync),
+            ProductAccessPolicy.Evaluate(account, ProductFeature.HistoricalData),
             "History enabled");
         var bomText = ResolveFeatureText(
-            ProductAccessPolicy.Evaluate(account, ProductFeature.BomSync),
+            ProductAccessPolicy.Evaluate(account, ProductFeature.BomForCodex),
             "BoM enabled");
         var methodText = ResolveFeatureText(
-            ProductAccessPolicy.Evaluate(account, ProductFeature.BomPackUpdates),
+            ProductAccessPolicy.Evaluate(account, ProductFeature.BomMethodUpdates),
             "Method updates enabled");
         var workspaceText = ResolveFeatureText(
-            ProductAccessPolicy.Evaluate(account, ProductFeature.TeamWorkspace),
+            ProductAccessPolicy.Evaluate(account, ProductFeature.MultiDeviceWorkspace),
             config.MaxDevicesOrWorkspaces > 0
                 ? $"{config.MaxDevicesOrWorkspaces:N0} devices/workspaces"
                 : "Workspace enabled");
@@ -88,7 +88,7 @@ public sealed record AccountStatusSummaryViewModel(
         return decision.RequiredAction switch
         {
             ProductAccessRequiredAction.SignIn => "Sign in required",
-            ProductAccessRequiredAction.UpgradeRequired => "Unavailable",
+            ProductAccessRequiredAction.Upgrade => "Unavailable",
             _ => decision.Reason,
         };
     }

@@ -70,15 +70,15 @@ public static class ActionCenterViewModelMapper
         // decides access for those tools.
         if (IsExternalTool(item.ToolId))
         {
-            return ProductAccessPolicy.Evaluate(account, ProductFeature.ExternalToolHandoff);
+            return ProductAccessPolicy.Evaluate(account, ProductFeature.ExternalTools);
         }
 
         if (item.ToolId.StartsWith("A_EXPORT_", StringComparison.OrdinalIgnoreCase))
         {
-            return ProductAccessPolicy.Evaluate(account, ProductFeature.AdvancedDiagnostics);
+            return ProductAccessPolicy.Evaluate(account, ProductFeature.DiagnosticPackaging);
         }
 
-        return ProductAccessPolicy.Evaluate(account, ProductFeature.LocalRescue);
+        return ProductAccessPolicy.Evaluate(account, ProductFeature.LocalRecovery);
     }
 
     /// <summary>
@@ -112,7 +112,7 @@ public static class ActionCenterViewModelMapper
     private static string ResolvePrimaryCommandLabel(ToolActionPlanItem item)
     {
         if (string.Equals(item.ToolId, "A_BUILD_BIG_PROJECT_CONTEXT_PACK", StringComparison.OrdinalIgnoreCase)
-            && item.Decision == ToolActionDecision.Allowed)
+            && item.Decision == ToolActionDecision.Ready)
         {
             return "Build Pack";
         }
@@ -121,7 +121,7 @@ public static class ActionCenterViewModelMapper
         // repair exports, which fall through to the generic labels.
         if (item.ToolId.StartsWith("A_EXPORT_", StringComparison.OrdinalIgnoreCase)
             && item.ToolId.EndsWith("_DATA", StringComparison.OrdinalIgnoreCase)
-            && item.Decision == ToolActionDecision.Allowed)
+            && item.Decision == ToolActionDecision.Ready)
         {
             return "Export";
         }
@@ -130,7 +130,7 @@ public static class ActionCenterViewModelMapper
         // actually execute.
         return item.Decision switch
         {
-            ToolActionDecision.Allowed => item.DryRunRequired ? "Run Dry Run" : "Run",
+            ToolActionDecision.Ready => item.DryRunRequired ? "Run Dry Run" : "Run",
             ToolActionDecision.DryRunOnly => "Dry Run Only",
             _ => "Blocked"
         };

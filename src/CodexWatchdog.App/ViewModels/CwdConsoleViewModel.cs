@@ -114,9 +114,9 @@ public sealed class CwdConsoleViewModel : INotifyPropertyChanged
 
     public IReadOnlyList<CwdNavigationViewItem> Navigation { get; }
 
-    public CwdProblemPresentation Observation { get; }
+    public CwdProblemPresentation Observation { get; private set; }
 
-    public IReadOnlyList<CwdDiagnosticRowViewModel> DiagnosticRows { get; }
+    public IReadOnlyList<CwdDiagnosticRowViewModel> DiagnosticRows { get; private set; }
     public bool HasDiagnosticRows => DiagnosticRows.Count > 0;
     public bool HasNoDiagnosticRows => !HasDiagnosticRows;
 
@@ -132,18 +132,18 @@ public sealed class CwdConsoleViewModel : INotifyPropertyChanged
     /// </summary>
     public IBrush ObservationBrush => new SolidColorBrush(Observation.State switch
     {
-        ProblemAdjudicationState.Confirmed or ProblemAdjudicationState.Persistent => Color.Parse("#D92D20"),
-        ProblemAdjudicationState.Candidate or ProblemAdjudicationState.WaitingForPersistence => Color.Parse("#E68A00"),
-        ProblemAdjudicationState.Observed or ProblemAdjudicationState.Diagnosing or ProblemAdjudicationState.Rechecking => Color.Parse("#2779BD"),
-        ProblemAdjudicationState.NotFound or ProblemAdjudicationState.Resolved => Color.Parse("#21875A"),
+        ProblemAdjudicationState.Confirmed or ProblemAdjudicationState.Unresolved => Color.Parse("#D92D20"),
+        ProblemAdjudicationState.Suspected or ProblemAdjudicationState.Pending => Color.Parse("#E68A00"),
+        ProblemAdjudicationState.Observed or ProblemAdjudicationState.Diagnosing or ProblemAdjudicationState.Verifying => Color.Parse("#2779BD"),
+        ProblemAdjudicationState.NotDetected or ProblemAdjudicationState.Resolved => Color.Parse("#21875A"),
         _ => Color.Parse("#7B8794")
     });
 
-    public string TodayTokenText { get; }
-    public string TodayTokenDetailText { get; }
-    public int HistoryCount { get; }
+    public string TodayTokenText { get; private set; }
+    public string TodayTokenDetailText { get; private set; }
+    public int HistoryCount { get; private set; }
     public string HistoryCountText => _zh ? $"{HistoryCount:N0} 条本地记录" : $"{HistoryCount:N0} local records";
-    public DateTimeOffset? SnapshotCreatedAt { get; }
+    public DateTimeOffset? SnapshotCreatedAt { get; private set; }
     public string SnapshotAgeText => SnapshotCreatedAt is null
         ? Localize(Language, "No fresh snapshot", "没有新鲜快照")
         : Localize(Language, $"Observed {SnapshotCreatedAt:yyyy-MM-dd HH:mm:ss zzz}", $"观测于 {SnapshotCreatedAt:yyyy-MM-dd HH:mm:ss zzz}");
@@ -295,7 +295,7 @@ public sealed class CwdConsoleViewModel : INotifyPropertyChanged
         OnPropertyChanged(nameof(SetupStatusText));
     }
 
-    public Task SaveFirstRunPreferencesAsync(CancellationToken cancellationToken)
+    public Task SaveFirstRunPreferencesAsync(CancellationToken cancellationToken = default)
     {
         // This does nothing until ConfigureExperience has supplied a store.
         return _preferenceStore is null
@@ -305,7 +305,7 @@ public sealed class CwdConsoleViewModel : INotifyPropertyChanged
                 InitializeCwdComponents), cancellationToken);
     }
 
-    public async Task AssessSetupAsync(CancellationToken cancellationToken)
+    public async Task AssessSetupAsync(CancellationToken cancellationToken = default)
     {
         // Only one experience action runs at a time. A second call while one is in flight returns
         // without doing anything, rather than waiting or queuing.
@@ -324,7 +324,7 @@ public sealed class CwdConsoleViewModel : INotifyPropertyChanged
         }
     }
 
-    public async Task RunSelectedSetupAsync(bool userConfirmed, CancellationToken cancellationToken)
+    public async Task RunSelectedSetupAsync(bool userConfirmed, CancellationToken cancellationToken = default)
     {
         if (_setupCoordinator is null || !BeginExperienceAction())
         {
@@ -343,7 +343,7 @@ public sealed class CwdConsoleViewModel : INotifyPropertyChanged
         }
     }
 
-    public async Task RollbackSetupAsync(bool userConfirmed, CancellationToken cancellationToken)
+    public async Task RollbackSetupAsync(bool userConfirmed, CancellationToken cancellationToken = default)
     {
         if (_setupCoordinator is null || !BeginExperienceAction())
         {
@@ -360,7 +360,7 @@ public sealed class CwdConsoleViewModel : INotifyPropertyChanged
         }
     }
 
-    public async Task UninstallSetupAsync(bool userConfirmed, CancellationToken cancellationToken)
+    public async Task UninstallSetupAsync(bool userConfirmed, CancellationToken cancellationToken = default)
     {
         if (_setupCoordinator is null || !BeginExperienceAction())
         {
@@ -377,7 +377,7 @@ public sealed class CwdConsoleViewModel : INotifyPropertyChanged
         }
     }
 
-    public async Task StartCodexDiagnosticAsync(bool userConfirmed, CancellationToken cancellationToken)
+    public async Task StartCodexDiagnosticAsync(bool userConfirmed, CancellationToken cancellationToken = default)
     {
         if (_diagnosticService is null || _snapshot is null || !BeginExperienceAction())
         {
@@ -396,9 +396,9 @@ public sealed class CwdConsoleViewModel : INotifyPropertyChanged
                 cancellationToken);
             _networkAssessment = result.Network;
             _diagnosticSession = result.Handoff?.Session;
-            // The package path is appended only when the handoff reports Started. Otherwise
+            // The package path is appended only when the handoff was sent and awaits its receipt. Otherwise
             // Handoff may be null, and the null check short-circuits before Artifact is read.
-            string packagePath = result.Handoff?.State == CodexDiagnosticHandoffState.Started
+            string packagePath = result.Handoff?.State == CodexDiagnosticHandoffState.AwaitingReceipt
                 ? " · " + result.Handoff.Artifact.PackagePath
                 : "";
             // A blocking network result replaces the handoff text with the offline-recovery
@@ -416,7 +416,7 @@ public sealed class CwdConsoleViewModel : INotifyPropertyChanged
         }
     }
 
-    public async Task RunCndOfflineActionAsync(CndOfflineAction action, bool userConfirmed, CancellationToken cancellationToken)
+    public async Task RunCndOfflineActionAsync(CndOfflineAction action, bool userConfirmed, CancellationToken cancellationToken = default)
     {
         // Offline actions are allowed only while the last network assessment blocks the handoff.
         if (_cndToolkit is null || !IsNetworkRecoveryVisible || !BeginExperienceAction())
@@ -435,7 +435,7 @@ public sealed class CwdConsoleViewModel : INotifyPropertyChanged
         }
     }
 
-    public async Task CheckCodexDiagnosticReceiptAsync(CancellationToken cancellationToken)
+    public async Task CheckCodexDiagnosticReceiptAsync(CancellationToken cancellationToken = default)
     {
         if (_diagnosticService is null || _diagnosticSession is null || !BeginExperienceAction())
         {
@@ -445,9 +445,9 @@ public sealed class CwdConsoleViewModel : INotifyPropertyChanged
         {
             CodexDiagnosticCheckResult result = await _diagnosticService.CheckAsync(_diagnosticSession, cancellationToken);
             _diagnosticActionStatusText = result.Reason;
-            // The session is kept only while the receipt is still Waiting. Any final state clears
+            // The session is kept only while the receipt is still awaited. Any final state clears
             // it, which disables further receipt checks.
-            if (result.State != CodexDiagnosticHandoffState.Waiting)
+            if (result.State != CodexDiagnosticHandoffState.AwaitingReceipt)
             {
                 _diagnosticSession = null;
             }
@@ -458,6 +458,35 @@ public sealed class CwdConsoleViewModel : INotifyPropertyChanged
         {
             EndExperienceAction();
         }
+    }
+
+    /// <summary>
+    /// Rescans the agent home off the UI thread and shows the new scan in this model, in its own
+    /// language; the first-run choices and the configured services stay as they are.
+    /// </summary>
+    public async Task RefreshAsync(CancellationToken cancellationToken = default)
+    {
+        HealthConsoleScan scan = await Task.Run(() => HealthConsoleViewModelLoader.ScanAsync(cancellationToken), cancellationToken);
+        CwdConsoleViewModel fresh = CwdConsoleViewModelLoader.FromScan(scan, Language);
+        _snapshot = fresh._snapshot;
+        Observation = fresh.Observation;
+        DiagnosticRows = fresh.DiagnosticRows;
+        TodayTokenText = fresh.TodayTokenText;
+        TodayTokenDetailText = fresh.TodayTokenDetailText;
+        HistoryCount = fresh.HistoryCount;
+        SnapshotCreatedAt = fresh.SnapshotCreatedAt;
+        foreach (string name in new[]
+        {
+            nameof(Observation), nameof(DiagnosticRows), nameof(HasDiagnosticRows), nameof(HasNoDiagnosticRows),
+            nameof(ObservationStateText), nameof(ObservationDetailText), nameof(ObservationReasonText),
+            nameof(HasConfirmedProblem), nameof(IsBaselineLearning), nameof(ObservationBrush), nameof(ConfirmedIndicatorText),
+            nameof(TodayTokenText), nameof(TodayTokenDetailText), nameof(HistoryCount), nameof(HistoryCountText),
+            nameof(SnapshotCreatedAt), nameof(SnapshotAgeText)
+        })
+        {
+            OnPropertyChanged(name);
+        }
+        RefreshDiagnosticEligibility();
     }
 
     private void RefreshDiagnosticEligibility()
@@ -526,7 +555,7 @@ public sealed class CwdConsoleViewModel : INotifyPropertyChanged
     {
         CodexNetworkReadiness.Ready => "可用",
         CodexNetworkReadiness.Degraded => "受限",
-        CodexNetworkReadiness.Blocked => "Codex 通道不可用",
+        CodexNetworkReadiness.CodexRouteUnavailable => "Codex 通道不可用",
         _ => "未知"
     };
 
@@ -588,15 +617,15 @@ public sealed class CwdConsoleViewModel : INotifyPropertyChanged
         }
         return state switch
         {
-            ProblemAdjudicationState.NotFound => "未发现",
+            ProblemAdjudicationState.NotDetected => "未发现",
             ProblemAdjudicationState.Observed => "已观测",
-            ProblemAdjudicationState.WaitingForPersistence => "等待持续性证据",
-            ProblemAdjudicationState.Candidate => "疑似",
+            ProblemAdjudicationState.Pending => "等待持续性证据",
+            ProblemAdjudicationState.Suspected => "疑似",
             ProblemAdjudicationState.Confirmed => "已确认",
             ProblemAdjudicationState.Diagnosing => "诊断中",
-            ProblemAdjudicationState.Rechecking => "复检中",
+            ProblemAdjudicationState.Verifying => "复检中",
             ProblemAdjudicationState.Resolved => "已解决",
-            ProblemAdjudicationState.Persistent => "未解决",
+            ProblemAdjudicationState.Unresolved => "未解决",
             _ => "未知"
         };
     }
@@ -676,23 +705,23 @@ public sealed class CwdConsoleViewModel : INotifyPropertyChanged
     private static int StateRank(ProblemAdjudicationState state) => state switch
     {
         ProblemAdjudicationState.Confirmed => 100,
-        ProblemAdjudicationState.Persistent => 95,
-        ProblemAdjudicationState.Candidate => 90,
-        ProblemAdjudicationState.WaitingForPersistence => 80,
+        ProblemAdjudicationState.Unresolved => 95,
+        ProblemAdjudicationState.Suspected => 90,
+        ProblemAdjudicationState.Pending => 80,
         ProblemAdjudicationState.Diagnosing => 70,
-        ProblemAdjudicationState.Rechecking => 65,
+        ProblemAdjudicationState.Verifying => 65,
         ProblemAdjudicationState.Observed => 60,
         ProblemAdjudicationState.Resolved => 40,
-        ProblemAdjudicationState.NotFound => 30,
+        ProblemAdjudicationState.NotDetected => 30,
         _ => 0
     };
 
     private static (string Text, string Detail) ResolveTodayToken(TokenUsageTrend? trend, string language)
     {
         TokenPeriodEvidence? current = trend?.CurrentDay;
-        // A Disagreement between sources is reported as Unknown rather than showing either count.
+        // A Conflict between sources is reported as Unknown rather than showing either count.
         // A missing count is never shown as zero.
-        if (current is null || !current.Available || current.Usage is null || current.VerificationState == CrossSourceVerificationState.Disagreement)
+        if (current is null || !current.Available || current.Usage is null || current.VerificationState == CrossSourceVerificationState.Conflict)
         {
             return (Localize(language, "Unknown", "未知"), Localize(language, "Today's exact token evidence is unavailable; LCwd does not substitute zero.", "今日精确 token 证据不可用；LCwd 不会用 0 代替。"));
         }
@@ -723,9 +752,9 @@ public sealed class CwdConsoleViewModel : INotifyPropertyChanged
 
     private static string VerificationStateText(CrossSourceVerificationState state) => state switch
     {
-        CrossSourceVerificationState.CrossVerified => "已交叉验证",
+        CrossSourceVerificationState.Verified => "已交叉验证",
         CrossSourceVerificationState.Partial => "部分验证",
-        CrossSourceVerificationState.Disagreement => "证据冲突",
+        CrossSourceVerificationState.Conflict => "证据冲突",
         _ => "未知"
     };
 

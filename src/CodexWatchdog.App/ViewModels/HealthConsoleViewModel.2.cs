@@ -113,11 +113,11 @@ public sealed partial class HealthConsoleViewModel : INotifyPropertyChanged
             sessionCount: 156,
             sessionWithTokenCount: 154,
             totalUsage: new TokenUsage(
-                inputTokens: 184_200,
-                cachedInputTokens: 72_000,
-                outputTokens: 39_600,
-                reasoningOutputTokens: 14_800,
-                totalTokens: 238_600),
+                InputTokens: 184_200,
+                CachedInputTokens: 72_000,
+                OutputTokens: 39_600,
+                ReasoningOutputTokens: 14_800,
+                TotalTokens: 238_600),
             topSessionId: "2026-05-31T09-00-00-token",
             topSessionTokens: 18_420,
             tokenCoverageText: "Source: Codex rollout token_count",
@@ -126,11 +126,11 @@ public sealed partial class HealthConsoleViewModel : INotifyPropertyChanged
                 new TokenModelUsageViewModel(
                     "gpt-5-codex / openai",
                     new TokenUsage(
-                        inputTokens: 184_200,
-                        cachedInputTokens: 72_000,
-                        outputTokens: 39_600,
-                        reasoningOutputTokens: 14_800,
-                        totalTokens: 238_600))
+                        InputTokens: 184_200,
+                        CachedInputTokens: 72_000,
+                        OutputTokens: 39_600,
+                        ReasoningOutputTokens: 14_800,
+                        TotalTokens: 238_600))
             ]);
         var accountConfig = AccountConfig.CreateDefault() with
         {
@@ -202,7 +202,7 @@ public sealed partial class HealthConsoleViewModel : INotifyPropertyChanged
             configPath,
             null,
             null,
-            issueText: "正在采集",
+            widgetIssueText: "正在采集",
             languagePreference: languagePreference,
             accountConfig: accountConfig,
             voiceInputConfig: voiceInputConfig,
@@ -218,7 +218,7 @@ public sealed partial class HealthConsoleViewModel : INotifyPropertyChanged
             bomTargetId: BomRepairTargetPolicy.BuildTargetId(DateOnly.FromDateTime(DateTime.Now)),
             bomRepairChatEnabled: false,
             snapshotId: "load-failed",
-            scanTime: "failed",
+            lastScan: "failed",
             collectors: Array.Empty<CollectorRowViewModel>(),
             findings: Array.Empty<FindingRowViewModel>(),
             actions: ActionCenterViewModelMapper.CreateDefaultRows(null, null),
@@ -227,7 +227,7 @@ public sealed partial class HealthConsoleViewModel : INotifyPropertyChanged
             configPath: null,
             bomRepairSender: null,
             bomRepairDate: null,
-            issueText: "采集失败");
+            widgetIssueText: "采集失败");
     }
 
     public static HealthConsoleViewModel FromSnapshot(
@@ -289,7 +289,7 @@ public sealed partial class HealthConsoleViewModel : INotifyPropertyChanged
             configPath,
             bomRepairSender,
             bomRepairDate,
-            issueText: snapshot.HealthSummary?.Headline ?? "",
+            widgetIssueText: snapshot.HealthSummary?.Headline ?? "",
             tokenLedger: CreateTokenLedgerSummary(snapshot),
             tokenTrend: snapshot.TokenTrend,
             projectPressure: CreateProjectPressureSummary(snapshot),
@@ -298,9 +298,9 @@ public sealed partial class HealthConsoleViewModel : INotifyPropertyChanged
             wslHostBridge: CreateWslHostBridgeSummary(snapshot),
             dataConfidence: CreateDataConfidenceSummary(snapshot),
             probeRegistry: CreateProbeRegistrySummary(snapshot),
-            repairSuggestionPreference: CreateRepairSuggestionSummary(snapshot),
+            repairSuggestions: CreateRepairSuggestionSummary(snapshot),
             trendDelta: null,
-            codeGraphProbe: CodeGraphToolProbe.Probe(ResolveDefaultProjectPath()),
+            lowTokenCodeGraphStatus: CodeGraphToolProbe.Probe(ResolveDefaultProjectPath()),
             monitoringDataSummaries: monitoringDataSummaries,
             selectedMonitoringDataPeriod: selectedMonitoringDataPeriod.GetValueOrDefault(),
             updateStatus: updateStatus,
@@ -366,7 +366,7 @@ public sealed partial class HealthConsoleViewModel : INotifyPropertyChanged
             configPath,
             bomRepairSender,
             bomRepairDate,
-            issueText: entry.IssueText,
+            widgetIssueText: entry.IssueText,
             tokenLedger: CreateTokenLedgerSummary(entry),
             tokenTrend: tokenTrend,
             projectPressure: CreateProjectPressureSummary(entry),
@@ -375,9 +375,9 @@ public sealed partial class HealthConsoleViewModel : INotifyPropertyChanged
             wslHostBridge: CreateWslHostBridgeSummary(entry),
             dataConfidence: CreateDataConfidenceSummary(entry),
             probeRegistry: CreateProbeRegistrySummary(entry),
-            repairSuggestionPreference: CreateRepairSuggestionSummary(entry),
+            repairSuggestions: CreateRepairSuggestionSummary(entry),
             trendDelta: CreateTrendDeltaSummary(entry, previousEntry, historyWindow),
-            codeGraphProbe: CodeGraphToolProbe.Probe(ResolveDefaultProjectPath()),
+            lowTokenCodeGraphStatus: CodeGraphToolProbe.Probe(ResolveDefaultProjectPath()),
             monitoringDataSummaries: monitoringDataSummaries,
             selectedMonitoringDataPeriod: selectedMonitoringDataPeriod.GetValueOrDefault(),
             updateStatus: updateStatus,
@@ -425,11 +425,11 @@ public sealed partial class HealthConsoleViewModel : INotifyPropertyChanged
             sessionCount: entry.TokenSessionCount,
             sessionWithTokenCount: entry.TokenSessionsWithUsageCount,
             totalUsage: new TokenUsage(
-                inputTokens: entry.InputTokens,
-                cachedInputTokens: entry.CachedInputTokens,
-                outputTokens: entry.OutputTokens,
-                reasoningOutputTokens: entry.ReasoningOutputTokens,
-                totalTokens: entry.TotalTokens),
+                InputTokens: entry.InputTokens,
+                CachedInputTokens: entry.CachedInputTokens,
+                OutputTokens: entry.OutputTokens,
+                ReasoningOutputTokens: entry.ReasoningOutputTokens,
+                TotalTokens: entry.TotalTokens),
             topSessionId: entry.TopTokenSessionId,
             topSessionTokens: entry.TopTokenSessionTokens,
             tokenCoverageText: "Source: snapshot history",

@@ -32,7 +32,7 @@ public sealed partial class HealthConsoleViewModel : INotifyPropertyChanged
     /// detail, and returns OpenActions.
     /// </summary>
     public async Task<BuiltInOptimizeResult> RunBuiltInOptimizeAsync(
-        CancellationToken cancellationToken,
+        CancellationToken cancellationToken = default,
         bool ownerConfirmedStopActiveChats = false)
     {
         try
@@ -208,9 +208,9 @@ public sealed partial class HealthConsoleViewModel : INotifyPropertyChanged
         }
 
         return _optimizeSkillInstaller.InstallOrUpdate(new OptimizeSkillInstallRequest(
-            CodexHome: null,
-            SourcePackPath: null,
-            ProjectRoot: TryResolveDefaultProjectRoot()));
+            CodexHomePath: null,
+            SkillsRootPath: null,
+            ProjectRootPath: TryResolveDefaultProjectRoot()));
     }
 
     /// <summary>
@@ -350,7 +350,7 @@ public sealed partial class HealthConsoleViewModel : INotifyPropertyChanged
             case TreatmentLoopState.Resolved:
                 SetBuiltInOptimizeState(BuiltInOptimizeState.TreatmentResolved, detail);
                 return BuiltInOptimizeResult.None;
-            case TreatmentLoopState.AwaitingRepairResult:
+            case TreatmentLoopState.AwaitingResult:
                 SetBuiltInOptimizeState(BuiltInOptimizeState.TreatmentAwaitingResult, detail);
                 return BuiltInOptimizeResult.None;
             case TreatmentLoopState.StillPresent:
@@ -362,7 +362,7 @@ public sealed partial class HealthConsoleViewModel : INotifyPropertyChanged
             case TreatmentLoopState.NeedsOwnerConfirmation:
                 SetBuiltInOptimizeState(BuiltInOptimizeState.NeedsConfirmation, detail);
                 return BuiltInOptimizeResult.OpenActions;
-            case TreatmentLoopState.UnknownOutcome:
+            case TreatmentLoopState.Unknown:
                 SetBuiltInOptimizeState(BuiltInOptimizeState.TreatmentUnknown, detail);
                 return BuiltInOptimizeResult.OpenActions;
             default:
@@ -457,7 +457,7 @@ public sealed partial class HealthConsoleViewModel : INotifyPropertyChanged
             TreatmentLoopState.Resolved => zh
                 ? $"第 {result.Attempts} 轮新扫描确认问题已消失"
                 : $"fresh scan confirmed resolution in round {result.Attempts}",
-            TreatmentLoopState.AwaitingRepairResult => zh
+            TreatmentLoopState.AwaitingResult => zh
                 ? string.Equals(result.Reason, "stalled_conversation_recovered", StringComparison.Ordinal)
                     ? "已停止卡住的目标对话并发送继续，等待 LCwd box 结构化回信"
                     : "请求已投递，等待 LCwd box 结构化回信"
@@ -473,7 +473,7 @@ public sealed partial class HealthConsoleViewModel : INotifyPropertyChanged
             TreatmentLoopState.NeedsOwnerConfirmation => zh
                 ? "下一步超出 A1/A2 自动边界，要求 Owner 确认"
                 : "the next step exceeds the A1/A2 automatic boundary and requires Owner confirmation",
-            TreatmentLoopState.UnknownOutcome => zh
+            TreatmentLoopState.Unknown => zh
                 ? "结果或复检证据不足，状态保持 Unknown"
                 : "result or verification evidence is insufficient; state remains Unknown",
             _ => zh ? $"多轮处理失败：{result.Reason}" : $"bounded treatment failed: {result.Reason}"

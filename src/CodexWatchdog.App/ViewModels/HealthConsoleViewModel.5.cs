@@ -252,7 +252,7 @@ public sealed partial class HealthConsoleViewModel : INotifyPropertyChanged
     {
         return status switch
         {
-            CollectorStatus.Healthy => "Healthy",
+            CollectorStatus.Ok => "Healthy",
             _ => status.ToString()
         };
     }

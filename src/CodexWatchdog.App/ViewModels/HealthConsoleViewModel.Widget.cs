@@ -212,8 +212,10 @@ public sealed partial class HealthConsoleViewModel
     /// way.
     /// </summary>
     public MonitoringDataSummaryViewModel DailyMonitoringData =>
-        MonitoringDataSummaries.FirstOrDefault(summary => summary.Period == MonitoringDataPeriod.Daily) ?? SelectedMonitoringData;
+        MonitoringDataSummaries.FirstOrDefault(summary => summary.Period == MonitoringDataPeriod.Day) ?? SelectedMonitoringData;
     public TokenUsage WidgetDailyTokenUsage => TokenTrend.CurrentDayUsage;
+    /// <summary>True once a token trend backed by an observed token_count event is shown.</summary>
+    public bool HasExactTokenTrend => TokenTrend.LatestObservedAt is not null;
     /// <summary>
     /// Shows a placeholder until the exact trend is available, because the daily usage is not
     /// backed by a summary fallback the way the week and month are.
@@ -223,11 +225,11 @@ public sealed partial class HealthConsoleViewModel
         : "...";
     public string WidgetDailyTokenWindowText => DailyMonitoringData.WindowText;
     public MonitoringDataSummaryViewModel WeeklyMonitoringData =>
-        MonitoringDataSummaries.FirstOrDefault(summary => summary.Period == MonitoringDataPeriod.Weekly) ?? SelectedMonitoringData;
+        MonitoringDataSummaries.FirstOrDefault(summary => summary.Period == MonitoringDataPeriod.Week) ?? SelectedMonitoringData;
     public TokenUsage WidgetWeeklyTokenUsage => ResolveCurrentPeriodUsage(TokenTrend.CurrentWeekUsage, WeeklyMonitoringData);
     public string WidgetWeeklyTokenText => TokenLedgerSummaryViewModel.FormatCompact(WidgetWeeklyTokenUsage.TotalTokens);
     public MonitoringDataSummaryViewModel MonthlyMonitoringData =>
-        MonitoringDataSummaries.FirstOrDefault(summary => summary.Period == MonitoringDataPeriod.Monthly) ?? SelectedMonitoringData;
+        MonitoringDataSummaries.FirstOrDefault(summary => summary.Period == MonitoringDataPeriod.Month) ?? SelectedMonitoringData;
     public TokenUsage WidgetMonthlyTokenUsage => ResolveCurrentPeriodUsage(TokenTrend.CurrentMonthUsage, MonthlyMonitoringData);
     public string WidgetMonthlyTokenText => TokenLedgerSummaryViewModel.FormatCompact(WidgetMonthlyTokenUsage.TotalTokens);
     public string WidgetTokenTooltipText => BuildWidgetTokenTooltipText();
@@ -343,7 +345,7 @@ public sealed partial class HealthConsoleViewModel
     public string WidgetTokenMeterHint => ResolvedLanguage == "zh" ? "记录值 vs 实测值" : "Recorded vs sampled";
     public string WidgetDataPeriodText => SelectedMonitoringData.LabelText;
     public string WidgetMonitoringDataText =>
-        SelectedMonitoringData.Period == MonitoringDataPeriod.Daily
+        SelectedMonitoringData.Period == MonitoringDataPeriod.Day
             ? HasExactTokenTrend
                 ? ResolvedLanguage == "zh"
                     ? $"{TokenLedgerSummaryViewModel.FormatNumber(TokenTrend.CurrentDayEventCount)} 条 token 记录 · 今日 {TokenLedgerSummaryViewModel.FormatNumber(WidgetDailyTokenUsage.TotalTokens)} tokens"
@@ -474,15 +476,15 @@ public sealed partial class HealthConsoleViewModel
     }
 
     /// <summary>
-    /// Attention uses the same colour as the hot gauge colour, and Available the warn colour;
+    /// EnabledUnavailable uses the same colour as the hot gauge colour, and InstalledOff the warn colour;
     /// unknown states fall back to a neutral dot.
     /// </summary>
     private static IBrush ResolveToolDotBrush(ToolAvailabilityState state) =>
         state switch
         {
-            ToolAvailabilityState.Active => new SolidColorBrush(Color.Parse("#4F7D54")),
-            ToolAvailabilityState.Attention => new SolidColorBrush(Color.Parse("#B94738")),
-            ToolAvailabilityState.Available => new SolidColorBrush(Color.Parse("#C0832D")),
+            ToolAvailabilityState.Ready => new SolidColorBrush(Color.Parse("#4F7D54")),
+            ToolAvailabilityState.EnabledUnavailable => new SolidColorBrush(Color.Parse("#B94738")),
+            ToolAvailabilityState.InstalledOff => new SolidColorBrush(Color.Parse("#C0832D")),
             _ => new SolidColorBrush(Color.Parse("#B7A994"))
         };
 

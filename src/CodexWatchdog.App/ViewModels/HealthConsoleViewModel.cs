@@ -28,9 +28,9 @@ public sealed partial class HealthConsoleViewModel : INotifyPropertyChanged
     private string ResolveToolToggleText(ToolAvailabilityState state)
         => state switch
         {
-            ToolAvailabilityState.EnabledAvailable or ToolAvailabilityState.EnabledUnavailable =>
+            ToolAvailabilityState.Ready or ToolAvailabilityState.EnabledUnavailable =>
                 ResolvedLanguage == "zh" ? "停用" : "Disable",
-            ToolAvailabilityState.InstalledDisabled =>
+            ToolAvailabilityState.InstalledOff =>
                 ResolvedLanguage == "zh" ? "启用" : "Enable",
             _ => ResolvedLanguage == "zh" ? "安装" : "Install"
         };
@@ -40,9 +40,9 @@ public sealed partial class HealthConsoleViewModel : INotifyPropertyChanged
         var zh = ResolvedLanguage == "zh";
         return state switch
         {
-            ToolAvailabilityState.EnabledAvailable => zh ? "可用" : "Ready",
+            ToolAvailabilityState.Ready => zh ? "可用" : "Ready",
             ToolAvailabilityState.EnabledUnavailable => zh ? "已启用，不可用" : "Enabled, unavailable",
-            ToolAvailabilityState.InstalledDisabled => zh ? "已安装，未启用" : "Installed, off",
+            ToolAvailabilityState.InstalledOff => zh ? "已安装，未启用" : "Installed, off",
             _ => zh ? "未安装" : "Not installed"
         };
     }
@@ -58,7 +58,7 @@ public sealed partial class HealthConsoleViewModel : INotifyPropertyChanged
             return status;
         }
 
-        return ToolRuntimeStatus.From(ToolStoreCatalog.FindDefault(id));
+        return ToolRuntimeStatus.From(ToolStoreCatalog.FindDefault(id), null, null);
     }
 
     public async Task<UiToolCenterActionResult> RunToolCenterActionAsync(
@@ -99,13 +99,13 @@ public sealed partial class HealthConsoleViewModel : INotifyPropertyChanged
         var statuses = new Dictionary<string, ToolRuntimeStatus>(StringComparer.OrdinalIgnoreCase);
         foreach (var item in ToolStoreCatalog.DefaultItems)
         {
-            statuses[item.Id] = ToolRuntimeStatus.From(item);
+            statuses[item.Id] = ToolRuntimeStatus.From(item, null, null);
         }
 
         var bomRecord = CreateBomInstallRecord();
-        statuses["bom"] = ToolRuntimeStatus.From(ToolStoreCatalog.FindDefault("bom"), bomRecord);
+        statuses["bom"] = ToolRuntimeStatus.From(ToolStoreCatalog.FindDefault("bom"), bomRecord, null);
         var codeGraphRecord = CreateCodeGraphInstallRecord();
-        statuses["codegraph"] = ToolRuntimeStatus.From(ToolStoreCatalog.FindDefault("codegraph"), codeGraphRecord);
+        statuses["codegraph"] = ToolRuntimeStatus.From(ToolStoreCatalog.FindDefault("codegraph"), codeGraphRecord, null);
         return statuses;
     }
 
@@ -606,7 +606,7 @@ public sealed partial class HealthConsoleViewModel : INotifyPropertyChanged
     }
 
     private bool CanUseBomForCodex()
-        => ProductAccessPolicy.Evaluate(_accountConfig, ProductFeature.CodexRepairBomImport).Allowed;
+        => ProductAccessPolicy.Evaluate(_accountConfig, ProductFeature.BomForCodex).Allowed;
 
     /// <summary>
     /// Writes the backing fields directly so nothing is persisted and no setter side effects run.

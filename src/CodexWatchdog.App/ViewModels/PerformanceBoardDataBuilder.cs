@@ -18,7 +18,7 @@ public static class PerformanceBoardDataBuilder
     {
         var (windowStart, windowEndExclusive) = ResolveWindow(range, now, timeZone, customStart, customEndExclusive);
         var events = tokenEvents
-            .Where(entry => IsInWindow(entry.ObservedAt, windowStart, windowEndExclusive, timeZone))
+            .Where(entry => entry.ObservedAt is { } observedAt && IsInWindow(observedAt, windowStart, windowEndExclusive, timeZone))
             .Where(entry => MatchesSurface(entry.Surface, surfaceFilter))
             .OrderBy(entry => entry.ObservedAt)
             .ToArray();
@@ -88,7 +88,7 @@ public static class PerformanceBoardDataBuilder
             if (end > windowEndExclusive)
                 end = windowEndExclusive;
 
-            var bucket = events.Where(entry => IsInWindow(entry.ObservedAt, start, end, timeZone)).ToArray();
+            var bucket = events.Where(entry => entry.ObservedAt is { } observedAt && IsInWindow(observedAt, start, end, timeZone)).ToArray();
             points.Add(new PerformanceBoardTrendPoint(
                 FormatBucketLabel(range, start, index),
                 start,
@@ -153,7 +153,7 @@ public static class PerformanceBoardDataBuilder
             .Take(8)
             .Select(entry =>
             {
-                var localTime = TimeZoneInfo.ConvertTime(entry.ObservedAt, timeZone);
+                var localTime = TimeZoneInfo.ConvertTime(entry.ObservedAt.GetValueOrDefault(), timeZone);
                 var usage = entry.DeltaUsage;
                 return new PerformanceBoardEventRow(
                     localTime.ToString("HH:mm", CultureInfo.InvariantCulture),

@@ -231,7 +231,7 @@ public sealed class LocalPerformanceBoardDataProvider : IPerformanceBoardDataPro
         // a parent operation; it is null when none match.
         var restoreEntry = ActionHistoryStore.ReadLatest(
                 _profile.ActionHistoryPath,
-                maxEntries: 64)
+                count: 64)
             .FirstOrDefault(entry => entry.Reversible || !string.IsNullOrWhiteSpace(entry.ParentOperationId));
         return board with { LatestRestoreEntry = restoreEntry };
     }

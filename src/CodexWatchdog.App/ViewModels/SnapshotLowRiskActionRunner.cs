@@ -69,7 +69,7 @@ public sealed partial class SnapshotLowRiskActionRunner : IUiActionRunner
             return RunSessionProviderIndexRepairDryRun(item);
         }
 
-        if (item.SafetyLevel is not (ActionSafetyLevel.A1ReadOnly or ActionSafetyLevel.A2LowRisk) || !IsSupportedExport(toolId))
+        if (item.SafetyLevel is not (ActionSafetyLevel.A1 or ActionSafetyLevel.A2) || !IsSupportedExport(toolId))
         {
             return new UiActionRunResult(false, LowRiskExportsOnlyMessage, "", "", false, "", "", "", "", "", "", "");
         }
@@ -147,7 +147,7 @@ public sealed partial class SnapshotLowRiskActionRunner : IUiActionRunner
 
     private UiActionRunResult RunOrphanAppServerDryRun(ToolActionPlanItem item)
     {
-        if (item.SafetyLevel != ActionSafetyLevel.A4GuardedAction || !item.DryRunRequired)
+        if (item.SafetyLevel != ActionSafetyLevel.A4 || !item.DryRunRequired)
         {
             return new UiActionRunResult(false, LowRiskExportsOnlyMessage, "", "", false, "", "", "", "", "", "", "");
         }
@@ -167,7 +167,7 @@ public sealed partial class SnapshotLowRiskActionRunner : IUiActionRunner
 
     private UiActionRunResult RunSessionProviderIndexRepairDryRun(ToolActionPlanItem item)
     {
-        if (item.SafetyLevel != ActionSafetyLevel.A4GuardedAction || !item.DryRunRequired)
+        if (item.SafetyLevel != ActionSafetyLevel.A4 || !item.DryRunRequired)
         {
             return new UiActionRunResult(false, LowRiskExportsOnlyMessage, "", "", false, "", "", "", "", "", "", "");
         }
@@ -233,7 +233,7 @@ public sealed partial class SnapshotLowRiskActionRunner : IUiActionRunner
             nativeResult.Executed ? message : nativeResult.Message,
             outputPath,
             operationId,
-            nativeResult.State == ReversibleActionState.Restored,
+            nativeResult.State == ReversibleActionState.Succeeded,
             latestEntry?.RollbackStatus ?? ReversibleRollbackStatus.Unavailable,
             latestEntry?.BackupPath ?? "",
             latestEntry?.UndoStrategy ?? UndoStrategy.NoChange,
@@ -295,21 +295,27 @@ public sealed partial class SnapshotLowRiskActionRunner : IUiActionRunner
             : SnapshotHistoryStore.ReadAll(_snapshotHistoryPath);
     }
 
+    /// <summary>The export ids Run writes a file for; the forensic report is its last branch.</summary>
+    private static bool IsSupportedExport(string toolId)
+        => ResolveMonitoringDataPeriod(toolId) is not null
+            || new[] { "A_EXPORT_REPAIR_PACKAGE", "A_EXPORT_CONTINUATION_PACK", "A_BUILD_BIG_PROJECT_CONTEXT_PACK", "A_EXPORT_FORENSIC_REPORT" }
+                .Contains(toolId, StringComparer.OrdinalIgnoreCase);
+
     private static MonitoringDataPeriod? ResolveMonitoringDataPeriod(string toolId)
     {
         if (string.Equals(toolId, "A_EXPORT_DAILY_DATA", StringComparison.OrdinalIgnoreCase))
         {
-            return MonitoringDataPeriod.Daily;
+            return MonitoringDataPeriod.Day;
         }
 
         if (string.Equals(toolId, "A_EXPORT_WEEKLY_DATA", StringComparison.OrdinalIgnoreCase))
         {
-            return MonitoringDataPeriod.Weekly;
+            return MonitoringDataPeriod.Week;
         }
 
         if (string.Equals(toolId, "A_EXPORT_MONTHLY_DATA", StringComparison.OrdinalIgnoreCase))
         {
-            return MonitoringDataPeriod.Monthly;
+            return MonitoringDataPeriod.Month;
         }
 
         return null;
@@ -324,9 +330,9 @@ public sealed partial class SnapshotLowRiskActionRunner : IUiActionRunner
     {
         return period switch
         {
-            MonitoringDataPeriod.Daily => "Daily",
-            MonitoringDataPeriod.Weekly => "Weekly",
-            MonitoringDataPeriod.Monthly => "Monthly",
+            MonitoringDataPeriod.Day => "Daily",
+            MonitoringDataPeriod.Week => "Weekly",
+            MonitoringDataPeriod.Month => "Monthly",
             _ => "Monitoring"
         };
     }

@@ -84,7 +84,7 @@ public sealed class UiToolCenterService( string configPath, string toolsRootDire
         {
             case ToolAvailabilityState.NotInstalled:
                 return await InstallAsync( toolId, currentStatus, cancellationToken ).ConfigureAwait( false );
-            case ToolAvailabilityState.Disabled:
+            case ToolAvailabilityState.InstalledOff:
                 return ToggleInstalledTool( toolId, enable: true, currentStatus );
             default:
                 return ToggleInstalledTool( toolId, enable: false, currentStatus );

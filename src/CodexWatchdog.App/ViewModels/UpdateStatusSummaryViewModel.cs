@@ -37,13 +37,13 @@ public sealed record UpdateStatusSummaryViewModel(
     public string StatusText => (Enabled, Decision) switch
     {
         (false, _) => "Disabled",
-        (_, nameof(UpdateCheckDecision.UpdateAvailable)) => "Update available",
-        (_, nameof(UpdateCheckDecision.NoUpdate)) => "Up to date",
-        (_, nameof(UpdateCheckDecision.LocalCandidateNewer)) => "Local candidate",
-        (_, nameof(UpdateCheckDecision.Ignored)) => "Ignored",
-        (_, nameof(UpdateCheckDecision.UnsupportedPlatform)) => "No package",
-        (_, nameof(UpdateCheckDecision.InvalidManifest)) => "Manifest error",
-        (_, nameof(UpdateCheckDecision.NoFeedConfigured)) => "No feed",
+        (_, nameof(UpdateDecision.UpdateAvailable)) => "Update available",
+        (_, nameof(UpdateDecision.NoUpdate)) => "Up to date",
+        (_, nameof(UpdateDecision.LocalCandidateNewer)) => "Local candidate",
+        (_, nameof(UpdateDecision.Ignored)) => "Ignored",
+        (_, nameof(UpdateDecision.UnsupportedPlatform)) => "No package",
+        (_, nameof(UpdateDecision.InvalidManifest)) => "Manifest error",
+        (_, nameof(UpdateDecision.NoFeedConfigured)) => "No feed",
         _ => Decision,
     };
 

@@ -316,7 +316,7 @@ public sealed class UpgradeCenterViewModel : INotifyPropertyChanged
             ApplyDisplayState(
                 new UpdateCheckResult
                 {
-                    Decision = UpdateDecision.FeedUnavailable,
+                    Decision = UpdateDecision.NoFeedConfigured,
                     CurrentVersion = ProductInfo.Version,
                     Reason = "No update feed is configured.",
                 },
@@ -347,7 +347,7 @@ public sealed class UpgradeCenterViewModel : INotifyPropertyChanged
                 Ui.Language == "zh" ? "最近：开始检查更新。" : "Recent: update check started.");
             var explicitConfig = _updateConfig with { Enabled = true, FeedUrl = feed };
             var result = await _updateService
-                .CheckAsync(explicitConfig, ProductInfo.Version, _platform, includePrerelease: true, operation.Token)
+                .CheckAsync(explicitConfig, ProductInfo.Version, _platform, explicitFeed: true, operation.Token)
                 .ConfigureAwait(true);
             _feedSource = feed;
             _updateConfig = explicitConfig;
@@ -623,7 +623,7 @@ public sealed class UpgradeCenterViewModel : INotifyPropertyChanged
         [
             new UpgradeCenterRowViewModel(
                 ui.Language == "zh" ? "Manifest 已加载" : "Manifest loaded",
-                hasAsset || result.Decision != UpdateDecision.ManifestInvalid ? "OK" : "WARN",
+                hasAsset || result.Decision != UpdateDecision.InvalidManifest ? "OK" : "WARN",
                 hasAsset ? ui.Language == "zh" ? "就绪": "Ready" : result.Decision.ToString()),
             new UpgradeCenterRowViewModel(
                 ui.Language == "zh" ? "SHA-256 已校验" : "SHA-256 verified",
@@ -832,7 +832,7 @@ public sealed class UpgradeCenterViewModel : INotifyPropertyChanged
         {
             UpdateDecision.UpdateAvailable => zh ? "发现可安装候选版本。" : "Installable candidate found.",
             UpdateDecision.LocalCandidateNewer => zh ? "本机候选版高于公开更新源。" : "Local candidate is newer than the public feed.",
-            UpdateDecision.UpToDate => zh ? "没有发现新的候选版本。" : "No newer candidate found.",
+            UpdateDecision.NoUpdate => zh ? "没有发现新的候选版本。" : "No newer candidate found.",
             _ => string.IsNullOrWhiteSpace(result.Reason) ? zh ? "检查完成。" : "Check complete." : result.Reason,
         };
     }
@@ -843,12 +843,12 @@ public sealed class UpgradeCenterViewModel : INotifyPropertyChanged
         return result.Decision switch
         {
             UpdateDecision.UpdateAvailable => zh ? "有可用更新" : "Update available",
-            UpdateDecision.UpToDate => zh ? "已是最新" : "Up to date",
+            UpdateDecision.NoUpdate => zh ? "已是最新" : "Up to date",
             UpdateDecision.LocalCandidateNewer => zh ? "本机候选版" : "Local candidate",
             UpdateDecision.Ignored => zh ? "已忽略" : "Ignored",
-            UpdateDecision.FeedUnavailable => zh ? "未配置 Feed" : "No feed",
-            UpdateDecision.PlatformPackageMissing => zh ? "无平台包" : "No package",
-            UpdateDecision.ManifestInvalid => zh ? "Manifest 错误" : "Manifest error",
+            UpdateDecision.NoFeedConfigured => zh ? "未配置 Feed" : "No feed",
+            UpdateDecision.UnsupportedPlatform => zh ? "无平台包" : "No package",
+            UpdateDecision.InvalidManifest => zh ? "Manifest 错误" : "Manifest error",
             UpdateDecision.Disabled => zh ? "已关闭" : "Disabled",
             _ => result.Decision.ToString(),
         };

@@ -1,5 +1,6 @@
 /*
- * Lists the backend console's six panels, each pinned to a fixed integer from zero to five.
+ * Lists the backend console's panels, each pinned to a fixed integer: the six the legacy window
+ * shows, then Token and Overview, which the widget routes to the console's pages.
  */
 namespace CodexWatchdog.App.Views;
 
@@ -10,5 +11,7 @@ public enum BackendConsolePanel
     Actions = 2,
     Bom = 3,
     Settings = 4,
-    Account = 5
+    Account = 5,
+    Token = 6,
+    Overview = 7
 }

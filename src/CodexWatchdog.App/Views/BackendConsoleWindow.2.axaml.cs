@@ -43,7 +43,7 @@ public partial class BackendConsoleWindow : Window
                 && await ConfirmStopActiveChatsAsync(viewModel))
             {
                 initialResult = await viewModel.RunBuiltInOptimizeAsync(
-                    ignoreWarmupDelayOnce: true);
+                    ownerConfirmedStopActiveChats: true);
             }
         }
         finally

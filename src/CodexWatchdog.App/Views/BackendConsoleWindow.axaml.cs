@@ -252,7 +252,7 @@ public partial class BackendConsoleWindow : Window
         return nextStep switch
         {
             BuiltInOptimizeNextStep.OpenActions => BackendConsolePanel.Console,
-            BuiltInOptimizeNextStep.ContinueObservation => BackendConsolePanel.Console,
+            BuiltInOptimizeNextStep.OpenAccount => BackendConsolePanel.Console,
             _ => null
         };
     }

@@ -149,8 +149,8 @@ public partial class MainWindow : Window
     {
         var configPath = CodexWatchdogPlatformResolver.Resolve().ConfigPath;
         return new LcptHostViewModel(new LcptHostTransport(),
-            isEnabled: () => ConfigStore.LoadOrCreate(configPath).Lcpt.Enabled,
-            setEnabled: enabled =>
+            readEnabled: () => ConfigStore.LoadOrCreate(configPath).Lcpt.Enabled,
+            saveEnabled: enabled =>
             {
                 // The config is reloaded just before saving, and the record copy keeps all other
                 // sections; only Lcpt is replaced, by a new LcptConfig built from Enabled alone.
@@ -527,7 +527,7 @@ public partial class MainWindow : Window
             // decides whether a console panel opens.
             if (result.NextStep == BuiltInOptimizeNextStep.ConfirmStopActiveChats && await ConfirmStopActiveChatsAsync(model))
             {
-                result = await model.RunBuiltInOptimizeAsync(confirmedStopActiveChats: true);
+                result = await model.RunBuiltInOptimizeAsync(ownerConfirmedStopActiveChats: true);
             }
 
             // Only the OpenAccount and OpenActions steps map to a panel; any other step opens
@@ -1120,12 +1120,12 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// The listener runs only while a model is attached and voice input is enabled; it takes its
-    /// hotkey from VoiceInputConfig.
+    /// The listener runs only on Windows, while a model is attached and voice input is enabled; it
+    /// takes its hotkey from VoiceInputConfig. Elsewhere the global hook is unsupported.
     /// </summary>
     private void ConfigureVoiceInputHotkey()
     {
-        if (_voiceInputModel is null || !_voiceInputModel.VoiceInputEnabled)
+        if (_voiceInputModel is null || !_voiceInputModel.VoiceInputEnabled || !OperatingSystem.IsWindows())
         {
             _voiceInputHotkeyListener.Stop();
             return;
@@ -1265,11 +1265,11 @@ public partial class MainWindow : Window
         _liveTokenMeter ??= new LiveTokenMeter(DefaultCodexSessionsPath());
         if (!_liveTokenMeterStarted)
         {
-            _liveTokenMeter.StartAsync().GetAwaiter().GetResult();
+            _liveTokenMeter.StartAsync(CancellationToken.None).GetAwaiter().GetResult();
             _liveTokenMeterStarted = true;
         }
 
-        return _liveTokenMeter.PollAsync().GetAwaiter().GetResult();
+        return _liveTokenMeter.PollAsync(CancellationToken.None).GetAwaiter().GetResult();
     }
 
     /// <summary>
