@@ -24,6 +24,7 @@ public static class CwdConsoleViewModelLoader
         var scan = HealthConsoleViewModelLoader.LatestScan(ScanReuseWindow)
             ?? await HealthConsoleViewModelLoader.ScanAsync(cancellationToken);
         var model = FromScan(scan);
+        await CwdExperienceServices.ConfigureAsync(model, scan.Profile, scan.Config, scan.ProcessSource, cancellationToken: cancellationToken);
         return model;
     }
 
