@@ -3,6 +3,7 @@
  * and the loaded model built from a health scan (reusing the widget's scan when it is only
  * moments old), the local history count, and the console's services.
  */
+using CodexWatchdog.App.Reporting;
 using CodexWatchdog.Core;
 using CodexWatchdog.Platform;
 using CodexWatchdog.Storage;
@@ -15,14 +16,28 @@ public static class CwdConsoleViewModelLoader
 
     public static CwdConsoleViewModel LoadInitial()
     {
-        var profile = CodexWatchdogPlatformResolver.Resolve();
-        return CwdConsoleViewModel.CreateLoading(ResolveLanguage(ConfigStore.LoadOrCreate(profile.ConfigPath)));
+        var config = HealthConsoleViewModelLoader.TryLoadConfig(CodexWatchdogPlatformResolver.Resolve().ConfigPath);
+        return CwdConsoleViewModel.CreateLoading(config is null ? null : ResolveLanguage(config));
     }
 
+    /// <summary>
+    /// A scan that fails gives the load-failed model (the failure is logged); only cancellation
+    /// reaches the caller.
+    /// </summary>
     public static async Task<CwdConsoleViewModel> LoadDefaultAsync(CancellationToken cancellationToken = default)
     {
-        var scan = HealthConsoleViewModelLoader.LatestScan(ScanReuseWindow)
-            ?? await HealthConsoleViewModelLoader.ScanAsync(cancellationToken);
+        HealthConsoleScan scan;
+        try
+        {
+            scan = HealthConsoleViewModelLoader.LatestScan(ScanReuseWindow)
+                ?? await Task.Run(() => HealthConsoleViewModelLoader.ScanAsync(cancellationToken), cancellationToken);
+        }
+        catch (Exception exception) when (exception is not OperationCanceledException)
+        {
+            CwdDiagnostics.Warning(nameof(CwdConsoleViewModelLoader), "Health collection for the console failed.", exception);
+            return CwdConsoleViewModel.CreateLoadFailed("health_collection_failed", null);
+        }
+
         var model = FromScan(scan);
         await CwdExperienceServices.ConfigureAsync(model, scan.Profile, scan.Config, scan.ProcessSource, cancellationToken: cancellationToken);
         return model;

@@ -29,18 +29,35 @@ public static class HealthConsoleViewModelLoader
 
     /// <summary>
     /// The widget's first state, before any scan: the loading state in the configured language,
-    /// with the account, voice settings and tool center of the config.
+    /// with the account, voice settings and tool center of the config. A config that can't be read
+    /// gives the plain loading state; the scan that follows then lands in the load-failed state.
     /// </summary>
     public static HealthConsoleViewModel LoadInitialShellState(CodexWatchdogPlatformProfile? profile)
     {
         profile ??= CodexWatchdogPlatformResolver.Resolve();
-        var config = ConfigStore.LoadOrCreate(profile.ConfigPath);
+        if (TryLoadConfig(profile.ConfigPath) is not { } config)
+        {
+            return HealthConsoleViewModel.CreateLoadingState();
+        }
+
         return HealthConsoleViewModel.CreateLoadingState(
             config.Language,
             config.Account,
             profile.ConfigPath,
             config.VoiceInput,
             UiToolCenterService.CreateDefault(profile.ConfigPath));
+    }
+
+    public static WatchdogConfig? TryLoadConfig(string configPath)
+    {
+        try
+        {
+            return ConfigStore.LoadOrCreate(configPath);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
+        {
+            return null;
+        }
     }
 
     public static HealthConsoleViewModel LoadDefault()
@@ -73,12 +90,19 @@ public static class HealthConsoleViewModelLoader
         return scan;
     }
 
-    /// <summary>The latest scan when it is younger than maxAge, else null.</summary>
+    /// <summary>
+    /// The latest scan when it is younger than maxAge and was taken of the agent home and config
+    /// the platform resolves to now, else null.
+    /// </summary>
     public static HealthConsoleScan? LatestScan(TimeSpan maxAge)
     {
+        var profile = CodexWatchdogPlatformResolver.Resolve();
         lock (LatestScanGate)
         {
-            return _latestScan is { } scan && DateTimeOffset.Now - scan.ScannedAt <= maxAge ? scan : null;
+            return _latestScan is { } scan
+                && DateTimeOffset.Now - scan.ScannedAt <= maxAge
+                && scan.Profile.CodexHomePath == profile.CodexHomePath
+                && scan.Profile.ConfigPath == profile.ConfigPath ? scan : null;
         }
     }
 
@@ -130,6 +154,7 @@ public static class HealthConsoleViewModelLoader
             actionHistoryEntries: ActionHistoryStore.ReadLatest(profile.ActionHistoryPath, 50),
             toolCenterService: UiToolCenterService.CreateDefault(profile.ConfigPath),
             codexQuietPrecheck: new ProcessCodexQuietPrecheck(processSource),
-            repairMethodPack: repairMethodPack);
+            repairMethodPack: repairMethodPack,
+            boundedTreatmentLoopOrchestrator: CwdExperienceServices.CreateTreatmentLoop(profile, processSource));
     }
 }

@@ -258,6 +258,8 @@ public partial class CwdConsoleWindow : Window
             if (DataContext is CwdConsoleViewModel viewModel)
             {
                 await viewModel.RefreshAsync(CancellationToken.None);
+                // The widget's status dot follows the rescan.
+                ModelChanged?.Invoke(this, viewModel);
             }
         }
         catch (Exception ex)
