@@ -33,7 +33,7 @@ public sealed class FileCwdBootstrapStateStore(string path) : ICwdBootstrapState
     {
         ArgumentNullException.ThrowIfNull(journal);
         Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
-        var temporary = _path + ".tmp";
+        var temporary = _path + "." + Guid.NewGuid().ToString("N") + ".tmp";
         await File.WriteAllTextAsync(temporary, JsonSerializer.Serialize(journal, WatchdogJson.Options), cancellationToken);
         File.Move(temporary, _path, overwrite: true);
     }

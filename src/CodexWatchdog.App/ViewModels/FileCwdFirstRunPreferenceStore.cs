@@ -35,8 +35,9 @@ public sealed class FileCwdFirstRunPreferenceStore(string path) : ICwdFirstRunPr
     {
         ArgumentNullException.ThrowIfNull(preferences);
         Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
-        // Written to a temporary file first, so a crash never leaves half a file behind.
-        var temporary = _path + ".tmp";
+        // Written to its own temporary file first, so a crash never leaves half a file behind and
+        // two saves at once never share one.
+        var temporary = _path + "." + Guid.NewGuid().ToString("N") + ".tmp";
         await File.WriteAllTextAsync(temporary, JsonSerializer.Serialize(preferences, WatchdogJson.Options), cancellationToken);
         File.Move(temporary, _path, overwrite: true);
     }

@@ -5,7 +5,7 @@ namespace CodexWatchdog.App.ViewModels;
 
 /// <summary>
 /// Checks the Codex route the assessment policy names: each endpoint host over the system proxy
-/// and directly, one HTTP HEAD each with the program's 5-second bound, then lets
+/// and directly, one HTTP GET each (headers only) with the program's 5-second bound, then lets
 /// CodexNetworkAssessmentPolicy judge the four observations. An endpoint override (a setting,
 /// e.g. a stand-in on this machine) sends every check there instead of to the public host.
 /// </summary>
@@ -41,7 +41,7 @@ public sealed class HttpCodexNetworkHealthProbe(Uri? endpointOverride = null, Ti
             ConnectTimeout = Timeout
         };
         using var client = new HttpClient(handler) { Timeout = Timeout };
-        using var request = new HttpRequestMessage(HttpMethod.Head, endpointOverride ?? new Uri($"https://{host}/"));
+        using var request = new HttpRequestMessage(HttpMethod.Get, endpointOverride ?? new Uri($"https://{host}/"));
         CodexNetworkProbeOutcome outcome;
         int? status = null;
         try
