@@ -142,6 +142,8 @@ public sealed class AppShellTests : IDisposable
         var board = PerformanceBoardViewModel.CreateDefault("en");
         // The first load reads the token cache and refreshes it in the background.
         await Until(async () => { await board.RefreshAsync(CancellationToken.None); return board.Board.TokenEventCount > 0 ? board : null; });
+        // Opened again, the board reads the filled cache straight away.
+        Assert.Equal(45_000, PerformanceBoardViewModel.CreateDefault("en").Board.TokenUsage.TotalTokens);
 
         foreach (var range in new[] { PerformanceBoardRange.Today, PerformanceBoardRange.NaturalMonth, PerformanceBoardRange.Last30Days })
         {

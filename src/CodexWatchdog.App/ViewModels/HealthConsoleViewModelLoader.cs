@@ -61,7 +61,7 @@ public static class HealthConsoleViewModelLoader
     }
 
     public static HealthConsoleViewModel LoadDefault()
-        => Build(ScanAsync().GetAwaiter().GetResult());
+        => Build(Task.Run(() => ScanAsync()).GetAwaiter().GetResult());
 
     /// <summary>
     /// Runs the scan and appends it to the snapshot history, so the history page and the trend

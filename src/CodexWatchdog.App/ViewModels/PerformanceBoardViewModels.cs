@@ -98,9 +98,13 @@ public sealed class LocalPerformanceBoardDataProvider : IPerformanceBoardDataPro
 
     public PerformanceBoardData LoadCached(PerformanceBoardRange range, PerformanceBoardSurfaceFilter surfaceFilter)
     {
-        // This blocks the caller until the cached read finishes. With an injected collector there
-        // is no cached collector, so the board is built from empty sessions and token events.
-        var evidence = _cachedCollector?.CollectCachedAsync(CancellationToken.None).GetAwaiter().GetResult();
+        // This blocks the caller until the cached read finishes; the read runs on the thread pool,
+        // so a caller on the UI thread does not wait on a continuation queued behind itself. With
+        // an injected collector there is no cached collector, so the board is built from empty
+        // sessions and token events.
+        var evidence = _cachedCollector is null
+            ? null
+            : Task.Run(() => _cachedCollector.CollectCachedAsync(CancellationToken.None)).GetAwaiter().GetResult();
         // Only the newest 720 snapshots are read; they are re-sorted by CreatedAt so the builder
         // receives them oldest first.
         var history = SnapshotHistoryStore.ReadLatest(_profile.SnapshotHistoryPath, maxEntries: 720)

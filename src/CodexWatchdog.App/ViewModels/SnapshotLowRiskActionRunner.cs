@@ -157,7 +157,7 @@ public sealed partial class SnapshotLowRiskActionRunner : IUiActionRunner
             return new UiActionRunResult(false, "Dry-run process source is not configured.", "", "", false, "", "", "", "", "", "", "");
         }
 
-        var plan = OrphanAppServerDryRunPlanner.PlanAsync(_processSource, CancellationToken.None).GetAwaiter().GetResult();
+        var plan = Task.Run(() => OrphanAppServerDryRunPlanner.PlanAsync(_processSource, CancellationToken.None)).GetAwaiter().GetResult();
         var candidateNoun = plan.CandidateCount == 1 ? "candidate" : "candidates";
         var message = $"Dry run found {plan.CandidateCount} orphan app-server {candidateNoun}. User confirmation is required before any kill action.";
         var result = BuildDryRunResult(item, "") with { Message = message };
