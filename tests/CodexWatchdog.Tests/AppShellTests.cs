@@ -159,7 +159,7 @@ public sealed class AppShellTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task UpgradeCenterChecksThePreparesItAndTellsNoUpdateFromAnUnreachableFeed()
+    public async Task UpgradeCenterFindsTheNewerVersionPreparesItAndTellsNoUpdateFromAnUnreachableFeed()
     {
         var package = Encoding.UTF8.GetBytes("lcwd 9.1.0 package");
         _served["files/lcwd-9.1.0-linux.zip"] = package;
