@@ -291,6 +291,7 @@ public enum FeedbackReportKind
     Crash,
     Suggestion,
     CodexIssue,
+    AppException,
 }
 /// <summary>
 /// Transitional states such as Installing and RollingBack are distinct from their end states, so an
@@ -345,6 +346,8 @@ public enum CwdFirstRunSetupState
     RolledBack,
     Uninstalled,
     Failed,
+    /// <summary>The host cannot run the official desktop app, so setup does not apply.</summary>
+    Unsupported,
 }
 
 /// <summary>

@@ -29,7 +29,7 @@ public sealed partial class HealthConsoleViewModel
         _voiceInputConfig.PolishModel,
         VoiceInputRuntimeStatusText);
 
-    public async Task SaveVoiceInputApiKeyAsync(IVoiceInputSecretStore secretStore, CancellationToken cancellationToken)
+    public async Task SaveVoiceInputApiKeyAsync(IVoiceInputSecretStore secretStore, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(secretStore);
         var apiKey = VoiceInputApiKeyInput.Trim();
@@ -51,7 +51,7 @@ public sealed partial class HealthConsoleViewModel
         OnPropertyChanged(nameof(VoiceInputSaveStatusText));
     }
 
-    public async Task SaveVoiceInputPolishApiKeyAsync(IVoiceInputSecretStore secretStore, CancellationToken cancellationToken)
+    public async Task SaveVoiceInputPolishApiKeyAsync(IVoiceInputSecretStore secretStore, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(secretStore);
         var apiKey = VoiceInputPolishApiKeyInput.Trim();
@@ -83,7 +83,7 @@ public sealed partial class HealthConsoleViewModel
     {
         // The draft is checked before anything is changed. A rejected hotkey leaves the config,
         // the drafts and the persisted setting exactly as they were.
-        if (!IsAllowedVoiceInputHotkey(VoiceInputHotkey.Parse(_voiceInputHotkeyDraft)))
+        if (!IsAllowedVoiceInputHotkey(CodexWatchdog.App.VoiceInput.VoiceInputHotkey.Parse(_voiceInputHotkeyDraft)))
         {
             _voiceInputSaveStatus = Ui.VoiceInputHotkeyInvalid;
             OnPropertyChanged(nameof(VoiceInputSaveStatusText));
@@ -113,7 +113,7 @@ public sealed partial class HealthConsoleViewModel
         SetVoiceInputDrafts(_voiceInputConfig);
         _voiceInputSaveStatus = Ui.VoiceInputSettingsApplied;
         PersistVoiceInputSetting(_voiceInputConfig);
-        NotifyVoiceInputSettingsChanged(catalogStateChanged: true);
+        NotifyVoiceInputSettingsChanged(includeDraft: true);
         return true;
     }
 
@@ -144,7 +144,7 @@ public sealed partial class HealthConsoleViewModel
         SetVoiceInputDrafts(_voiceInputConfig);
         _voiceInputSaveStatus = Ui.VoiceInputDefaultsRestored;
         PersistVoiceInputSetting(_voiceInputConfig);
-        NotifyVoiceInputSettingsChanged(catalogStateChanged: true);
+        NotifyVoiceInputSettingsChanged(includeDraft: true);
     }
 
     public int ClearVoiceInputRecordings(string directory)
@@ -212,8 +212,10 @@ public sealed partial class HealthConsoleViewModel
     /// way.
     /// </summary>
     public MonitoringDataSummaryViewModel DailyMonitoringData =>
-        MonitoringDataSummaries.FirstOrDefault(summary => summary.Period == MonitoringDataPeriod.Daily) ?? SelectedMonitoringData;
+        MonitoringDataSummaries.FirstOrDefault(summary => summary.Period == MonitoringDataPeriod.Day) ?? SelectedMonitoringData;
     public TokenUsage WidgetDailyTokenUsage => TokenTrend.CurrentDayUsage;
+    /// <summary>True once a token trend backed by an observed token_count event is shown.</summary>
+    public bool HasExactTokenTrend => TokenTrend.LatestObservedAt is not null;
     /// <summary>
     /// Shows a placeholder until the exact trend is available, because the daily usage is not
     /// backed by a summary fallback the way the week and month are.
@@ -223,11 +225,11 @@ public sealed partial class HealthConsoleViewModel
         : "...";
     public string WidgetDailyTokenWindowText => DailyMonitoringData.WindowText;
     public MonitoringDataSummaryViewModel WeeklyMonitoringData =>
-        MonitoringDataSummaries.FirstOrDefault(summary => summary.Period == MonitoringDataPeriod.Weekly) ?? SelectedMonitoringData;
+        MonitoringDataSummaries.FirstOrDefault(summary => summary.Period == MonitoringDataPeriod.Week) ?? SelectedMonitoringData;
     public TokenUsage WidgetWeeklyTokenUsage => ResolveCurrentPeriodUsage(TokenTrend.CurrentWeekUsage, WeeklyMonitoringData);
     public string WidgetWeeklyTokenText => TokenLedgerSummaryViewModel.FormatCompact(WidgetWeeklyTokenUsage.TotalTokens);
     public MonitoringDataSummaryViewModel MonthlyMonitoringData =>
-        MonitoringDataSummaries.FirstOrDefault(summary => summary.Period == MonitoringDataPeriod.Monthly) ?? SelectedMonitoringData;
+        MonitoringDataSummaries.FirstOrDefault(summary => summary.Period == MonitoringDataPeriod.Month) ?? SelectedMonitoringData;
     public TokenUsage WidgetMonthlyTokenUsage => ResolveCurrentPeriodUsage(TokenTrend.CurrentMonthUsage, MonthlyMonitoringData);
     public string WidgetMonthlyTokenText => TokenLedgerSummaryViewModel.FormatCompact(WidgetMonthlyTokenUsage.TotalTokens);
     public string WidgetTokenTooltipText => BuildWidgetTokenTooltipText();
@@ -343,7 +345,7 @@ public sealed partial class HealthConsoleViewModel
     public string WidgetTokenMeterHint => ResolvedLanguage == "zh" ? "记录值 vs 实测值" : "Recorded vs sampled";
     public string WidgetDataPeriodText => SelectedMonitoringData.LabelText;
     public string WidgetMonitoringDataText =>
-        SelectedMonitoringData.Period == MonitoringDataPeriod.Daily
+        SelectedMonitoringData.Period == MonitoringDataPeriod.Day
             ? HasExactTokenTrend
                 ? ResolvedLanguage == "zh"
                     ? $"{TokenLedgerSummaryViewModel.FormatNumber(TokenTrend.CurrentDayEventCount)} 条 token 记录 · 今日 {TokenLedgerSummaryViewModel.FormatNumber(WidgetDailyTokenUsage.TotalTokens)} tokens"
@@ -474,15 +476,15 @@ public sealed partial class HealthConsoleViewModel
     }
 
     /// <summary>
-    /// Attention uses the same colour as the hot gauge colour, and Available the warn colour;
+    /// EnabledUnavailable uses the same colour as the hot gauge colour, and InstalledOff the warn colour;
     /// unknown states fall back to a neutral dot.
     /// </summary>
     private static IBrush ResolveToolDotBrush(ToolAvailabilityState state) =>
         state switch
         {
-            ToolAvailabilityState.Active => new SolidColorBrush(Color.Parse("#4F7D54")),
-            ToolAvailabilityState.Attention => new SolidColorBrush(Color.Parse("#B94738")),
-            ToolAvailabilityState.Available => new SolidColorBrush(Color.Parse("#C0832D")),
+            ToolAvailabilityState.Ready => new SolidColorBrush(Color.Parse("#4F7D54")),
+            ToolAvailabilityState.EnabledUnavailable => new SolidColorBrush(Color.Parse("#B94738")),
+            ToolAvailabilityState.InstalledOff => new SolidColorBrush(Color.Parse("#C0832D")),
             _ => new SolidColorBrush(Color.Parse("#B7A994"))
         };
 
