@@ -96,6 +96,9 @@ public sealed class AppServicesTests : IDisposable
         Assert.Equal("cwd_diagnostic_user_confirmation_required", model.DiagnosticActionStatusText);
         Assert.False(model.CanCheckDiagnosticReceipt);
         Assert.False(Directory.Exists(Path.Combine(_dir, "relay", "bomlight", "sent")));
+        // The package was exported before confirmation was asked; a new one under its id is refused.
+        await model.StartCodexDiagnosticAsync(userConfirmed: true);
+        Assert.Equal("A different diagnostic artifact already exists for this package ID.", model.DiagnosticActionStatusText);
 
         var changed = await ConsoleAsync(OneFreshProblem(ProblemId + ".changed"));
         await changed.StartCodexDiagnosticAsync(userConfirmed: true);

@@ -410,6 +410,13 @@ public sealed class CwdConsoleViewModel : INotifyPropertyChanged
             OnPropertyChanged(nameof(CanCheckDiagnosticReceipt));
             NotifyNetworkRecoveryState();
         }
+        catch (IOException ex)
+        {
+            // The artifact store keeps one package per id; a second send of the same scan's
+            // package is refused there and reported here instead of ending the program.
+            _diagnosticActionStatusText = ex.Message;
+            OnPropertyChanged(nameof(DiagnosticActionStatusText));
+        }
         finally
         {
             EndExperienceAction();
