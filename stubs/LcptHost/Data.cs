@@ -104,5 +104,5 @@ public static class Data
 
     /// <summary>Works whose latest receipt is an authorized, not yet sent, instruction.</summary>
     public static long PendingActions(JsonObject state) =>
-        state["works"]!.AsObject().Count(w => (string?)w.Value!["records"]!["receipt"]?["state"] == "authorized");
+        state["works"]!.AsObject().Count(w => (string?)w.Value!["receipt"]?["state"] == "authorized");
 }

@@ -166,6 +166,7 @@ public sealed class AppLcptTests : IAsyncLifetime
         Assert.Equal("transport_accepted", assistant.Work!.Records.Receipt.State);
         await assistant.RunWorkStageAsync(LcptWorkStage.Reconcile);
         Assert.Equal("readback_confirmed", assistant.Work!.Records.Receipt.State);
+        await Host("status");
     }
 
     [Fact]
