@@ -569,8 +569,8 @@ public static partial class Program
                 return 10;
             }
 
-            // The orphan app-server tool has only a dry-run planner; without "--dry-run" it takes
-            // the unsupported path below and reports executed false.
+            // The orphan app-server tool has only a dry-run planner; without "--dry-run" the gate's
+            // NeedsConfirmation has refused it above.
             if (string.Equals(toolId, "A_KILL_ORPHAN_APP_SERVER", StringComparison.OrdinalIgnoreCase) && dryRun)
             {
                 var orphanPlan = OrphanAppServerDryRunPlanner.PlanAsync(
@@ -1836,7 +1836,9 @@ public static partial class Program
             // both.
             Directory.CreateDirectory(Path.GetDirectoryName(writtenPath) ?? outPath);
             File.WriteAllText(writtenPath, units.ServiceText);
-            File.WriteAllText(timerPath, units.TimerText);
+            // The timer starts the service written beside it, whatever name "--out" gave the pair.
+            File.WriteAllText(timerPath, units.TimerText.Replace(
+                "Unit=" + units.ServiceFileName, "Unit=" + Path.GetFileName(writtenPath)));
         }
         else
         {

@@ -1,7 +1,7 @@
 /*
  * The allowlist gate every tool request passes before anything runs: unknown tools are blocked,
  * read-only and low-risk exports are ready, and guarded actions on processes or the session index
- * are planned as dry runs only.
+ * are planned as dry runs only (a request for the real action needs the owner's confirmation).
  */
 namespace CodexWatchdog.Core;
 
@@ -50,11 +50,12 @@ public static class ToolRequestGate
         }
 
         // Guarded actions change processes or the session index: only their dry-run planners may
-        // run, and the owner must confirm before any real action, approved or not.
+        // run, and a request for the real action needs the owner's confirmation, approved or not.
         if (level == ActionSafetyLevel.A4)
         {
             return new ToolActionPlanItem(
-                toolId, request.Reason ?? "", level, ToolActionDecision.DryRunOnly,
+                toolId, request.Reason ?? "", level,
+                request.DryRunOnly ? ToolActionDecision.DryRunOnly : ToolActionDecision.NeedsConfirmation,
                 "Guarded action: only a dry run is allowed; owner confirmation is required before any change.",
                 CanAutoRun: false, DryRunRequired: true, RequiresUserConfirmation: true);
         }

@@ -1,3 +1,4 @@
+// Stand-in for the separately installed LCpt host program (see Program.cs); not the product.
 using System.Text.Json.Nodes;
 using static LcptHost.Wire;
 

@@ -230,7 +230,13 @@ public sealed class CliTests : IDisposable
         var startup = Json(Run("startup-plan", "--out", PathOf("units"), "--json").Out);
         Assert.Equal("SystemdUser", (string?)startup["startup_kind"]);
         Assert.Contains("\"watch\"", File.ReadAllText((string)startup["service_path"]!));
-        Assert.True(File.Exists((string)startup["timer_path"]!));
+        Assert.Contains("Unit=CodexWatchdogMonitor.service", File.ReadAllText((string)startup["timer_path"]!));
+        foreach (var named in new[] { "cw.timer", "cw.service" })
+        {
+            Assert.Equal(0, Run("startup-plan", "--out", PathOf("named/" + named)).Code);
+            Assert.Contains("Unit=cw.service", File.ReadAllText(PathOf("named/cw.timer")));
+            Assert.Contains("\"watch\"", File.ReadAllText(PathOf("named/cw.service")));
+        }
 
         Assert.Equal(0, Run("probe-plan", "--out", PathOf("probes")).Code);
         Assert.Equal(2, Directory.GetFiles(PathOf("probes")).Length);
@@ -247,7 +253,7 @@ public sealed class CliTests : IDisposable
         File.WriteAllText(PathOf("requests.json"),
             """{"tool_requests":[{"tool_id":"A_EXPORT_FORENSIC_REPORT","reason":"r"},{"tool_id":"A_KILL_ORPHAN_APP_SERVER","reason":"r"},{"tool_id":"rm_rf","reason":"r"}]}""");
         var plan = Json(Run("action-plan", "--requests", PathOf("requests.json")).Out);
-        Assert.Equal(["Ready", "DryRunOnly", "Blocked"], plan["items"]!.AsArray().Select(item => (string?)item!["decision"]));
+        Assert.Equal(["Ready", "NeedsConfirmation", "Blocked"], plan["items"]!.AsArray().Select(item => (string?)item!["decision"]));
 
         Assert.Equal(10, Run("action-run", "--tool-id", "rm_rf", "--out", PathOf("denied.md")).Code);
         Assert.False(File.Exists(PathOf("denied.md")));
@@ -256,6 +262,9 @@ public sealed class CliTests : IDisposable
         Assert.True(File.Exists(PathOf("forensic.md")));
         var entry = Assert.Single(ActionHistoryStore.ReadLatest(PathOf("actions.jsonl"), 5));
         Assert.Equal(("A_EXPORT_FORENSIC_REPORT", true, PathOf("forensic.md")), (entry.ToolId, entry.Executed, entry.OutputPath));
+        var guarded = Run("action-run", "--tool-id", "A_KILL_ORPHAN_APP_SERVER");
+        Assert.Equal((10, ""), (guarded.Code, guarded.Out));
+        Assert.Contains("owner confirmation", guarded.Err);
         var orphan = Json(Run("action-run", "--tool-id", "A_KILL_ORPHAN_APP_SERVER", "--dry-run").Out);
         Assert.Equal(("DryRunOnly", false), ((string?)orphan["decision"], (bool)orphan["executed"]!));
     }

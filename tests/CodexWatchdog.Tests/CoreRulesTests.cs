@@ -38,7 +38,7 @@ public class CoreRulesTests
         var plan = ToolRequestGate.CreatePlan(
         [
             new ToolRequest("A_DELETE_EVERYTHING", "unknown"),
-            new ToolRequest("A_KILL_ORPHAN_APP_SERVER", "guarded", Approved: true),
+            new ToolRequest("A_KILL_ORPHAN_APP_SERVER", "guarded", Approved: true, DryRunOnly: true),
             new ToolRequest("a_export_daily_data", "export"),
             new ToolRequest("A_CSD_HEALTH", "status"),
         ]);

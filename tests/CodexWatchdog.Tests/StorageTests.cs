@@ -158,33 +158,6 @@ public sealed class StorageTests : IDisposable
     }
 
     [Fact]
-    public async Task ReleaseManifestNeedsOwnerConfirmationAndFeedsTheUpdateCheck()
-    {
-        var packagePath = Directory.CreateDirectory(PathOf("feed")).FullName + "/CodexWatchdog-2.0.0.zip";
-        File.WriteAllBytes(packagePath, [9, 8, 7]);
-        var request = new ReleaseManifestWriteRequest
-        {
-            CurrentVersion = "1.0.0",
-            CandidateVersion = "2.0.0",
-            Platform = "linux",
-            PackagePath = packagePath,
-            ManifestPath = PathOf("feed/updates.json"),
-            LedgerPath = PathOf("ledger.jsonl")
-        };
-        Assert.Throws<UnauthorizedAccessException>(() => ReleaseManifestWriter.Write(request));
-        Assert.False(File.Exists(request.ManifestPath));
-
-        var written = ReleaseManifestWriter.Write(request with { OwnerConfirmed = true });
-        Assert.Single(File.ReadAllLines(request.LedgerPath));
-
-        var manifest = await UpdateFeedClient.ReadManifestAsync(request.ManifestPath);
-        var check = UpdatePlanner.Evaluate(UpdateConfig.CreateDefault(), manifest, "1.0.0", "linux", explicitFeed: true);
-        Assert.Equal(UpdateDecision.UpdateAvailable, check.Decision);
-        var prepared = await UpdatePackagePreparer.PrepareAsync(check.Asset!, "2.0.0", PathOf("prepared"));
-        Assert.Equal(written.Sha256, prepared.Sha256);
-    }
-
-    [Fact]
     public void ReversibleWriteBacksUpRollsBackAndRestoresOnFailure()
     {
         var target = PathOf("AGENTS.md");

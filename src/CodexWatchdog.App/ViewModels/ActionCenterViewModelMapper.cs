@@ -49,8 +49,8 @@ public static class ActionCenterViewModelMapper
             new ToolRequest("A_CSD_HEALTH", "Check CSd health.", Approved: false, DryRunOnly: false),
             new ToolRequest("A_CODEXSWITCH_STATUS", "Check CodexSwitch status.", Approved: false, DryRunOnly: false),
             new ToolRequest("A_CODEGRAPH_STATUS", "Check CodeGraph tool status.", Approved: false, DryRunOnly: false),
-            new ToolRequest("A_REPAIR_SQLITE_THREAD_PROVIDER_INDEX", "Dry-run SQLite provider index repair.", Approved: false, DryRunOnly: false),
-            new ToolRequest("A_KILL_ORPHAN_APP_SERVER", "Dry-run orphan app-server cleanup.", Approved: false, DryRunOnly: false)
+            new ToolRequest("A_REPAIR_SQLITE_THREAD_PROVIDER_INDEX", "Dry-run SQLite provider index repair.", Approved: false, DryRunOnly: true),
+            new ToolRequest("A_KILL_ORPHAN_APP_SERVER", "Dry-run orphan app-server cleanup.", Approved: false, DryRunOnly: true)
         ]);
 
         return FromPlan(plan, actionRunner, account);

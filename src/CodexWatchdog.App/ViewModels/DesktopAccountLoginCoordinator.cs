@@ -73,7 +73,7 @@ public static class DesktopAccountLoginCoordinator
                     SignedIn = true,
                     Email = query["email"]!,
                     Plan = string.IsNullOrWhiteSpace(query["plan"]) ? account.Plan : query["plan"]!,
-                    Status = string.IsNullOrWhiteSpace(query["status"]) ? "active" : query["status"]!,
+                    Status = string.IsNullOrWhiteSpace(query["status"]) ? account.Status : query["status"]!,
                     LastAuthenticatedAt = DateTimeOffset.Now
                 };
             }
