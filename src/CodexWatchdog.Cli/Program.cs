@@ -1837,8 +1837,7 @@ public static partial class Program
             Directory.CreateDirectory(Path.GetDirectoryName(writtenPath) ?? outPath);
             File.WriteAllText(writtenPath, units.ServiceText);
             // The timer starts the service written beside it, whatever name "--out" gave the pair.
-            File.WriteAllText(timerPath, units.TimerText.Replace(
-                "Unit=" + units.ServiceFileName, "Unit=" + Path.GetFileName(writtenPath)));
+            File.WriteAllText(timerPath, StartupPlanWriter.WriteSystemdTimer(plan, Path.GetFileName(writtenPath)));
         }
         else
         {

@@ -5,7 +5,6 @@ namespace CodexWatchdog.Storage;
 
 public sealed record SystemdUserUnitSet(
     string ServiceText,
-    string TimerText,
     string ServiceFileName,
     string TimerFileName);
 
@@ -28,20 +27,25 @@ public static class StartupPlanWriter
             ExecStart={command}
 
             """;
-        var timer = $"""
+        return new SystemdUserUnitSet(service, plan.TaskName + ".service", plan.TaskName + ".timer");
+    }
+
+    /// <summary>The timer that starts the named service file every IntervalSeconds.</summary>
+    public static string WriteSystemdTimer(StartupPlan plan, string serviceFileName)
+    {
+        return $"""
             [Unit]
             Description={plan.TaskName}: run the LCwd monitor every {plan.IntervalSeconds} seconds
 
             [Timer]
             OnBootSec={plan.IntervalSeconds}s
             OnUnitActiveSec={plan.IntervalSeconds}s
-            Unit={plan.TaskName}.service
+            Unit={serviceFileName}
 
             [Install]
             WantedBy=timers.target
 
             """;
-        return new SystemdUserUnitSet(service, timer, plan.TaskName + ".service", plan.TaskName + ".timer");
     }
 
     public static string WriteLaunchAgent(StartupPlan plan)
