@@ -21,7 +21,7 @@ public sealed class AppServicesTests : IDisposable
     private const string ProblemId = "problem.codex.session_pressure";
     private const string RuleVersion = "2026.07.30.1";
     private readonly string _dir = Directory.CreateTempSubdirectory("cwd-services-").FullName;
-    private readonly HttpListener _relay = new();
+    private readonly LocalServer _relay;
     private readonly string _relayUrl;
     private readonly CodexWatchdogPlatformProfile _profile;
 
@@ -34,30 +34,25 @@ public sealed class AppServicesTests : IDisposable
         File.WriteAllText(Path.Combine(_dir, "relay", "bomlight", "targets.json"), """
             [{"target_id":"cwd-diagnostics","target_kind":"chatgpt_desktop_win","thread_id":"8a9b0c1d-2e3f-4a5b-8c7d-9e0f1a2b3c4d","conversation_name":"CWd Diagnostics"}]
             """);
-        _relayUrl = $"http://127.0.0.1:{FreePort()}/";
-        _relay.Prefixes.Add(_relayUrl);
-        _relay.Start();
         var data = Path.Combine(_dir, "relay");
-        _ = Task.Run(async () =>
+        _relay = new LocalServer(context =>
         {
-            while (_relay.IsListening)
+            var body = context.Request.HasEntityBody ? JsonNode.Parse(Http.ReadBody(context)) as JsonObject : null;
+            switch (context.Request.Url!.AbsolutePath)
             {
-                var context = await _relay.GetContextAsync();
-                var body = context.Request.HasEntityBody ? JsonNode.Parse(Http.ReadBody(context)) as JsonObject : null;
-                switch (context.Request.Url!.AbsolutePath)
-                {
-                    case "/api/health": BomLightRelay.Health(context, data); break;
-                    case "/api/services/codex/targets": BomLightRelay.Targets(context, data); break;
-                    case "/api/services/codex/send": BomLightRelay.Send(context, data, body!); break;
-                    case "/api/services/codex/receive": BomLightRelay.Receive(context, data, body!); break;
-                }
+                case "/api/health": BomLightRelay.Health(context, data); break;
+                case "/api/services/codex/targets": BomLightRelay.Targets(context, data); break;
+                case "/api/services/codex/send": BomLightRelay.Send(context, data, body!); break;
+                case "/api/services/codex/receive": BomLightRelay.Receive(context, data, body!); break;
             }
+            return Task.CompletedTask;
         });
+        _relayUrl = _relay.Url;
     }
 
     public void Dispose()
     {
-        _relay.Close();
+        _relay.Dispose();
         Directory.Delete(_dir, recursive: true);
     }
 

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -38,7 +37,7 @@ public sealed class AppShellTests : IDisposable
     private static readonly string[] Variables = ["CODEX_HOME", "XDG_CONFIG_HOME", "XDG_DATA_HOME"];
     private readonly string _root = Directory.CreateTempSubdirectory("cwd-app-").FullName;
     private readonly Dictionary<string, string?> _saved = Variables.ToDictionary(name => name, Environment.GetEnvironmentVariable);
-    private readonly HttpListener _listener = new();
+    private readonly LocalServer _server;
     private readonly ConcurrentQueue<JsonObject> _posted = new();
     private readonly Dictionary<string, byte[]> _served = [];
     private readonly string _baseUrl;
@@ -57,20 +56,15 @@ public sealed class AppShellTests : IDisposable
         File.WriteAllText(Path.Combine(_root, "config", "Codex", "logs", "main.log"), "possible cybersecurity risk detected\n");
         Directory.CreateDirectory(Path.Combine(_root, "data"));
 
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        _baseUrl = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-        probe.Stop();
-        _listener.Prefixes.Add(_baseUrl);
-        _listener.Start();
-        _ = Task.Run(ServeAsync);
+        _server = new LocalServer(ServeAsync);
+        _baseUrl = _server.Url;
     }
 
     private static string ConfigPath => CodexWatchdogPlatformResolver.Resolve().ConfigPath;
 
     public void Dispose()
     {
-        _listener.Close();
+        _server.Dispose();
         foreach (var (name, value) in _saved) Environment.SetEnvironmentVariable(name, value);
         Directory.Delete(_root, recursive: true);
     }
@@ -207,28 +201,21 @@ public sealed class AppShellTests : IDisposable
         ]
     }, WatchdogJson.Options);
 
-    private async Task ServeAsync()
+    private async Task ServeAsync(HttpListenerContext context)
     {
-        while (_listener.IsListening)
+        var path = context.Request.Url!.AbsolutePath.TrimStart('/');
+        if (context.Request.HttpMethod == "POST")
         {
-            HttpListenerContext context;
-            try { context = await _listener.GetContextAsync(); }
-            catch (Exception) { return; }
-            var path = context.Request.Url!.AbsolutePath.TrimStart('/');
-            if (context.Request.HttpMethod == "POST")
-            {
-                using var reader = new StreamReader(context.Request.InputStream);
-                _posted.Enqueue(JsonNode.Parse(await reader.ReadToEndAsync())!.AsObject());
-            }
-            else if (_served.TryGetValue(path, out var body))
-            {
-                await context.Response.OutputStream.WriteAsync(body);
-            }
-            else
-            {
-                context.Response.StatusCode = 404;
-            }
-            context.Response.Close();
+            using var reader = new StreamReader(context.Request.InputStream);
+            _posted.Enqueue(JsonNode.Parse(await reader.ReadToEndAsync())!.AsObject());
+        }
+        else if (_served.TryGetValue(path, out var body))
+        {
+            await context.Response.OutputStream.WriteAsync(body);
+        }
+        else
+        {
+            context.Response.StatusCode = 404;
         }
     }
 

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -12,36 +11,25 @@ public sealed class AppVoiceTests : IDisposable
 {
     private const string Key = "good-key";
     private readonly string _dir = Directory.CreateTempSubdirectory("cwd-voice-").FullName;
-    private readonly HttpListener _listener = new();
+    private readonly LocalServer _server;
     private readonly string _baseUrl;
     private readonly ValleliaVoiceGateway _gateway = new(ValleliaVoiceGateway.CreateHttpClient());
 
     /// <summary>A voice gateway in small on 127.0.0.1, answering each request from its body.</summary>
     public AppVoiceTests()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var root = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-        probe.Stop();
-        _baseUrl = root + "v1";
-        _listener.Prefixes.Add(root);
-        _listener.Start();
-        _ = Task.Run(async () =>
+        _server = new LocalServer(async context =>
         {
-            while (_listener.IsListening)
-            {
-                var context = await _listener.GetContextAsync();
-                var (status, body) = Answer(context.Request);
-                context.Response.StatusCode = status;
-                await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(body));
-                context.Response.Close();
-            }
+            var (status, body) = Answer(context.Request);
+            context.Response.StatusCode = status;
+            await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(body));
         });
+        _baseUrl = _server.Url + "v1";
     }
 
     public void Dispose()
     {
-        _listener.Close();
+        _server.Dispose();
         Directory.Delete(_dir, recursive: true);
     }
 

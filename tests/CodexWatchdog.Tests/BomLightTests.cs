@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -74,45 +73,28 @@ public class BomLightTests
     /// </summary>
     private sealed class Relay : IDisposable
     {
-        private readonly HttpListener _listener = new();
+        private readonly LocalServer _server;
         private readonly Dictionary<string, JsonNode> _outbox = new(StringComparer.Ordinal);
-        private readonly Uri _baseUri;
         public int Sends;
 
-        public Relay()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            _baseUri = new Uri($"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/");
-            probe.Stop();
-            _listener.Prefixes.Add(_baseUri.ToString());
-            _listener.Start();
-            _ = Task.Run(ServeAsync);
-        }
+        public Relay() => _server = new LocalServer(ServeAsync);
 
         public BomRepairService Service() =>
-            new(new BomLightClient(new HttpBomLightTransport(new HttpClient { BaseAddress = _baseUri })));
+            new(new BomLightClient(new HttpBomLightTransport(new HttpClient { BaseAddress = new Uri(_server.Url) })));
 
-        public void Dispose() => _listener.Close();
+        public void Dispose() => _server.Dispose();
 
-        private async Task ServeAsync()
+        private async Task ServeAsync(HttpListenerContext context)
         {
-            while (true)
+            var request = JsonNode.Parse(await new StreamReader(context.Request.InputStream).ReadToEndAsync())!;
+            var (status, reply) = context.Request.Url!.AbsolutePath switch
             {
-                HttpListenerContext context;
-                try { context = await _listener.GetContextAsync(); }
-                catch (Exception) { return; }
-                var request = JsonNode.Parse(await new StreamReader(context.Request.InputStream).ReadToEndAsync())!;
-                var (status, reply) = context.Request.Url!.AbsolutePath switch
-                {
-                    BomLightClient.CodexSendPath => Send(request),
-                    BomLightClient.CodexReceivePath => Receive(request),
-                    _ => (404, new JsonObject()),
-                };
-                context.Response.StatusCode = status;
-                await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(reply.ToJsonString()));
-                context.Response.Close();
-            }
+                BomLightClient.CodexSendPath => Send(request),
+                BomLightClient.CodexReceivePath => Receive(request),
+                _ => (404, new JsonObject()),
+            };
+            context.Response.StatusCode = status;
+            await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(reply.ToJsonString()));
         }
 
         private (int, JsonObject) Send(JsonNode request)

@@ -1,6 +1,4 @@
 using System.Collections.Concurrent;
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -303,36 +301,20 @@ public sealed class CliTests : IDisposable
     /// <summary>A server on 127.0.0.1 for one test: answers each request from its path and body, and keeps both.</summary>
     private sealed class Listener : IDisposable
     {
-        private readonly HttpListener _listener = new();
+        private readonly LocalServer _server;
         public readonly ConcurrentQueue<(string Path, string Body)> Requests = new();
-        public string Url { get; }
+        public string Url => _server.Url;
 
-        public Listener(Func<string, string, (int Status, byte[] Body)> answer)
+        public Listener(Func<string, string, (int Status, byte[] Body)> answer) => _server = new LocalServer(async context =>
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-            probe.Stop();
-            _listener.Prefixes.Add(Url);
-            _listener.Start();
-            _ = Task.Run(async () =>
-            {
-                while (true)
-                {
-                    HttpListenerContext context;
-                    try { context = await _listener.GetContextAsync(); }
-                    catch (Exception) { return; }
-                    var path = context.Request.Url!.AbsolutePath;
-                    var body = await new StreamReader(context.Request.InputStream).ReadToEndAsync();
-                    Requests.Enqueue((path, body));
-                    var (status, reply) = answer(path, body);
-                    context.Response.StatusCode = status;
-                    await context.Response.OutputStream.WriteAsync(reply);
-                    context.Response.Close();
-                }
-            });
-        }
+            var path = context.Request.Url!.AbsolutePath;
+            var body = await new StreamReader(context.Request.InputStream).ReadToEndAsync();
+            Requests.Enqueue((path, body));
+            var (status, reply) = answer(path, body);
+            context.Response.StatusCode = status;
+            await context.Response.OutputStream.WriteAsync(reply);
+        });
 
-        public void Dispose() => _listener.Close();
+        public void Dispose() => _server.Dispose();
     }
 }

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using CodexWatchdog.Core;
 using CodexWatchdog.Platform;
@@ -112,11 +110,11 @@ public sealed class StorageTests : IDisposable
         FeedbackQueueStore.Enqueue(queue, new FeedbackReport { ReportId = "ok", Message = "accept" });
         FeedbackQueueStore.Enqueue(queue, new FeedbackReport { ReportId = "bad", Message = "reject" });
         var received = new List<string>();
-        using var server = new LocalServer(request =>
+        using var server = new LocalServer(async context =>
         {
-            var body = new StreamReader(request.InputStream).ReadToEnd();
+            var body = await new StreamReader(context.Request.InputStream).ReadToEndAsync();
             lock (received) received.Add(body);
-            return body.Contains("\"reject\"") ? (500, []) : (202, []);
+            context.Response.StatusCode = body.Contains("\"reject\"") ? 500 : 202;
         });
         using var http = new HttpClient();
         var config = FeedbackConfig.CreateDefault() with { EndpointUrl = server.Url + "feedback" };
@@ -139,7 +137,7 @@ public sealed class StorageTests : IDisposable
     public async Task PreparerKeepsOnlyAPackageWhoseHashMatches()
     {
         byte[] package = [1, 2, 3, 4, 5];
-        using var server = new LocalServer(_ => (200, package));
+        using var server = new LocalServer(context => context.Response.OutputStream.WriteAsync(package).AsTask());
         var asset = new UpdateAsset
         {
             Platform = "linux",
@@ -207,36 +205,5 @@ public sealed class StorageTests : IDisposable
     private sealed class FailAfterWrite : IReversibleActionFaultInjector
     {
         public void AfterMutation(string targetPath) => throw new IOException("injected");
-    }
-
-    /// <summary>An HttpListener on 127.0.0.1 at a free port, answering each request from the handler.</summary>
-    private sealed class LocalServer : IDisposable
-    {
-        private readonly HttpListener _listener = new();
-
-        public LocalServer(Func<HttpListenerRequest, (int Status, byte[] Body)> handler)
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-            probe.Stop();
-            _listener.Prefixes.Add(Url);
-            _listener.Start();
-            _ = Task.Run(async () =>
-            {
-                while (_listener.IsListening)
-                {
-                    var context = await _listener.GetContextAsync();
-                    var (status, body) = handler(context.Request);
-                    context.Response.StatusCode = status;
-                    await context.Response.OutputStream.WriteAsync(body);
-                    context.Response.Close();
-                }
-            });
-        }
-
-        public string Url { get; }
-
-        public void Dispose() => _listener.Close();
     }
 }
