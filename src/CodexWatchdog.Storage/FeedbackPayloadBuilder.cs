@@ -10,6 +10,17 @@ namespace CodexWatchdog.Storage;
 /// </summary>
 public static class FeedbackPayloadBuilder
 {
+    /// <summary>The platform's kind, mode and capability flags, as feedback reports and heartbeats carry them.</summary>
+    public static FeedbackPlatformSummary SummarizePlatform(CodexWatchdogPlatformProfile profile) => new()
+    {
+        Kind = profile.Kind.ToString(),
+        MonitoringMode = profile.MonitoringMode.ToString(),
+        IsWsl = profile.IsWsl,
+        SupportsCodexDesktopHost = profile.SupportsCodexDesktopHost,
+        SupportsProcessEnumeration = profile.SupportsProcessEnumeration,
+        SupportsRepairExecution = profile.SupportsRepairExecution
+    };
+
     public static FeedbackReport Build(
         FeedbackReportKind kind,
         string message,
@@ -32,15 +43,7 @@ public static class FeedbackPayloadBuilder
             Status = overallStatus,
             AnonymousInstallId = config.Feedback.AnonymousInstallId,
             Message = FeedbackSanitizer.Redact(message),
-            Platform = new FeedbackPlatformSummary
-            {
-                Kind = platformProfile.Kind.ToString(),
-                MonitoringMode = platformProfile.MonitoringMode.ToString(),
-                IsWsl = platformProfile.IsWsl,
-                SupportsCodexDesktopHost = platformProfile.SupportsCodexDesktopHost,
-                SupportsProcessEnumeration = platformProfile.SupportsProcessEnumeration,
-                SupportsRepairExecution = platformProfile.SupportsRepairExecution
-            },
+            Platform = SummarizePlatform(platformProfile),
             Snapshot = new FeedbackSnapshotSummary
             {
                 SnapshotId = snapshot.SnapshotId,

@@ -34,15 +34,7 @@ public static class DeviceHeartbeatReporter
                 AnonymousInstallId = config.Feedback.AnonymousInstallId,
                 DeviceName = Environment.MachineName,
                 ObservedAt = DateTimeOffset.Now,
-                Platform = new FeedbackPlatformSummary
-                {
-                    Kind = profile.Kind.ToString(),
-                    MonitoringMode = profile.MonitoringMode.ToString(),
-                    IsWsl = profile.IsWsl,
-                    SupportsCodexDesktopHost = profile.SupportsCodexDesktopHost,
-                    SupportsProcessEnumeration = profile.SupportsProcessEnumeration,
-                    SupportsRepairExecution = profile.SupportsRepairExecution
-                }
+                Platform = FeedbackPayloadBuilder.SummarizePlatform(profile)
             };
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
             using var response = await http.PostAsJsonAsync(endpoint, report, WatchdogJson.Options, cancellationToken);
