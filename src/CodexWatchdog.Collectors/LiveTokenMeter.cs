@@ -228,7 +228,17 @@ public sealed class LiveTokenMeter
             stream.Seek(offset, SeekOrigin.Begin);
         }
 
-        using var reader = new StreamReader(stream);
+        using var buffer = new MemoryStream();
+        stream.CopyTo(buffer);
+        var bytes = buffer.ToArray();
+        var completeLength = Array.LastIndexOf(bytes, (byte)'\n') + 1;
+        // A last line without its line end is read once it is whole JSON; a half-written one is
+        // left for the next read.
+        if (completeLength < bytes.Length && IsWholeJson(bytes, completeLength))
+        {
+            completeLength = bytes.Length;
+        }
+        using var reader = new StreamReader(new MemoryStream(bytes, 0, completeLength));
         while (reader.ReadLine() is { } line)
         {
             cancellationToken.ThrowIfCancellationRequested();
@@ -257,7 +267,21 @@ public sealed class LiveTokenMeter
             entries.Add(entry);
         }
 
-        return new LiveScanResult(stream.Position, previousTotal, sequence, model, entries);
+        return new LiveScanResult(offset + completeLength, previousTotal, sequence, model, entries);
+    }
+
+    private static bool IsWholeJson(byte[] bytes, int start)
+    {
+        try
+        {
+            using var reader = new StreamReader(new MemoryStream(bytes, start, bytes.Length - start));
+            using var document = JsonDocument.Parse(reader.ReadToEnd());
+            return true;
+        }
+        catch (JsonException)
+        {
+            return false;
+        }
     }
 
     private static bool TryParseTokenCount(

@@ -125,7 +125,11 @@ public sealed class CollectorsTests : IDisposable
         Assert.Equal(1000, (await Collector().RefreshAsync()).Evidence.AggregateTotalUsage.TotalTokens);
 
         // A total with no last-turn usage: its delta can only come from the cached running total.
-        File.AppendAllText(rollout, TokenCount(now, 1600, null) + "\n");
+        // It is written in two parts, and a refresh between them leaves the half line for later.
+        var line = TokenCount(now, 1600, null);
+        File.AppendAllText(rollout, line[..25]);
+        Assert.Equal(1000, (await Collector().RefreshAsync()).Evidence.AggregateTotalUsage.TotalTokens);
+        File.AppendAllText(rollout, line[25..] + "\n");
         Assert.Equal(1000, (await Collector().CollectCachedAsync()).Evidence.AggregateTotalUsage.TotalTokens);
         var refreshed = (await Collector().RefreshAsync()).Evidence;
         Assert.Equal(1600, refreshed.AggregateTotalUsage.TotalTokens);
