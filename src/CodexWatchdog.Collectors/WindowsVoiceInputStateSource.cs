@@ -137,6 +137,11 @@ public sealed class WindowsVoiceInputStateSource : IVoiceInputStateSource
 
         if (userState.NeedsVisibilityShortcut)
         {
+            if (string.Equals(userState.VisibilityState, "Unknown", StringComparison.OrdinalIgnoreCase))
+            {
+                return userState.RepairPlan;
+            }
+
             return "Codex global dictation is supported, but no current globalDictationHold/globalDictationToggle shortcut is configured, so the visible entry stays hidden.";
         }
 
