@@ -131,7 +131,7 @@ public sealed class CwdBootstrapCoordinator
                 // cannot be undone, which is why such a mutation is never added to the undo list.
                 if (!validMutation || !mutation.Succeeded)
                 {
-                    return await FailAndRollbackAsync(journal, item.Component.ComponentId, "cwd_bootstrap_install_failed", changed, cancellationToken);
+                    return await FailAndRollbackAsync(journal, item.Component.ComponentId, "cwd_bootstrap_install_failed", changed, CancellationToken.None);
                 }
 
                 journal = SetEntry(journal, item.Component.ComponentId, CwdBootstrapComponentState.Installed, item.Component.Version, item.Component.PayloadSha256, mutation.RollbackToken, item.Detection.Installed ? "upgraded" : "installed", CwdBootstrapRunState.Pending);
@@ -141,7 +141,7 @@ public sealed class CwdBootstrapCoordinator
                 var verification = await _runtime.VerifyAsync(item.Component, cancellationToken);
                 if (!ValidVerification(verification) || !verification.Verified)
                 {
-                    return await FailAndRollbackAsync(journal, item.Component.ComponentId, "cwd_bootstrap_verification_failed", changed, cancellationToken);
+                    return await FailAndRollbackAsync(journal, item.Component.ComponentId, "cwd_bootstrap_verification_failed", changed, CancellationToken.None);
                 }
 
                 journal = SetEntry(journal, item.Component.ComponentId, CwdBootstrapComponentState.Verified, item.Component.Version, item.Component.PayloadSha256, mutation.RollbackToken, "verified", CwdBootstrapRunState.Pending);
