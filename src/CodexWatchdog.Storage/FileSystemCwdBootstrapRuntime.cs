@@ -43,7 +43,7 @@ public sealed class FileSystemCwdBootstrapRuntime : ICwdBootstrapRuntime
         // The gate is shared per full root path, not per instance. Two runtimes built on the same
         // root therefore serialize their mutations. On Windows, roots differing only in case share
         // one gate.
-        _gate = Gates.GetOrAdd(_root, static _ => new SemaphoreSlim(1, 1));
+        _gate = Gates.GetOrAdd(Path.TrimEndingDirectorySeparator(_root), static _ => new SemaphoreSlim(1, 1));
         _timeProvider = timeProvider ?? TimeProvider.System;
     }
 
@@ -148,7 +148,7 @@ public sealed class FileSystemCwdBootstrapRuntime : ICwdBootstrapRuntime
             if (!TryEnsureWritablePath(descriptorPath, out reason)) return Failed(reason);
             if (string.IsNullOrEmpty(rollbackLoad.PriorDescriptorBase64))
             {
-                TryDeleteFile(descriptorPath);
+                if (File.Exists(descriptorPath)) File.Delete(descriptorPath);
             }
             else
             {
