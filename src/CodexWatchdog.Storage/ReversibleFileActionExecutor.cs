@@ -134,6 +134,27 @@ public sealed class ReversibleFileActionExecutor
                 "The operation id already has an immutable restore point.");
         }
 
+        // A dry run that passes every gate is recorded without a restore point or any write.
+        if (request.DryRun)
+        {
+            AppendHistory(
+                request,
+                targetPath,
+                executed: false,
+                reversible: false,
+                rollbackStatus: "DryRunOnly",
+                resultStatus: "Succeeded",
+                resetPointStatus: "NotCreated",
+                resetPointPath: "",
+                preconditionStatus: "Passed",
+                activeTaskStatus,
+                verificationStatus: "NotRun",
+                rollbackVerificationStatus: "NotRun",
+                originalHash: existingHash,
+                resultHash: "");
+            return Result(request, false, ReversibleActionState.Succeeded, targetPath, "", "Dry run passed every gate; no changes were written.");
+        }
+
         RestorePoint restorePoint;
         string resultHash;
         try
