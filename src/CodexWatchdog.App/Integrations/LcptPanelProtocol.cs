@@ -75,7 +75,7 @@ public static class LcptPanelProtocol
         foreach (var account in view.Accounts)
         {
             Id(account.AccountId);
-            Display(account.DisplayName);
+            if (account.DisplayName is { } displayName) Display(displayName);
             Code(account.State);
             Code(account.RecoveryState);
             Code(account.ReasonCode);
