@@ -57,13 +57,27 @@ public sealed class CndOfflineToolkit : ICndOfflineToolkit
                 Result(CndOfflineToolkitState.Blocked, "A clear confirmation is required before opening this CND offline expert tool.", action),
             CndOfflineAction.OpenExplorer when !package.Valid =>
                 Result(CndOfflineToolkitState.Failed, package.Reason, action),
-            CndOfflineAction.OpenExplorer => await _launcher.StartAsync(
-                package.Paths[CndOfflineAction.OpenExplorer.ToString()], Array.Empty<string>(), cancellationToken).ConfigureAwait(false)
-                ? Result(CndOfflineToolkitState.Launched, "", action, true)
-                : Result(CndOfflineToolkitState.Failed, "CND offline Explorer could not be started.", action),
+            CndOfflineAction.OpenExplorer => await LaunchExplorerAsync(
+                package.Paths[CndOfflineAction.OpenExplorer.ToString()], action, cancellationToken).ConfigureAwait(false),
             _ => Result(CndOfflineToolkitState.Blocked,
                 "This action is documented by CND offline 0.4.0 but deliberately has no launch or evidence-generation path in v36.", action)
         };
+    }
+
+    private async Task<CndOfflineToolkitResult> LaunchExplorerAsync(string path, CndOfflineAction action,
+        CancellationToken cancellationToken)
+    {
+        // This handle denies writes, deletion and renaming of the executable while the bundle is
+        // verified again and the launcher starts it.
+        await using var guard = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
+        var package = await VerifyAsync(cancellationToken).ConfigureAwait(false);
+        if (!package.Valid)
+            return Result(CndOfflineToolkitState.Failed, package.Reason, action);
+        if (!package.Paths.TryGetValue(action.ToString(), out var verifiedPath) || !verifiedPath.Equals(path, PathComparison))
+            return Result(CndOfflineToolkitState.Failed, "CND offline Explorer could not be started.", action);
+        return await _launcher.StartAsync(path, Array.Empty<string>(), cancellationToken).ConfigureAwait(false)
+            ? Result(CndOfflineToolkitState.Launched, "", action, true)
+            : Result(CndOfflineToolkitState.Failed, "CND offline Explorer could not be started.", action);
     }
 
     private async Task<VerifiedPackage> VerifyAsync(CancellationToken cancellationToken)
@@ -122,10 +136,10 @@ public sealed class CndOfflineToolkit : ICndOfflineToolkit
             // Called again only to obtain the resolved path, since the earlier pass discards it.
             if (!ValidComponent(component, out var path))
                 return Invalid("The CND offline manifest is incomplete or unsafe.");
-            // The permissive share flags let the file open even while another handle holds it.
+            // The share flags deny writers and deletion while the file is hashed.
             // Length and hash both come from this one stream.
             await using var file = new FileStream(path, FileMode.Open,
-                FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+                FileAccess.Read, FileShare.Read);
             if (file.Length != component.SizeBytes ||
                 !Convert.ToHexString(await SHA256.HashDataAsync(file, cancellationToken)).Equals(
                     component.Sha256, StringComparison.OrdinalIgnoreCase))
