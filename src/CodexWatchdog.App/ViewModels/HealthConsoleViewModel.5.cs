@@ -100,8 +100,12 @@ public sealed partial class HealthConsoleViewModel : INotifyPropertyChanged
         {
             return zh ? $"{action} 请确认是否允许 LCwd 先停止这些 active 对话。" : $"{action} Confirm whether LCwd may stop these active chats first.";
         }
+        if (_builtInOptimizeState == BuiltInOptimizeState.Running)
+        {
+            return zh ? $"正在优化：{action}。" : $"Optimizing: {action}.";
+        }
         // Reached only by states not handled above, such as Completed, NoAction,
-        // NeedsConfirmation, Blocked, Running or no state, when the status is OK.
+        // NeedsConfirmation, Blocked or no state, when the status is OK.
         if (string.Equals(OverallStatus, "OK", StringComparison.OrdinalIgnoreCase))
         {
             return zh ? $"已执行：{action}。当前没有需要降级的风险。" : $"Done: {action}. No active risk needs lowering.";
