@@ -185,10 +185,12 @@ public sealed partial class HealthConsoleViewModel : INotifyPropertyChanged
     {
         if (_voiceCatalogBusy) return;
         _voiceCatalogBusy = true;
+        var previousStatus = _voiceCatalogStatus;
         _voiceCatalogStatus = "checking";
         OnPropertyChanged(nameof(VoiceCatalogNotBusy));
         OnPropertyChanged(nameof(VoiceCatalogStatusText));
         try { var key = await store.ReadAsync("CodexWatchdog/ValleLia", ct); var result = await gateway.GetCatalogAsync(key, ct, true, _voiceInputConfig.ApiBaseUrl); _voiceAsrModels = result.AsrModels; _voiceCatalogStatus = result.Status; }
+        catch (OperationCanceledException) { _voiceCatalogStatus = previousStatus; throw; }
         catch (Exception exception) when (exception is not OperationCanceledException) { _voiceCatalogStatus = "vallelia_catalog_unavailable"; }
         finally { _voiceCatalogBusy = false; OnPropertyChanged(nameof(VoiceAsrModels)); OnPropertyChanged(nameof(VoiceCatalogStatusText)); OnPropertyChanged(nameof(VoiceCatalogNotBusy)); }
     }
