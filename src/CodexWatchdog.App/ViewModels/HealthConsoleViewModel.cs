@@ -609,8 +609,9 @@ public sealed partial class HealthConsoleViewModel : INotifyPropertyChanged
         => ProductAccessPolicy.Evaluate(_accountConfig, ProductFeature.BomForCodex).Allowed;
 
     /// <summary>
-    /// Writes the backing fields directly so nothing is persisted and no setter side effects run.
-    /// The caller raises the notifications afterwards. Only the in-memory state is cleared, so a
+    /// Writes the backing fields directly so nothing is persisted. The default tool statuses are
+    /// rebuilt as the light setter would, and the caller raises the notifications afterwards.
+    /// Only the in-memory state is cleared, so a
     /// stored enabled setting is left untouched.
     /// </summary>
     private void DisableBomIfAccountCannotUseExternalTools()
@@ -622,6 +623,10 @@ public sealed partial class HealthConsoleViewModel : INotifyPropertyChanged
 
         _bomRepairChatEnabled = false;
         _bomLightEnabled = false;
+        if (!_toolStatusesOverridden)
+        {
+            _toolStatuses = CreateDefaultToolStatuses();
+        }
     }
 
     public string SnapshotId { get; }
