@@ -116,7 +116,10 @@ public sealed class AppLcptTests : IAsyncLifetime
     public async Task Archive_NeedsConsentBeforeDetailAndOpensAnArchivedAsset()
     {
         var archive = new LcptArchiveViewModel(new LcptArchiveClient(_rpc), _settings);
+        // A filter that the loaded scope no longer holds is dropped, and the events still load.
+        archive.ConversationFilter = new LcptContact("c-999", "gone", "contact");
         await archive.OpenAsync();
+        Assert.Null(archive.ConversationFilter);
         Assert.Equal(25, archive.Events.Count);
         Assert.True(archive.NeedsViewConsent && archive.CanNext);
         archive.ViewConsent = true;

@@ -121,7 +121,7 @@ public sealed class LcptArchiveViewModel(ILcptArchiveClient client, ILcptSetting
 
     public Task SelectAccountAsync(LcptAccountChoice account, CancellationToken ct = default)
     {
-        if (!IsNotBusy || account == null || Accounts.Contains(account) == false) return Task.CompletedTask;
+        if (!IsNotBusy || _requiresReload || account == null || Accounts.Contains(account) == false) return Task.CompletedTask;
         // Clearing happens before the run starts. Setting the filter to null also deactivates,
         // which bumps the generation.
         CurrentAccount = account; ClearPage(); ConversationFilter = null;
@@ -145,7 +145,7 @@ public sealed class LcptArchiveViewModel(ILcptArchiveClient client, ILcptSetting
         foreach (var item in scope.SelectedItems ?? []) Conversations.Add(item);
         // A filter that is no longer in the scope is dropped, so events are never read for a
         // conversation outside the scope.
-        if (!Conversations.Contains(ConversationFilter!)) ConversationFilter = null;
+        if (!Conversations.Contains(ConversationFilter!)) { _conversationFilter = null; _selectedEvent = null; }
     }
 
     public Task ReadEventsAsync(bool next = false, CancellationToken ct = default)

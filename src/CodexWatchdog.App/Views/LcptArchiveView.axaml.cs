@@ -20,6 +20,8 @@ public partial class LcptArchiveView : UserControl
             !ReferenceEquals(account, model.CurrentAccount))
         {
             await model.SelectAccountAsync(account);
+            // A refused switch leaves the model's account, so the picker is resynced to it.
+            if (ReferenceEquals(Model, model) && sender is ComboBox picker) picker.SelectedItem = model.CurrentAccount;
         }
     }
 
