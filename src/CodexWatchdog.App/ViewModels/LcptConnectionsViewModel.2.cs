@@ -345,7 +345,13 @@ internal sealed partial class LcptConnectionsViewModel : ObservableObject
     public LcptConnectionOption? PadAccess
     {
         get => _padAccess;
-        set => SetProperty(ref _padAccess, value);
+        set
+        {
+            if (SetProperty(ref _padAccess, value))
+            {
+                OnPropertyChanged(nameof(PadPermissionText));
+            }
+        }
     }
 
     public LcptConnectionOption? NetworkScope
