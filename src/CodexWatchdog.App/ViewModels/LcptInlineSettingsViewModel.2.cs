@@ -41,10 +41,10 @@ internal sealed record LcptPolicyRule(
     };
 
     /// <summary>
-    /// IsForbidden is decided by the rule id alone, not by Level, so a rule with Level Forbidden
-    /// but a different id reports false.
+    /// IsForbidden is decided by Level alone, so any rule with Level Forbidden reports true,
+    /// whatever its id.
     /// </summary>
-    public bool IsForbidden => string.Equals(Id, "pad_required", StringComparison.OrdinalIgnoreCase);
+    public bool IsForbidden => Level == LcptEnforcementLevel.Forbidden;
 }
 
 internal enum LcptPolicyGap
