@@ -234,5 +234,14 @@ public sealed class AppLcptTests : IAsyncLifetime
         Assert.Equal("session_changed", error.Reason);
         await _rpc.RequestAsync("overview.read", new { }, default);
         Assert.Equal(epoch + 1, _rpc.SessionEpoch);
+
+        // A read that fails after the user has moved to another section stays silent.
+        var workspace = Workspace();
+        await Host("exit");
+        await Host("start");
+        var superseded = workspace.RefreshAsync();
+        var current = workspace.SelectSectionAsync(LcptWorkspaceSection.Capture);
+        await superseded;
+        await current;
     }
 }

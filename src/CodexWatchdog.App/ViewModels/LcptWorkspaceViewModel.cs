@@ -357,6 +357,11 @@ public sealed class LcptWorkspaceViewModel(ILcptPanelClient client, LcptInlineSe
                     _ => T("当前操作未能完成，请刷新状态后检查连接。", "Operation unavailable. Refresh status and check the connection.")
                 };
         }
+        // A superseded context stays silent on cancellation or failure.
+        catch (Exception e) when (e is OperationCanceledException or LcptPanelException &&
+            navigation is not null && navigation != _navigation)
+        {
+        }
         finally { _requests--; if (_requests == 0) { _idle?.TrySetResult(); _idle = null; } Changed(); }
     }
     // Hide sensitive content before draining outstanding reads. No refresh starts until
