@@ -92,6 +92,7 @@ public sealed class LobsterTwoStageTreatmentCoordinator
                             resume.AcceptedAt,
                             cancellationToken)
                         .ConfigureAwait(false);
+                sendAuthorization = !AuthorizationMayHaveBeenSent(authorization);
             }
             else
             {
@@ -241,8 +242,8 @@ public sealed class LobsterTwoStageTreatmentCoordinator
                 }
             }
 
-            // This is false on every resume path. An authorization is only ever sent right after
-            // this run created its reservation.
+            // An authorization is sent right after this run created its reservation, or on resume
+            // when no send of the reserved authorization was recorded.
             if (sendAuthorization)
             {
                 var authorizationSend = await _transport.SendStepAuthorizationAsync(
@@ -591,6 +592,14 @@ public sealed class LobsterTwoStageTreatmentCoordinator
             UploadEligible = false
         });
     }
+
+    private bool AuthorizationMayHaveBeenSent(LobsterStepAuthorization authorization) =>
+        !_audit.TryReadAll(out var records) ||
+        records.Any(record => record.TargetId == authorization.TargetId &&
+            record.RoundId == authorization.RoundId &&
+            record.AuthorizationId == authorization.AuthorizationId &&
+            record.Phase == "authorization" &&
+            record.Outcome == "sent");
 
     private ReservationResume TryResumeReservation(LobsterTwoStageTreatmentRequest request)
     {
