@@ -47,6 +47,7 @@ public sealed class PerformanceBoardViewModel : INotifyPropertyChanged
             new PerformanceBoardRangeOption(PerformanceBoardRange.Last30Days, _zh ? "近30天" : "Last 30d"),
             new PerformanceBoardRangeOption(PerformanceBoardRange.Custom, _zh ? "自定义" : "Custom")
         ];
+        NotifyRangeChanged();
         // Commands pass CancellationToken.None, so loads started from the UI cannot be cancelled.
         // Only direct callers of the public async methods can supply a token.
         RefreshCommand = new AsyncRelayCommand(() => RefreshAsync(CancellationToken.None), () => !IsBusy);
