@@ -38,7 +38,7 @@ public sealed record SingleRoundTreatmentResult(
     /// </summary>
     public bool HasDiagnosticDisagreement =>
         AdjudicationValid
-            && ReceiveResult?.Result?.DiagnosisReviews.Any(review => !string.Equals(review.Decision, "confirmed", StringComparison.Ordinal)) == true;
+            && ReceiveResult?.Result?.DiagnosisReviews?.Any(review => !string.Equals(review.Decision, "confirmed", StringComparison.Ordinal)) == true;
 }
 
 public interface ISingleRoundTreatmentOrchestrator
