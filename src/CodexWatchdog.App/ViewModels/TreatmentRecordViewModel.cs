@@ -69,15 +69,16 @@ public sealed class TreatmentRecordViewModel : INotifyPropertyChanged
 
     /// <summary>
     /// Undo is offered only for a reversible entry whose status is UndoAvailable, whose strategy is
-    /// DeleteGeneratedFile, and whose target file still exists on disk. The disk check runs on
+    /// DeleteGeneratedFile with the target file still on disk, or RestoreBackupDirectory with the
+    /// backup folder still on disk. The disk check runs on
     /// every read, so the value can change without any notification.
     /// </summary>
     public bool CanRollback =>
         Reversible &&
         string.Equals(_rollbackStatus, "UndoAvailable", StringComparison.OrdinalIgnoreCase) &&
-        string.Equals(UndoStrategy, "DeleteGeneratedFile", StringComparison.OrdinalIgnoreCase) &&
         !string.IsNullOrWhiteSpace(UndoTargetPath) &&
-        File.Exists(UndoTargetPath);
+        ((string.Equals(UndoStrategy, "DeleteGeneratedFile", StringComparison.OrdinalIgnoreCase) && File.Exists(UndoTargetPath)) ||
+         (string.Equals(UndoStrategy, "RestoreBackupDirectory", StringComparison.OrdinalIgnoreCase) && Directory.Exists(UndoTargetPath)));
 
     public string RollbackStatusText
     {
@@ -90,6 +91,7 @@ public sealed class TreatmentRecordViewModel : INotifyPropertyChanged
                 "DryRunOnly" => "仅预演",
                 "AlreadyMissing" => "目标已不存在",
                 "RollbackFailed" => "回滚失败",
+                "NotReversible" => "不可撤销",
                 _ => string.IsNullOrWhiteSpace(_rollbackStatus) ? "不可撤销" : _rollbackStatus
             };
         }
