@@ -41,6 +41,7 @@ public partial class CwdConsoleWindow : Window
         // Each tick starts a refresh without waiting for the previous one to finish.
         timer.Tick += (_, _) => _ = PrimeAsync();
         timer.Start();
+        Closed += (_, _) => timer.Stop();
     }
 
     private async Task PrimeAsync()
