@@ -189,7 +189,7 @@ public partial class CwdConsoleWindow : Window
         }
         catch
         {
-            LcptWorkspace.ResumeAccepting();
+            ResumeLcptPanel();
         }
         finally { _closeInFlight = false; }
     }
