@@ -41,9 +41,8 @@ public partial class LcptAssistantView : UserControl
         // is null.
         SelectOwnerByScope(App.Current.LcptAssistant.OwnerOptions.FirstOrDefault()?.ValleliaTargetScope);
         SelectWorkByScope(App.Current.LcptAssistant.WorkOptions.FirstOrDefault()?.ValleliaTargetScope);
-        // Keep both pickers following the view model's current target scope. The owner picker's
-        // selection is bound one way only, so this is how a scope change set by the view model
-        // reaches it.
+        // Keep both pickers following the view model's current target scope. This is how a scope
+        // change set by the view model reaches the owner picker.
         App.Current.LcptAssistant.PropertyChanged += (_, args) =>
         {
             if (args.PropertyName == nameof(LcptAssistantViewModel.OwnerPadTargetScope))
@@ -61,7 +60,7 @@ public partial class LcptAssistantView : UserControl
     {
         AddStyles();
 
-        OwnerPicker = Picker("OwnerOptions", "SelectedOwner", BindingMode.OneWay, "FileHelper 账号与实例");
+        OwnerPicker = Picker("OwnerOptions", "SelectedOwner", BindingMode.TwoWay, "FileHelper 账号与实例");
         OwnerPicker.Name = "OwnerPicker";
         OwnerPicker.ItemTemplate = new FuncDataTemplate<LcptOwnerOption>(BuildOwnerOptionItem);
 
