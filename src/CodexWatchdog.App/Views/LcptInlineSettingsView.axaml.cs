@@ -25,7 +25,10 @@ public partial class LcptInlineSettingsView : UserControl
         }
 
         await model.SelectAccountAsync(picker.SelectedItem as LcptAccountChoice);
-        picker.SelectedItem = model.CurrentAccount;
+        if (ReferenceEquals(Model, model))
+        {
+            picker.SelectedItem = model.CurrentAccount;
+        }
     }
 
     private async void OnApplyAccountsClicked(object? sender, RoutedEventArgs e)
