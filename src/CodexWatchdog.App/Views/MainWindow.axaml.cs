@@ -803,7 +803,7 @@ public partial class MainWindow : Window
 
     private static BackendConsolePanel? ResolveBuiltInOptimizePanel(BuiltInOptimizeNextStep nextStep) => nextStep switch
     {
-        BuiltInOptimizeNextStep.OpenAccount => BackendConsolePanel.Console,
+        BuiltInOptimizeNextStep.OpenAccount => BackendConsolePanel.Settings,
         BuiltInOptimizeNextStep.OpenActions => BackendConsolePanel.Console,
         _ => null
     };
