@@ -69,7 +69,18 @@ public sealed class NAudioVoiceInputRecorder : IVoiceInputRecorder
                 _stopped?.TrySetResult(_audioPath);
             }
         };
-        _waveIn.StartRecording();
+        try
+        {
+            _waveIn.StartRecording();
+        }
+        catch
+        {
+            _waveIn.Dispose();
+            _waveIn = null;
+            _writer?.Dispose();
+            _writer = null;
+            throw;
+        }
         return Task.FromResult(_audioPath);
     }
 
