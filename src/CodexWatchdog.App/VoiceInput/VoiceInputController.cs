@@ -138,7 +138,7 @@ public sealed class VoiceInputController
         {
             return await textPolisher.PolishAsync(text, apiKey.Trim(), apiBaseUrl, model, cancellationToken);
         }
-        catch (Exception exception) when (exception is not OperationCanceledException)
+        catch (Exception exception) when (exception is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             return new VoiceInputPolishResult(false, text, "vallelia_polish_failed");
         }
