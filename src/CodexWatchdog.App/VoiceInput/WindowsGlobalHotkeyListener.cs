@@ -124,7 +124,8 @@ public sealed class WindowsGlobalHotkeyListener : IDisposable
     {
         // Key auto-repeat sends more key-downs while the key is held; these are still swallowed
         // but start nothing while a run is in flight.
-        if (_callback is null || _callbackInFlight)
+        var callback = _callback;
+        if (callback is null || _callbackInFlight)
         {
             return;
         }
@@ -136,7 +137,7 @@ public sealed class WindowsGlobalHotkeyListener : IDisposable
         {
             try
             {
-                await _callback();
+                await callback();
             }
             finally
             {
