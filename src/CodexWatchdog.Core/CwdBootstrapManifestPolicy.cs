@@ -52,7 +52,7 @@ public static class CwdBootstrapManifestPolicy
             // Component checks run before the duplicate check, so an invalid duplicate reports the
             // component error.
             if (!ValidateComponent(component, out reason)) { return false; }
-            if (!settled.Add(component.ComponentId))
+            if (settled.Contains(component.ComponentId))
             { reason = "cwd_bootstrap_component_duplicate"; return false; }
             var declared = new HashSet<string>(StringComparer.Ordinal);
             foreach (var dependencyId in component.DependencyIds)
@@ -68,6 +68,7 @@ public static class CwdBootstrapManifestPolicy
                 if (!settled.Contains(dependencyId))
                 { reason = "cwd_bootstrap_dependency_order_invalid"; return false; }
             }
+            settled.Add(component.ComponentId);
         }
         return true;
     }
