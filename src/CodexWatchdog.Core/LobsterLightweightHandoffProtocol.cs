@@ -239,9 +239,13 @@ public static class LobsterLightweightHandoffProtocol
                 PreparedMessageType,
                 PreparedProperties,
                 out var box,
-                out reason) ||
-            !HasExactProperties(box, "capability_observation", CapabilityProperties))
+                out reason))
         {
+            return false;
+        }
+        if (!HasExactProperties(box, "capability_observation", CapabilityProperties))
+        {
+            reason = "handoff_prepared_invalid";
             return false;
         }
         try
@@ -363,9 +367,13 @@ public static class LobsterLightweightHandoffProtocol
                 CreateAuthorizationMessageType,
                 CreateProperties,
                 out var box,
-                out reason) ||
-            !HasExactProperties(box, "capability_observation", CapabilityProperties))
+                out reason))
         {
+            return false;
+        }
+        if (!HasExactProperties(box, "capability_observation", CapabilityProperties))
+        {
+            reason = "successor_create_authorization_invalid";
             return false;
         }
         try
@@ -423,9 +431,13 @@ public static class LobsterLightweightHandoffProtocol
                 AcknowledgementMessageType,
                 AcknowledgementProperties,
                 out var box,
-                out reason) ||
-            !HasExactProperties(box, "capability_observation", CapabilityProperties))
+                out reason))
         {
+            return false;
+        }
+        if (!HasExactProperties(box, "capability_observation", CapabilityProperties))
+        {
+            reason = "successor_acknowledgement_invalid";
             return false;
         }
         try
@@ -754,10 +766,12 @@ public static class LobsterLightweightHandoffProtocol
                 !root.EnumerateObject().Select(static property => property.Name).SequenceEqual(["cwd_box"], StringComparer.Ordinal) ||
                 !root.TryGetProperty("cwd_box", out var value) || value.ValueKind != JsonValueKind.Object ||
                 !ExactProperties(value, expectedProperties) ||
-                !value.TryGetProperty("protocol_version", out var version) || version.GetString() != Version ||
-                !value.TryGetProperty("box_id", out var id) || id.GetString() != BoxId ||
+                !value.TryGetProperty("protocol_version", out var version) ||
+                version.ValueKind != JsonValueKind.String || version.GetString() != Version ||
+                !value.TryGetProperty("box_id", out var id) ||
+                id.ValueKind != JsonValueKind.String || id.GetString() != BoxId ||
                 !value.TryGetProperty("message_type", out var type) ||
-                type.GetString() != expectedMessageType)
+                type.ValueKind != JsonValueKind.String || type.GetString() != expectedMessageType)
             {
                 reason = "handoff_shape_invalid";
                 return false;
