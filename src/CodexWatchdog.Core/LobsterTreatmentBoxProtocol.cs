@@ -123,7 +123,10 @@ public static class LobsterTreatmentBoxProtocol
         if (!TryGetStrictBox(body, AdjudicationRequestMessageType, AdjudicationRequestProperties, out var box, out reason))
             return false;
         if (!HasStrictObject(box, "candidate", CandidateProperties))
+        {
+            reason = "adjudication_request_invalid";
             return false;
+        }
         try
         {
             var parsed = JsonSerializer.Deserialize<LobsterAdjudicationRequest>(box.GetRawText(), WatchdogJson.Options);
@@ -176,7 +179,10 @@ public static class LobsterTreatmentBoxProtocol
                 body, AdjudicationResultMessageType, AdjudicationResultProperties, out var box, out reason))
             return false;
         if (!HasStrictArrayObjects(box, "reviews", ReviewProperties))
+        {
+            reason = "adjudication_result_invalid";
             return false;
+        }
         try
         {
             var parsed = JsonSerializer.Deserialize<LobsterAdjudicationResult>(box.GetRawText(), WatchdogJson.Options);
@@ -315,10 +321,14 @@ public static class LobsterTreatmentBoxProtocol
             reason = "step_authorization_expired_or_invalid";
             return false;
         }
-        if (!TryGetStrictBox(body, StepResultMessageType, StepResultProperties, out var box, out reason)
-            || !HasStrictArrayObjects(box, "action_results", StepActionProperties)
-            || !HasStrictArrayObjects(box, "reusable_lessons", LessonProperties))
+        if (!TryGetStrictBox(body, StepResultMessageType, StepResultProperties, out var box, out reason))
             return false;
+        if (!HasStrictArrayObjects(box, "action_results", StepActionProperties)
+            || !HasStrictArrayObjects(box, "reusable_lessons", LessonProperties))
+        {
+            reason = "step_result_invalid";
+            return false;
+        }
         try
         {
             var parsed = JsonSerializer.Deserialize<LobsterStepResult>(box.GetRawText(), WatchdogJson.Options);
@@ -573,6 +583,7 @@ public static class LobsterTreatmentBoxProtocol
             || action.SolutionId != authorization.SolutionId
             || action.ActionId != authorization.ActionId
             || action.SafetyLevel != authorization.SafetyLevel
+            || action.EvidenceRefs is null
             || !action.EvidenceRefs.SequenceEqual(authorization.EvidenceIds, StringComparer.Ordinal)
             || action.Outcome is not ("completed" or "failed" or "skipped" or "unknown")
             || action.BackupRequired != authorization.RequiresBackup
