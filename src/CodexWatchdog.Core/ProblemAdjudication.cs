@@ -184,11 +184,12 @@ public static class ProblemAdjudicationPolicy
         string reasonCode)
     {
         return new ProblemAdjudicationResult(
-            request.Contract.ProblemId,
-            request.Contract.RuleVersion,
+            request.Contract?.ProblemId ?? string.Empty,
+            request.Contract?.RuleVersion ?? string.Empty,
             state,
             reasonCode,
-            request.Evidence
+            (request.Evidence ?? Array.Empty<ProblemEvidenceReference>())
+                .Where(item => item is not null)
                 .Select(item => item.EvidenceId)
                 .Distinct(StringComparer.Ordinal)
                 .OrderBy(id => id, StringComparer.Ordinal)
