@@ -593,15 +593,15 @@ public static partial class Program
                 return 0;
             }
 
-            var isSnapshotExportDryRun = string.Equals(toolId, "A_EXPORT_FORENSIC_REPORT", StringComparison.OrdinalIgnoreCase);
-            var isContinuationPackExportDryRun = string.Equals(toolId, "A_EXPORT_CONTINUATION_PACK", StringComparison.OrdinalIgnoreCase);
-            var isProjectPackExportDryRun = string.Equals(toolId, "A_BUILD_BIG_PROJECT_CONTEXT_PACK", StringComparison.OrdinalIgnoreCase);
-            var monitoringDataExportDryRunPeriod = ResolveMonitoringDataPeriod(toolId);
+            var isSnapshotExport = string.Equals(toolId, "A_EXPORT_FORENSIC_REPORT", StringComparison.OrdinalIgnoreCase);
+            var isContinuationPackExport = string.Equals(toolId, "A_EXPORT_CONTINUATION_PACK", StringComparison.OrdinalIgnoreCase);
+            var isProjectPackExport = string.Equals(toolId, "A_BUILD_BIG_PROJECT_CONTEXT_PACK", StringComparison.OrdinalIgnoreCase);
+            var monitoringDataExportPeriod = ResolveMonitoringDataPeriod(toolId);
             // Only the export tools write anything; every other allowed tool is reported as
             // supported false and nothing runs.
-            var isSnapshotExportRunning = isSnapshotExportDryRun || isContinuationPackExportDryRun || isProjectPackExportDryRun || monitoringDataExportDryRunPeriod is not null;
+            var isExportTool = isSnapshotExport || isContinuationPackExport || isProjectPackExport || monitoringDataExportPeriod is not null;
             var executed = false;
-            if (!isSnapshotExportRunning)
+            if (!isExportTool)
             {
                 var result = new
                 {
@@ -631,11 +631,11 @@ public static partial class Program
             {
                 // The project pack reads "--project" directly and, unlike the "project-pack"
                 // subcommand, does not check that the directory exists.
-                var outputText = isProjectPackExportDryRun
+                var outputText = isProjectPackExport
                     ? ProjectContextPackWriter.WriteMarkdown(ReadOption(args, "--project", Directory.GetCurrentDirectory()))
-                    : monitoringDataExportDryRunPeriod is not null
-                        ? BuildMonitoringDataExportText(args, monitoringDataExportDryRunPeriod.Value)
-                        : BuildSnapshotExportMarkdown(args, isContinuationPackExportDryRun);
+                    : monitoringDataExportPeriod is not null
+                        ? BuildMonitoringDataExportText(args, monitoringDataExportPeriod.Value)
+                        : BuildSnapshotExportMarkdown(args, isContinuationPackExport);
                 var outDirectory = Path.GetDirectoryName(outPath);
                 if (!string.IsNullOrWhiteSpace(outDirectory))
                 {
@@ -1144,8 +1144,8 @@ public static partial class Program
         var historyPath = ReadOption(args, "--snapshot-history", DefaultSnapshotHistoryPath(ResolvePlatformProfile(args)));
         var now = ReadDateTimeOffsetOption(args, "--now", DateTimeOffset.Now);
         var historyEntries = SnapshotHistoryStore.ReadAll(historyPath);
-        var dataConfidence = MonitoringDataExportBuilder.ResolveDeviceLocalTimeZone();
-        var export = MonitoringDataExportBuilder.Build(historyEntries, period, now, dataConfidence);
+        var timeZone = MonitoringDataExportBuilder.ResolveDeviceLocalTimeZone();
+        var export = MonitoringDataExportBuilder.Build(historyEntries, period, now, timeZone);
         return format is "md" or "markdown"
             ? MonitoringDataExportWriter.WriteMarkdown(export)
             : MonitoringDataExportWriter.WriteJson(export);
@@ -1981,8 +1981,8 @@ public static partial class Program
         var historyPath = ReadOption(args, "--history", DefaultSnapshotHistoryPath(ResolvePlatformProfile(args)));
         var now = ReadDateTimeOffsetOption(args, "--now", DateTimeOffset.Now);
         var historyEntries = SnapshotHistoryStore.ReadAll(historyPath);
-        var dataConfidence = MonitoringDataExportBuilder.ResolveDeviceLocalTimeZone();
-        var export = MonitoringDataExportBuilder.Build(historyEntries, period, now, dataConfidence);
+        var timeZone = MonitoringDataExportBuilder.ResolveDeviceLocalTimeZone();
+        var export = MonitoringDataExportBuilder.Build(historyEntries, period, now, timeZone);
         var text = format == "json"
             ? MonitoringDataExportWriter.WriteJson(export)
             : MonitoringDataExportWriter.WriteMarkdown(export);

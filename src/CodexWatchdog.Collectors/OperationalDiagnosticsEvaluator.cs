@@ -21,8 +21,8 @@ public static class OperationalDiagnosticsEvaluator
         // When RecentWindowStartedAt is set, only the recent-window counts are summed; otherwise
         // the all-time counts are used. Keyword comparison ignores case.
         var count = (evidence.RecentWindowStartedAt is null ? evidence.KeywordCounts : evidence.RecentKeywordCounts)
-            .Where(count2 => CyberPolicyKeywords.Contains(count2.Keyword, StringComparer.OrdinalIgnoreCase))
-            .Sum(count2 => count2.Count);
+            .Where(keywordCount => CyberPolicyKeywords.Contains(keywordCount.Keyword, StringComparer.OrdinalIgnoreCase))
+            .Sum(keywordCount => keywordCount.Count);
         if (count <= 0)
         {
             return [];

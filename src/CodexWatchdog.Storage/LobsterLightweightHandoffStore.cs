@@ -215,9 +215,9 @@ public sealed class LobsterLightweightHandoffStore : ILobsterLightweightHandoffS
                 return status;
             // The lease is attached here, outside the log mutex, because the locked claim logic
             // never sees the lease object.
-            var published_result = status with { ExecutionLease = lease };
+            var leasedStatus = status with { ExecutionLease = lease };
             published = true;
-            return published_result;
+            return leasedStatus;
         }
         finally
         {

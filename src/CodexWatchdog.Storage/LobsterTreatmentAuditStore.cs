@@ -590,10 +590,9 @@ public sealed class LobsterTreatmentAuditStore : ILobsterTreatmentAuditStore
 
     private static bool ReservationPayloadIsValid(LobsterTreatmentAuditRecord record)
     {
-        // The name is true when any field fails, not when something was corrected. The lifetime
-        // must be positive and no longer than MaxAuthorizationLifetime, and there must be 1 to 32
-        // reviews with distinct situation ids.
-        var corrected = !CwdTreatmentBoxProtocol.IsValidCorrelationId(record.AdjudicationId) ||
+        // The lifetime must be positive and no longer than MaxAuthorizationLifetime, and there
+        // must be 1 to 32 reviews with distinct situation ids.
+        var invalid = !CwdTreatmentBoxProtocol.IsValidCorrelationId(record.AdjudicationId) ||
                         !CwdTreatmentBoxProtocol.IsValidCorrelationId(record.AuthorizationId) ||
                         !LobsterTreatmentBoxProtocol.IsSha256(record.AuthorizationSha256) ||
                         !CwdTreatmentBoxProtocol.IsValidCorrelationId(record.SituationId) ||
@@ -612,7 +611,7 @@ public sealed class LobsterTreatmentAuditStore : ILobsterTreatmentAuditStore
                         !reviewDecisions.All(ReviewIsValid) ||
                         !HasNoStepPayload(record) ||
                         !HasNoClaimPayload(record);
-        if (corrected)
+        if (invalid)
             return false;
 
         try
@@ -630,7 +629,7 @@ public sealed class LobsterTreatmentAuditStore : ILobsterTreatmentAuditStore
 
     private static bool AcceptedStepPayloadIsValid(LobsterTreatmentAuditRecord record)
     {
-        var corrected = !HasBasicActionCorrelation(record) ||
+        var invalid = !HasBasicActionCorrelation(record) ||
                         !LobsterTreatmentBoxProtocol.IsSha256(record.AuthorizationSha256) ||
                         !CwdTreatmentBoxProtocol.IsValidCorrelationId(record.SituationId) ||
                         !CwdTreatmentBoxProtocol.IsValidCorrelationId(record.SolutionId) ||
@@ -643,7 +642,7 @@ public sealed class LobsterTreatmentAuditStore : ILobsterTreatmentAuditStore
                         record.StepAcceptedAt >= record.AuthorizationExpiresAt ||
                         record.ReviewDecisions.Count != 0 ||
                         !string.IsNullOrEmpty(record.VerificationClaimId);
-        if (corrected)
+        if (invalid)
             return false;
 
         try

@@ -123,16 +123,16 @@ public sealed class LcptSettingsClient : ILcptSettingsClient
                 StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException();
         }
-        string input_ = JsonSerializer.Serialize(new {
+        string requestJson = JsonSerializer.Serialize(new {
             schema = "lcpt.host.config.v1", operation, payload });
         // Requests over 64 KiB of UTF-8 are refused before any process is started.
-        if (Encoding.UTF8.GetByteCount(input_) > 65536)
+        if (Encoding.UTF8.GetByteCount(requestJson) > 65536)
             throw new LcptSettingsException("invalid_host_config_request");
         var start = LcptBridgeProcess.StartInfo(installation.Python, installation.Root);
         // -I runs Python isolated from user site and environment settings, and -B stops it writing
         // bytecode files into the installation.
         foreach (string arg in new[] {"-I", "-B", "-m", "lcopilot.host_config"}) start.ArgumentList.Add(arg);
-        var result = await LcptBridgeProcess.RunAsync(start, input_, TimeSpan.FromSeconds(150), ct,
+        var result = await LcptBridgeProcess.RunAsync(start, requestJson, TimeSpan.FromSeconds(150), ct,
             1_048_576);
         using var outer = JsonDocument.Parse(result.Stdout);
         JsonElement v = outer.RootElement;
