@@ -255,7 +255,7 @@ public static class CwdDiagnosticBoxProtocol
         if (values is null) throw new ArgumentNullException(nameof(values));
         // Ordinal sort gives a culture-independent order. For example, "B" sorts before "a".
         var ids = values.OrderBy(value => value, StringComparer.Ordinal).ToArray();
-        if ((!allowEmpty && ids.Length == 0) || ids.Length > 32 || ids.Any(id => !CodexDiagnosticPackageFactory.IsSafeId(id))
+        if ((!allowEmpty && ids.Length == 0) || ids.Length > CodexDiagnosticPackageFactory.MaxItems || ids.Any(id => !CodexDiagnosticPackageFactory.IsSafeId(id))
             || ids.Distinct(StringComparer.Ordinal).Count() != ids.Length)
             throw new ArgumentException("LCwd diagnostic identifiers are invalid.", nameof(values));
         return Array.AsReadOnly(ids);
@@ -266,7 +266,7 @@ public static class CwdDiagnosticBoxProtocol
         ids = Array.Empty<string>();
         // The 32-item cap is checked before any element is read, so oversized arrays are rejected
         // without enumeration.
-        if (!element.TryGetProperty(name, out var list) || list.ValueKind != JsonValueKind.Array || list.GetArrayLength() > 32) return false;
+        if (!element.TryGetProperty(name, out var list) || list.ValueKind != JsonValueKind.Array || list.GetArrayLength() > CodexDiagnosticPackageFactory.MaxItems) return false;
         var values = new List<string>();
         foreach (var item in list.EnumerateArray())
         {

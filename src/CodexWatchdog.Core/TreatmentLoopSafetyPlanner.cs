@@ -12,7 +12,7 @@ public sealed record TreatmentLoopRequest(
     DateOnly Date,
     IReadOnlyList<string> FindingIds,
     IReadOnlyList<RepairMethodDefinition> ApplicableMethods,
-    int MaxRounds = 3)
+    int MaxRounds = TreatmentLoopLimits.MaxAutomaticRounds)
 {
     /// <summary>
     /// Defaults to empty so callers may omit situations.

@@ -197,7 +197,7 @@ public sealed class BomCodexDiagnosticChannel : ICodexDiagnosticChannel
     private static bool IsPendingResponse(string body)
     {
         // An oversized body is never treated as pending, so it falls through to the raw-body path.
-        if (Encoding.UTF8.GetByteCount(body) > 65536)
+        if (Encoding.UTF8.GetByteCount(body) > CwdDiagnosticBoxProtocol.MaxBodyLength)
         {
             return false;
         }

@@ -194,7 +194,7 @@ public sealed class BomRepairService
             || !request.OwnerConfirmed
             || !request.OneTimeOwnerApproved
             || !request.CwdBox.MetadataOnly
-            || request.CwdBox.Attempt is < 1 or > 3
+            || request.CwdBox.Attempt is < 1 or > TreatmentLoopLimits.MaxAutomaticRounds
             || request.CwdBox.FindingIds.Count == 0
             || request.CwdBox.RecommendedMethodIds.Count == 0
             || request.CwdBox.SituationIds.Count == 0
@@ -271,8 +271,8 @@ public sealed class BomRepairService
 
     private static bool IsPendingReceive(string body)
     {
-        // Same 64 KiB cap as the dispatch parser, written as 64 * 1024.
-        if (string.IsNullOrWhiteSpace(body) || Encoding.UTF8.GetByteCount(body) > 64 * 1024)
+        // Same 64 KiB cap as the dispatch parser.
+        if (string.IsNullOrWhiteSpace(body) || Encoding.UTF8.GetByteCount(body) > CwdTreatmentBoxProtocol.MaxBodyLength)
         {
             return false;
         }

@@ -104,7 +104,7 @@ public sealed class TreatmentExperienceStore : ITreatmentExperienceStore
             !CwdTreatmentBoxProtocol.IsValidCorrelationId(record.TargetId) ||
             !CwdTreatmentBoxProtocol.IsValidCorrelationId(record.LoopId) ||
             !CwdTreatmentBoxProtocol.IsValidCorrelationId(record.RoundId) ||
-            record.Attempt is < 1 or > 3 ||
+            record.Attempt is < 1 or > TreatmentLoopLimits.MaxAutomaticRounds ||
             !IdsAreSafe(record.SituationIds, requireAny: true) ||
             !IdsAreSafe(record.FindingIds, requireAny: true) ||
             !IdsAreSafe(record.EvidenceIds, requireAny: true) ||
@@ -129,7 +129,7 @@ public sealed class TreatmentExperienceStore : ITreatmentExperienceStore
         // One review per situation: the counts must match, and the checks below require each
         // review to name a distinct listed situation, so together they cover every situation
         // exactly once.
-        if (reviews is null || situationIds is null || reviews.Count != situationIds.Count || reviews.Count > 32)
+        if (reviews is null || situationIds is null || reviews.Count != situationIds.Count || reviews.Count > CwdTreatmentBoxProtocol.MaxItems)
         {
             return false;
         }
@@ -149,7 +149,7 @@ public sealed class TreatmentExperienceStore : ITreatmentExperienceStore
 
     private static bool ActionsAreSafe(IReadOnlyList<CwdTreatmentBoxAction> actions)
     {
-        if (actions is null || actions.Count > 32)
+        if (actions is null || actions.Count > CwdTreatmentBoxProtocol.MaxItems)
         {
             return false;
         }
@@ -174,7 +174,7 @@ public sealed class TreatmentExperienceStore : ITreatmentExperienceStore
     private static bool LessonsAreSafe(IReadOnlyList<CwdReusableLesson> lessons)
     {
         return lessons is not null &&
-               lessons.Count <= 32 &&
+               lessons.Count <= CwdTreatmentBoxProtocol.MaxItems &&
                lessons.All(lesson =>
                    lesson is not null &&
                    CwdTreatmentBoxProtocol.IsValidCorrelationId(lesson.LessonId) &&
@@ -189,7 +189,7 @@ public sealed class TreatmentExperienceStore : ITreatmentExperienceStore
     {
         return ids is not null &&
                (!requireAny || ids.Count > 0) &&
-               ids.Count <= 32 &&
+               ids.Count <= CwdTreatmentBoxProtocol.MaxItems &&
                ids.Distinct(StringComparer.Ordinal).Count() == ids.Count &&
                ids.All(CwdTreatmentBoxProtocol.IsValidCorrelationId);
     }

@@ -157,7 +157,7 @@ public sealed class TreatmentLoopAuditStore : ITreatmentLoopAuditStore
             !CwdTreatmentBoxProtocol.IsValidCorrelationId(entry.LoopId)
             || !CwdTreatmentBoxProtocol.IsValidCorrelationId(entry.TargetId)
             || !CwdTreatmentBoxProtocol.IsValidCorrelationId(entry.RoundId)
-            || entry.Attempt is < 1 or > 3;
+            || entry.Attempt is < 1 or > TreatmentLoopLimits.MaxAutomaticRounds;
         // True when this or any earlier check fails. Situation and evidence ids must be non-empty,
         // and status codes must be between 0 and 999.
         var correlationValid =
@@ -259,7 +259,7 @@ public sealed class TreatmentLoopAuditStore : ITreatmentLoopAuditStore
         }
 
         var arrayOfValues = values.ToArray();
-        return arrayOfValues.Length <= 32
+        return arrayOfValues.Length <= CwdTreatmentBoxProtocol.MaxItems
             && arrayOfValues.All(CwdTreatmentBoxProtocol.IsValidCorrelationId);
     }
 
@@ -271,7 +271,7 @@ public sealed class TreatmentLoopAuditStore : ITreatmentLoopAuditStore
         }
 
         var actions = values.ToArray();
-        return actions.Length <= 32
+        return actions.Length <= CwdTreatmentBoxProtocol.MaxItems
             && actions
                 .Select((action, index) => (action, index))
                 .All(item =>
@@ -319,7 +319,7 @@ public sealed class TreatmentLoopAuditStore : ITreatmentLoopAuditStore
     private static bool LessonsAreSafe(IReadOnlyList<CwdReusableLesson>? lessons)
     {
         return lessons is not null
-            && lessons.Count <= 32
+            && lessons.Count <= CwdTreatmentBoxProtocol.MaxItems
             && lessons.All(lesson =>
                 lesson is not null
                 && CwdTreatmentBoxProtocol.IsValidCorrelationId(lesson.LessonId)

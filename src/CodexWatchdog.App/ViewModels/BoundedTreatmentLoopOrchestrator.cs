@@ -73,7 +73,7 @@ public sealed class BoundedTreatmentLoopOrchestrator : IBoundedTreatmentLoopOrch
         // cannot be undone here; they are handed to the owner with the rounds' rollback notes.
         var externalActionIds=rounds.SelectMany(round=>round.ActionsTaken)
             .Where(action=>action.Outcome=="completed").Select(action=>action.ActionId)
-            .Concat(RecoveryActionIds(loopId)).Distinct(StringComparer.Ordinal).Take(32).ToArray();
+            .Concat(RecoveryActionIds(loopId)).Distinct(StringComparer.Ordinal).Take(CwdTreatmentBoxProtocol.MaxItems).ToArray();
         var notes=rounds.Select(round=>round.RollbackNotes).Where(note=>!string.IsNullOrWhiteSpace(note))
             .Distinct(StringComparer.Ordinal).ToArray();
         var (state,reason)=rounds.Count==0?(TreatmentLoopRollbackState.NoChange,"treatment_loop_not_found")
@@ -334,13 +334,13 @@ public sealed class BoundedTreatmentLoopOrchestrator : IBoundedTreatmentLoopOrch
     /// </summary>
     private static IReadOnlyList<string> ResolvePriorActionIds(SingleRoundTreatmentResult outcome)
         =>outcome.ReceiveResult?.Result?.ActionsTaken.Select(action=>action.ActionId)
-        .Distinct(StringComparer.OrdinalIgnoreCase).Take(32).ToArray()??Array.Empty<string>();
+        .Distinct(StringComparer.OrdinalIgnoreCase).Take(CwdTreatmentBoxProtocol.MaxItems).ToArray()??Array.Empty<string>();
 
     private static IReadOnlyList<string> ResolveRemainingFindingIds(
         SingleRoundTreatmentResult outcome,IReadOnlyList<string> fallback)
         =>outcome.Verification?.RemainingFindingIds.Count>0
             ? outcome.Verification.RemainingFindingIds
-                .Distinct(StringComparer.OrdinalIgnoreCase).Take(32).ToArray()
+                .Distinct(StringComparer.OrdinalIgnoreCase).Take(CwdTreatmentBoxProtocol.MaxItems).ToArray()
             : fallback;
     private void RecordExperience(TreatmentRoundAuditEntry auditEntry,SingleRoundTreatmentResult outcome)
     {
@@ -376,7 +376,7 @@ public sealed class BoundedTreatmentLoopOrchestrator : IBoundedTreatmentLoopOrch
      // correlation id.
      if(!Uri.TryCreate(request.BaseUrl,UriKind.Absolute,out _)||
         string.IsNullOrWhiteSpace(request.BasePackagePath)||
-        request.MaxRounds is<1 or>3||request.FindingIds.Count==0||request.FindingIds.Count>32||
+        request.MaxRounds is<1 or>TreatmentLoopLimits.MaxAutomaticRounds||request.FindingIds.Count==0||request.FindingIds.Count>CwdTreatmentBoxProtocol.MaxItems||
         request.FindingIds.Any(id=>!CwdTreatmentBoxProtocol.IsValidCorrelationId(id)))
         throw new ArgumentException("Treatment loop request is invalid.",nameof(request));}
     private static string CreateLoopId()

@@ -272,7 +272,7 @@ public sealed class CodexDiagnosticHandoffCoordinator
                 request.RuleVersion,
                 StringComparison.Ordinal) ||
             verification.EvaluatedAt < request.MinimumEvaluatedAt ||
-            verification.EvaluatedAt > checkedAt + TimeSpan.FromSeconds(5) ||
+            verification.EvaluatedAt > checkedAt + CodexDiagnosticPackageFactory.FutureTolerance ||
             !CodexDiagnosticPackageFactory.IsSafeId(verification.ProblemId) ||
             !CodexDiagnosticPackageFactory.IsSafeId(verification.RuleVersion) ||
             !CodexDiagnosticPackageFactory.IsSafeId(verification.ReasonCode))
@@ -281,7 +281,7 @@ public sealed class CodexDiagnosticHandoffCoordinator
         }
         IReadOnlyList<string>? evidenceIds = verification.EvidenceIds;
         // Evidence must hold 1 to 32 safe ids with no ordinal duplicates; a null list fails.
-        return evidenceIds is { Count: > 0 and <= 32 } &&
+        return evidenceIds is { Count: > 0 and <= CodexDiagnosticPackageFactory.MaxItems } &&
             verification.EvidenceIds.All(CodexDiagnosticPackageFactory.IsSafeId) &&
             verification.EvidenceIds.Distinct(StringComparer.Ordinal).Count() ==
                 verification.EvidenceIds.Count;

@@ -330,7 +330,7 @@ public sealed partial class HealthConsoleViewModel : INotifyPropertyChanged
                 _bomRepairDate,
                 findingIds,
                 candidateMethods,
-                MaxRounds: 3)
+                MaxRounds: TreatmentLoopLimits.MaxAutomaticRounds)
             {
                 Situations = evidenceReadySituations
             },
