@@ -381,8 +381,7 @@ public sealed class PerformanceBoardViewModel : INotifyPropertyChanged
         IsBusy = true;
         try
         {
-            var message = await _provider.ExportAsync(Board, cancellationToken).ConfigureAwait(true);
-            ExportStatusText = message;
+            ExportStatusText = await _provider.ExportAsync(Board, cancellationToken).ConfigureAwait(true);
         }
         finally
         {

@@ -49,8 +49,7 @@ public sealed class ValleliaVoiceGateway : IVoiceInputTranscriber, IVoiceInputTe
         // vallelia_http_3xx status; the 90-second client timeout matches the default per-request
         // deadline.
         var handler = new HttpClientHandler { AllowAutoRedirect = false };
-        var client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(90) };
-        return client;
+        return new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(90) };
     }
 
     public async Task<ValleliaVoiceCatalog> GetCatalogAsync(string? key, CancellationToken ct, bool refresh = false, string baseUrl = VoiceInputConfig.ValleliaBaseUrl)
