@@ -14,7 +14,7 @@ public sealed class CodexDiagnosticArtifactStore : ICodexDiagnosticArtifactStore
         if (string.IsNullOrWhiteSpace(rootPath))
             throw new ArgumentException("Diagnostic artifact root is required.", nameof(rootPath));
 
-        _rootPath = Path.GetFullPath(rootPath);
+        _rootPath = Path.TrimEndingDirectorySeparator(Path.GetFullPath(rootPath));
     }
 
     public async Task<CodexDiagnosticArtifact> ExportAsync(

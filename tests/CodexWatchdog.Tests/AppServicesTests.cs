@@ -109,7 +109,7 @@ public sealed class AppServicesTests : IDisposable
         var channel = new BomCodexDiagnosticChannel(new HttpBomLightTransport(relay));
         var earlier = new ReceiptOfFirstPackage(channel);
         var coordinator = new CodexDiagnosticHandoffCoordinator(
-            new CodexDiagnosticArtifactStore(Path.Combine(_dir, "packages")), earlier, new NeverCalledVerifier());
+            new CodexDiagnosticArtifactStore(Path.Combine(_dir, "packages") + Path.DirectorySeparatorChar), earlier, new NeverCalledVerifier());
         var service = new CwdDiagnosticExperienceService(coordinator, new HttpCodexNetworkHealthProbe(new Uri(_relayUrl + "api/health")));
         var first = await service.StartAsync(OneFreshProblem(), CwdExperienceServices.DiagnosticTargetId, 1, true, default);
         var second = await service.StartAsync(OneFreshProblem(ProblemId + ".other"), CwdExperienceServices.DiagnosticTargetId, 1, true, default);

@@ -17,13 +17,13 @@ public sealed class DefaultUpgradeCenterUpdateService : IUpgradeCenterUpdateServ
         bool explicitFeed,
         CancellationToken cancellationToken)
     {
-        // Without a feed there is nothing to read, so the check reports Disabled instead of
+        // Without a feed there is nothing to read, so the check reports NoFeedConfigured instead of
         // failing on the request.
         if (string.IsNullOrWhiteSpace(config.FeedUrl))
         {
             return new UpdateCheckResult
             {
-                Decision = UpdateDecision.Disabled,
+                Decision = UpdateDecision.NoFeedConfigured,
                 CurrentVersion = currentVersion,
                 Reason = "No update feed is configured.",
             };
